@@ -102,8 +102,8 @@ internal sealed class HealthApi(Func<Task<HealthTicket?>> ticket)
     public async Task DownloadPackageAsync(string sha256, string path, long maxBytes, CancellationToken cancel)
     {
         using var response = await SendAsync(HttpMethod.Get, $"/pacchetti/{sha256}", download: true, cancel: cancel).ConfigureAwait(false);
-        await using var source = await response.Content.ReadAsStreamAsync(cancel).ConfigureAwait(false);
-        await using var target = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
+        using var source = await response.Content.ReadAsStreamAsync(cancel).ConfigureAwait(false);
+        using var target = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
         var buffer = new byte[64 * 1024];
         long total = 0;
         // A read of 0 bytes marks the end of the stream.
@@ -132,7 +132,7 @@ internal sealed class HealthApi(Func<Task<HealthTicket?>> ticket)
         // SendAsync.
         var active = await ticket().ConfigureAwait(false)
             ?? throw new HealthApiException("Permesso non disponibile.");
-        await using var stream = File.OpenRead(path);
+        using var stream = File.OpenRead(path);
         using var request = new HttpRequestMessage(HttpMethod.Put, active.Url.TrimEnd('/') + $"/pc/{deviceId}/analisi/{commandId}")
         {
             Content = new StreamContent(stream)
@@ -158,8 +158,8 @@ internal sealed class HealthApi(Func<Task<HealthTicket?>> ticket)
         // This uses the long-timeout client in header-read mode, so the analysis is copied to disk
         // as it arrives.
         using var response = await SendAsync(HttpMethod.Get, $"/pc/{deviceId}/analisi/{commandId}", download: true).ConfigureAwait(false);
-        await using var source = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
-        await using var target = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
+        using var source = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
+        using var target = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
         await source.CopyToAsync(target).ConfigureAwait(false);
     }
 
@@ -185,7 +185,7 @@ internal sealed class HealthApi(Func<Task<HealthTicket?>> ticket)
         string sha;
         // The hash pass reads the stream to its end, so the upload opens the file a second time to
         // start from byte zero.
-        await using (var file = File.OpenRead(path))
+        using (var file = File.OpenRead(path))
         {
             // The name is the lowercase hex SHA-256 of the content, so identical files get the
             // same package name.
@@ -195,7 +195,7 @@ internal sealed class HealthApi(Func<Task<HealthTicket?>> ticket)
             ?? throw new HealthApiException("Permesso non disponibile (server spento o non configurato).");
 
         progress?.Report("Caricamento del file...");
-        await using var stream = File.OpenRead(path);
+        using var stream = File.OpenRead(path);
         using var request = new HttpRequestMessage(HttpMethod.Put, active.Url.TrimEnd('/') + $"/pacchetti/{sha}")
         {
             Content = new StreamContent(stream)

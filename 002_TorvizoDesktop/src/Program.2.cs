@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Text.Json;
-using Torvizo.Core;
 namespace Torvizo.Desktop;
 
 /// <summary>Args passati al nuovo helper: profile, richiedi-assistenza, nome (prefill), messaggio, chiudi-a-fine-sessione.</summary>

@@ -120,7 +120,7 @@ public sealed class SupportApi
                 System.Net.HttpStatusCode.BadRequest => "Dati non validi: controlla nome ed email.",
                 System.Net.HttpStatusCode.Unauthorized => "Chiave del tecnico non valida.",
                 System.Net.HttpStatusCode.NotFound => "Richiesta non trovata.",
-                System.Net.HttpStatusCode.TooManyRequests => "Troppe richieste in poco tempo. Riprova più tardi.",
+                (System.Net.HttpStatusCode)429 => "Troppe richieste in poco tempo. Riprova più tardi.",
                 _ => $"Il servizio ha risposto con un errore ({(int)response.StatusCode})."
             };
             throw new SupportApiException(text);
