@@ -51,6 +51,8 @@ public sealed partial class MainForm : Form
 
     // Richiesta di assistenza
     private (string Name, string? Message)? _supportRequest;
+    /// <summary>Una richiesta è in corso: arrivata al server (live) o salvata online.</summary>
+    private bool HasSupportRequest => _supportRequest is not null || _settings.PendingSupportId is not null;
     private bool _autoSupportPending;
     private bool _askingSupport;
     private readonly SupportApi _supportApi;
@@ -840,7 +842,7 @@ public sealed partial class MainForm : Form
         try
         {
             // La configurazione la fa questo stesso exe, con i diritti di amministratore.
-            var psi = new System.Diagnostics.ProcessStartInfo(Environment.ProcessPath!, "--non-presidiato")
+            var psi = new System.Diagnostics.ProcessStartInfo(Application.ExecutablePath, "--non-presidiato")
             {
                 UseShellExecute = true, Verb = "runas"
             };
