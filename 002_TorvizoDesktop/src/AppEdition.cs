@@ -8,9 +8,15 @@ namespace Torvizo.Desktop;
 /// </summary>
 internal static class AppEdition
 {
+#if TECNICO
+    public static readonly bool IsClient = false;
+    public static readonly string Name = "LanroLin Tecnico";
+    public static readonly string DefaultProfile = "default";
+#else
     public static readonly bool IsClient = true;
     public static readonly string Name = "LanroLin";
     public static readonly string DefaultProfile = "cliente";
+#endif
 }
 
 /// <summary>
@@ -30,9 +36,7 @@ internal static class AppIcon
     {
         try
         {
-            // ProcessPath can be null, so the path Windows Forms reports for the executable is
-            // used instead.
-            return Icon.ExtractAssociatedIcon(Environment.ProcessPath ?? Application.ExecutablePath);
+            return Icon.ExtractAssociatedIcon(Application.ExecutablePath);
         }
         catch
         {

@@ -71,8 +71,7 @@ internal static class Program
                 if (pacchetto is { Enabled: true } && !File.Exists(UnattendedConfig.ActiveFilePath))
                     File.WriteAllText(UnattendedConfig.ActiveFilePath, "attivo");
 
-                // With no process path an empty string is passed on.
-                ServiceSetup.Install(Environment.ProcessPath ?? "");
+                ServiceSetup.Install(Application.ExecutablePath);
                 Environment.ExitCode = 0;
             }
             catch (Exception ex)

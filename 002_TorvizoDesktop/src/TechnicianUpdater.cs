@@ -38,7 +38,7 @@ internal sealed class TechnicianUpdater : IDisposable
     private static Version Installed =>
         SelfUpdate.Normalize(typeof(TechnicianUpdater).Assembly.GetName().Version ?? new Version(0, 0));
 
-    private static string? Exe => Environment.ProcessPath;
+    private static string? Exe => System.Windows.Forms.Application.ExecutablePath;
 
     // Una copia di prova (dotnet run) fuori dalla cartella di installazione non va aggiornata.
     public static bool IsInstalledCopy => Exe is { } exe &&
