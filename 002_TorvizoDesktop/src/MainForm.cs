@@ -66,6 +66,8 @@ public sealed partial class MainForm : Form
     /// 120,000 ms is a poll every 2 minutes, plus one poll right after the window is shown.
     /// </summary>
     private readonly System.Windows.Forms.Timer _pollTimer = new() { Interval = 120_000 };
+    // Solo nell'edizione del tecnico.
+    private readonly TechnicianUpdater? _updater;
 
 
     public MainForm(AppSettings settings, StartupOptions options)
@@ -146,12 +148,15 @@ public sealed partial class MainForm : Form
         };
 
         _pollTimer.Tick += async (_, _) => await PollAsync();
+        if (!AppEdition.IsClient)
+            _updater = new TechnicianUpdater(() => !_viewers.IsEmpty, status => { _status = status; RefreshUi(); });
 
         Shown += async (_, _) =>
         {
             BringToFront();
             _pollTimer.Start();
             _ = PollAsync();
+            _updater?.Start();
 
             if (_serverUrlError is not null)
             {
@@ -1174,6 +1179,8 @@ public sealed partial class MainForm : Form
     private async Task UpdateNowAsync(bool app, bool server, bool clients)
     {
         var lines = new List<string>();
+        if (app && _updater is not null)
+            lines.Add("App del tecnico: " + await _updater.CheckNowAsync());
         if (server)
         {
             var reply = await _server.RequestServerUpdateAsync();
@@ -1276,6 +1283,7 @@ public sealed partial class MainForm : Form
         _hostClipboard?.Dispose();
         _banner?.CloseBanner();
         _pollTimer.Dispose();
+        _updater?.Dispose();
         // The wait is bounded at 2 seconds so a stuck connection cannot keep the closing process
         // alive. Errors are ignored.
         try { _server.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(2)); } catch { }
