@@ -20,7 +20,7 @@ public static class CommandSigning
     /// Chi genera comandi nella rete non può scriverne uno che valga per
     /// sempre (o per un anno): deve fissare una scadenza, e da quel punto il
     /// comando è firmato e non più estendibile.</summary>
-    public static readonly TimeSpan MaxValidity = TimeSpan.FromDays(8);
+    public static readonly TimeSpan MaxValidity = TimeSpan.FromDays(7);
 
     /// <summary>
     /// Exactly 32 lowercase hex characters; uppercase is rejected, so an Id has a single spelling

@@ -188,7 +188,7 @@ public class AppSettings
             // Only a literal address qualifies, never a host name: 10.x, 192.168.x and 172.16.x to
             // 172.31.x.
             var bytes = ip.GetAddressBytes();
-            if (bytes.Length >= 2
+            if (bytes.Length == 4
                 && (bytes[0] == 10
                     || (bytes[0] == 192 && bytes[1] == 168)
                     || (bytes[0] == 172 && bytes[1] is >= 16 and <= 31)))
