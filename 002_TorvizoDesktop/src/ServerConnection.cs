@@ -211,7 +211,8 @@ public sealed class ServerConnection : IAsyncDisposable
 
     public Task NotifyHealthChangedAsync(string deviceId) => _hub.InvokeAsync(HubMethods.NotifyHealthChanged, deviceId);
 
-    public Task NotifyCommandsAsync(string deviceId) => _hub.InvokeAsync(HubMethods.NotifyCommands, deviceId);
+    /// <summary>Tells the PCs that commands wait for them.</summary>
+    public Task NotifyCommandsAsync(IEnumerable<string> deviceIds) => _hub.InvokeAsync(HubMethods.NotifyCommands, deviceIds.ToList());
 
     /// <summary>Starts or stops the live data of a PC; false when it is not online or the server is not reached.</summary>
     public Task<bool> WatchLiveAsync(string deviceId, bool on) => TryInvokeAsync(HubMethods.WatchLive, false, deviceId, on);
