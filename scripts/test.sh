@@ -4,7 +4,7 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 
 need=()
-for cmd in mono:mono-complete xvfb-run:xvfb xauth:xauth; do
+for cmd in mono:mono-complete xvfb-run:xvfb xauth:xauth gcc:gcc; do
   command -v "${cmd%%:*}" >/dev/null || need+=("${cmd#*:}")
 done
 if [ ${#need[@]} -gt 0 ]; then
@@ -13,12 +13,14 @@ if [ ${#need[@]} -gt 0 ]; then
 fi
 
 dotnet build Torvizo.sln -c Debug -nologo -v q -clp:ErrorsOnly
+# The stand-in for the Windows API, which stubs/winapi/mono.config maps for mono.
+gcc -shared -fPIC -O2 -o stubs/winapi/libwinapi.so stubs/winapi/winapi.c
 
 out=tests/Torvizo.Tests/bin/Debug/net48
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
 xml=$(mktemp)
 status=0
-xvfb-run -a -s "-screen 0 1280x800x24" mono "$runner" "$out/Torvizo.Tests.dll" -noshadow -xml "$xml" || status=$?
+LD_LIBRARY_PATH="$PWD/stubs/winapi" xvfb-run -a -s "-screen 0 1280x800x24" mono --config stubs/winapi/mono.config "$runner" "$out/Torvizo.Tests.dll" -noshadow -xml "$xml" || status=$?
 python3 - "$xml" <<'PY'
 import sys, xml.etree.ElementTree as ET
 passed = failed = skipped = 0

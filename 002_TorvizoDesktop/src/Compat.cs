@@ -97,3 +97,10 @@ internal static class ApplicationConfiguration
         Application.SetCompatibleTextRenderingDefault(false);
     }
 }
+
+/// <summary>MathF di .NET Core (net48 non lo ha): gli arrotondamenti che i file chiamano.</summary>
+internal static class MathF
+{
+    public static float Round(float x) => (float)Math.Round(x);
+    public static float Round(float x, int digits) => (float)Math.Round(x, digits);
+}

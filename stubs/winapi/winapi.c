@@ -1,0 +1,237 @@
+/*
+ * Stand-in for the Windows API (user32, shell32, wtsapi32, kernel32, advapi32, userenv,
+ * wintrust) under Mono on Linux: exactly the entry points that the desktop code P/Invokes,
+ * mapped to this library by the <dllentry> lines of mono.config. Each one answers as Windows
+ * would on a PC where it cannot do the thing, unless Linux gives the same fact cheaply
+ * (known folders under $HOME, memory from /proc/meminfo). errno is what Mono hands back as
+ * the last Win32 error.
+ *
+ * Build (from the repository root): gcc -shared -fPIC -O2 -o stubs/winapi/libwinapi.so stubs/winapi/winapi.c
+ */
+#include <errno.h>
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/stat.h>
+
+typedef int32_t BOOL;
+typedef uint32_t DWORD;
+typedef uint16_t WCHAR;
+typedef void *HANDLE;
+typedef struct { uint32_t d1; uint16_t d2, d3; uint8_t d4[8]; } GUID;
+
+#define ERROR_FILE_NOT_FOUND 2
+#define ERROR_INVALID_HANDLE 6
+#define ERROR_INVALID_PARAMETER 87
+#define ERROR_INSUFFICIENT_BUFFER 122
+#define ERROR_PRIVILEGE_NOT_HELD 1314
+#define TRUST_E_NOSIGNATURE ((int32_t)0x800B0100)
+
+static BOOL fail(int error) { errno = error; return 0; }
+
+/* UTF-8 to a malloc'd UTF-16 string, as Mono marshals LPWStr (and frees it with free). */
+static WCHAR *utf16(const char *s)
+{
+    size_t n = strlen(s), i = 0, o = 0;
+    WCHAR *w = malloc((n + 1) * sizeof(WCHAR));
+    if (!w) return NULL;
+    while (i < n) {
+        unsigned char c = (unsigned char)s[i];
+        uint32_t cp;
+        int len = c < 0x80 ? 1 : c < 0xE0 ? 2 : c < 0xF0 ? 3 : 4;
+        cp = len == 1 ? c : len == 2 ? c & 0x1F : len == 3 ? c & 0x0F : c & 0x07;
+        for (int k = 1; k < len && i + k < n; k++) cp = (cp << 6) | ((unsigned char)s[i + k] & 0x3F);
+        i += len;
+        if (cp >= 0x10000) { cp -= 0x10000; w[o++] = 0xD800 | (cp >> 10); w[o++] = 0xDC00 | (cp & 0x3FF); }
+        else w[o++] = (WCHAR)cp;
+    }
+    w[o] = 0;
+    return w;
+}
+
+/* ---- user32 ---- */
+
+/* No window to flash: returns "was not active". */
+BOOL FlashWindowEx(void *info) { (void)info; return 0; }
+
+/* There is one desktop, "Default", and it always takes the input. */
+static int default_desktop;
+
+HANDLE OpenInputDesktop(DWORD flags, BOOL inherit, DWORD access)
+{
+    (void)flags; (void)inherit; (void)access;
+    return &default_desktop;
+}
+
+HANDLE OpenDesktopW(const WCHAR *name, DWORD flags, BOOL inherit, DWORD access)
+{
+    static const char def[] = "default";
+    (void)flags; (void)inherit; (void)access;
+    for (int i = 0; ; i++) {
+        WCHAR c = name ? name[i] : 0;
+        if (c >= 'A' && c <= 'Z') c += 'a' - 'A';
+        if (c != (unsigned char)def[i]) { errno = ERROR_FILE_NOT_FOUND; return NULL; }
+        if (c == 0) return &default_desktop;
+    }
+}
+
+BOOL SetThreadDesktop(HANDLE desktop) { return desktop == &default_desktop ? 1 : fail(ERROR_INVALID_HANDLE); }
+
+BOOL CloseDesktop(HANDLE desktop) { return desktop == &default_desktop ? 1 : fail(ERROR_INVALID_HANDLE); }
+
+BOOL GetUserObjectInformationW(HANDLE obj, int index, void *info, DWORD length, DWORD *needed)
+{
+    static const WCHAR name[] = { 'D', 'e', 'f', 'a', 'u', 'l', 't', 0 };
+    if (obj != &default_desktop) return fail(ERROR_INVALID_HANDLE);
+    if (index != 2 /* UOI_NAME */) return fail(ERROR_INVALID_PARAMETER);
+    if (needed) *needed = sizeof name;
+    if (!info || length < sizeof name) return fail(ERROR_INSUFFICIENT_BUFFER);
+    memcpy(info, name, sizeof name);
+    return 1;
+}
+
+/* ---- shell32 ---- */
+
+/* The user's Desktop, Documents and Downloads under $HOME; like Windows without
+ * KF_FLAG_CREATE, a folder that does not exist is an error. Mono ignores PreserveSig = false
+ * on a DllImport: it passes no out parameter and takes the returned pointer as the string
+ * (and frees it), so this returns the path, or NULL (a null string) where Windows fails. */
+WCHAR *SHGetKnownFolderPath(const GUID *id, DWORD flags, HANDLE token)
+{
+    static const struct { GUID id; const char *folder; } known[] = {
+        { { 0xB4BFCC3A, 0xDB2C, 0x424C, { 0xB0, 0x29, 0x7F, 0xE9, 0x9A, 0x87, 0xC6, 0x41 } }, "Desktop" },
+        { { 0xFDD39AD0, 0x238F, 0x46AF, { 0xAD, 0xB4, 0x6C, 0x85, 0x48, 0x03, 0x69, 0xC7 } }, "Documents" },
+        { { 0x374DE290, 0x123F, 0x4565, { 0x91, 0x64, 0x39, 0xC4, 0x92, 0x5E, 0x46, 0x7B } }, "Downloads" },
+    };
+    const char *home = getenv("HOME");
+    char full[4096];
+    struct stat st;
+    (void)flags; (void)token;
+    for (size_t i = 0; i < sizeof known / sizeof known[0]; i++) {
+        if (memcmp(id, &known[i].id, sizeof(GUID)) != 0) continue;
+        if (!home || snprintf(full, sizeof full, "%s/%s", home, known[i].folder) >= (int)sizeof full
+            || stat(full, &st) != 0 || !S_ISDIR(st.st_mode))
+            return NULL;
+        return utf16(full);
+    }
+    return NULL;
+}
+
+/* ---- wtsapi32: no user session this process could reach ---- */
+
+/* Only session 0, the services' one, with nobody connected. */
+typedef struct { DWORD SessionId; char *WinStationName; int State; } WTS_SESSION_INFOA;
+
+BOOL WTSQueryUserToken(DWORD session, HANDLE *token)
+{
+    (void)session;
+    *token = NULL;
+    return fail(ERROR_PRIVILEGE_NOT_HELD);
+}
+
+BOOL WTSEnumerateSessionsA(HANDLE server, DWORD reserved, DWORD version, WTS_SESSION_INFOA **sessions, DWORD *count)
+{
+    static char services[] = "Services";
+    static WTS_SESSION_INFOA only = { 0, services, 4 /* WTSDisconnected */ };
+    (void)server; (void)reserved; (void)version;
+    *sessions = &only;
+    *count = 1;
+    return 1;
+}
+
+void WTSFreeMemory(void *memory) { (void)memory; }
+
+/* ---- kernel32 ---- */
+
+/* No session is attached to the console. */
+DWORD WTSGetActiveConsoleSessionId(void) { return 0xFFFFFFFF; }
+
+/* This library never hands out a kernel handle, so every handle it is given is invalid. */
+BOOL CloseHandle(HANDLE h) { (void)h; return fail(ERROR_INVALID_HANDLE); }
+
+DWORD WaitForSingleObject(HANDLE h, DWORD ms) { (void)h; (void)ms; errno = ERROR_INVALID_HANDLE; return 0xFFFFFFFF; /* WAIT_FAILED */ }
+
+BOOL TerminateProcess(HANDLE h, DWORD code) { (void)h; (void)code; return fail(ERROR_INVALID_HANDLE); }
+
+/* There are no drive letters: "\\.\C:" is not found. */
+HANDLE CreateFileW(const WCHAR *name, DWORD access, DWORD share, void *security, DWORD mode, DWORD attributes, HANDLE model)
+{
+    (void)name; (void)access; (void)share; (void)security; (void)mode; (void)attributes; (void)model;
+    errno = ERROR_FILE_NOT_FOUND;
+    return (HANDLE)(intptr_t)-1; /* INVALID_HANDLE_VALUE */
+}
+
+BOOL DeviceIoControl(HANDLE device, DWORD code, void *in, DWORD inSize, void *out, DWORD outSize, DWORD *returned, void *overlapped)
+{
+    (void)device; (void)code; (void)in; (void)inSize; (void)out; (void)outSize; (void)overlapped;
+    if (returned) *returned = 0;
+    return fail(ERROR_INVALID_HANDLE);
+}
+
+typedef struct {
+    DWORD dwLength, dwMemoryLoad;
+    uint64_t ullTotalPhys, ullAvailPhys, ullTotalPageFile, ullAvailPageFile,
+        ullTotalVirtual, ullAvailVirtual, ullAvailExtendedVirtual;
+} MEMORYSTATUSEX;
+
+/* A "Key:   123 kB" line of a /proc file, in bytes; 0 when absent. */
+static uint64_t proc_kb(const char *file, const char *key)
+{
+    char line[256];
+    unsigned long long kb = 0;
+    size_t n = strlen(key);
+    FILE *f = fopen(file, "r");
+    if (!f) return 0;
+    while (fgets(line, sizeof line, f))
+        if (strncmp(line, key, n) == 0 && line[n] == ':') { sscanf(line + n + 1, "%llu", &kb); break; }
+    fclose(f);
+    return (uint64_t)kb * 1024;
+}
+
+/* Physical memory from /proc/meminfo, the page file as RAM plus swap, the 128 TiB user
+ * address space of a 64-bit process. */
+BOOL GlobalMemoryStatusEx(MEMORYSTATUSEX *m)
+{
+    if (!m || m->dwLength != sizeof *m) return fail(ERROR_INVALID_PARAMETER);
+    uint64_t total = proc_kb("/proc/meminfo", "MemTotal"), avail = proc_kb("/proc/meminfo", "MemAvailable");
+    if (total == 0) return fail(ERROR_FILE_NOT_FOUND);
+    m->ullTotalPhys = total;
+    m->ullAvailPhys = avail;
+    m->dwMemoryLoad = (DWORD)((total - avail) * 100 / total);
+    m->ullTotalPageFile = total + proc_kb("/proc/meminfo", "SwapTotal");
+    m->ullAvailPageFile = avail + proc_kb("/proc/meminfo", "SwapFree");
+    m->ullTotalVirtual = 0x7FFFFFFE0000ULL;
+    m->ullAvailVirtual = m->ullTotalVirtual - proc_kb("/proc/self/status", "VmSize");
+    m->ullAvailExtendedVirtual = 0;
+    return 1;
+}
+
+/* ---- advapi32, userenv: no user token to act with ---- */
+
+BOOL CreateProcessAsUserW(HANDLE token, const WCHAR *application, WCHAR *commandLine, void *processAttributes,
+    void *threadAttributes, BOOL inheritHandles, DWORD flags, void *environment, const WCHAR *currentDirectory,
+    void *startup, void *info)
+{
+    (void)token; (void)application; (void)commandLine; (void)processAttributes; (void)threadAttributes;
+    (void)inheritHandles; (void)flags; (void)environment; (void)currentDirectory; (void)startup; (void)info;
+    return fail(ERROR_INVALID_HANDLE);
+}
+
+BOOL CreateEnvironmentBlock(void **environment, HANDLE token, BOOL inherit)
+{
+    (void)token; (void)inherit;
+    *environment = NULL;
+    return fail(ERROR_INVALID_HANDLE);
+}
+
+BOOL DestroyEnvironmentBlock(void *environment) { (void)environment; return fail(ERROR_INVALID_PARAMETER); }
+
+/* ---- wintrust ---- */
+
+/* No signature is ever trusted. */
+int32_t WinVerifyTrust(HANDLE hwnd, const GUID *action, void *data)
+{
+    (void)hwnd; (void)action; (void)data;
+    return TRUST_E_NOSIGNATURE;
+}
