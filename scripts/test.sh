@@ -4,8 +4,8 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 
 need=()
-for cmd in mono:mono-complete xvfb-run:xvfb xauth:xauth gcc:gcc; do
-  command -v "${cmd%%:*}" >/dev/null || need+=("${cmd#*:}")
+for pkg in mono-complete xvfb xauth gcc; do
+  dpkg -s "$pkg" >/dev/null 2>&1 || need+=("$pkg")
 done
 if [ ${#need[@]} -gt 0 ]; then
   apt-get update -qq

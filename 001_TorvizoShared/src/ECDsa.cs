@@ -15,7 +15,7 @@ namespace Torvizo.Shared;
 public sealed class ECDsa : System.Security.Cryptography.ECDsa
 {
     static readonly X9ECParameters Curve = NistNamedCurves.GetByName("P-256");
-    static readonly ECDomainParameters Domain = new(Curve);
+    static readonly ECDomainParameters Domain = new ECNamedDomainParameters(NistNamedCurves.GetOid("P-256"), Curve);
 
     ECPrivateKeyParameters? _private;
     ECPublicKeyParameters? _public;
