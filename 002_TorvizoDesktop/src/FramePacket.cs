@@ -90,6 +90,8 @@ public static class FramePacket
     {
         using var stream = new MemoryStream(data, false);
         using var reader = new BinaryReader(stream);
+        // Versione, lati, keyframe e count: 14 byte; un pacchetto più corto è troncato.
+        if (data.Length < 14) throw new InvalidDataException("Pacchetto schermo danneggiato.");
 
         if (reader.ReadByte() != Version)
             throw new InvalidDataException("Versione del pacchetto schermo non supportata.");

@@ -28,10 +28,11 @@ public class FramePacketTests
     [Theory]
     [InlineData(20, 0, 16, 16, 0)]  // fuori dal fotogramma
     [InlineData(0, 0, 8, 8, 0)]     // immagine di 16x16 dichiarata 8x8
-    [InlineData(0, 0, 16, 16, 10)]  // pacchetto troncato
-    public void BadPacketIsRefused(int x, int y, int width, int height, int cut)
+    [InlineData(0, 0, 16, 16, 100)] // troncato nell'immagine
+    [InlineData(0, 0, 16, 16, 5)]   // troncato nell'intestazione
+    public void BadPacketIsRefused(int x, int y, int width, int height, int keep)
     {
         var packet = FramePacket.Write(32, 16, false, [(new Rectangle(x, y, width, height), Image(16, 16, ImageFormat.Jpeg))]);
-        Assert.Throws<InvalidDataException>(() => FramePacket.Read(packet.Take(packet.Length - cut).ToArray()));
+        Assert.Throws<InvalidDataException>(() => FramePacket.Read(keep > 0 ? packet.Take(keep).ToArray() : packet));
     }
 }
