@@ -377,7 +377,7 @@ internal class Analisi
             }
             compresso = ms.ToArray();
         }
-        byte[] cifrato = Cifratura.Cifra(compresso, "<RSAKeyValue><Modulus>wUaepLTTv00VQTMN1wXIAp6P4ZS4qTUqUzUtJT1FfO1+Dvr5J48IzkakW9YDqOMWPQAy5qsIXYzIW13XFckPsUJ3T2+ELkXIIFsJzZNv9Jii8noUXJKJSu7JTOMC+TRv7xTGZd5NqK6NPedKAkk9NGJsn2hwuaVsO58ZBKqz2R+wMQvUzEevOiIy8FxmN0GxH7eVMv4Shr43Mag0M6iYpVWXvQ5ywiw23mzuTVHRc4TSGrPGOpP4FSBLaF+OYU1HFv4C1gSAt2tRB4N2RXuNAcejrY3wfF2ouHgZCi049hlWbeEpNQc+EUt8KXof9Axux+QrZgfT3jGW+iS/aVB6BFlGhhD/rTXRnvPCmatsawx22CUGFBhkGfFblriYSao+JC5f0nbC8mamCakf/RO8G/Hk5coA8/oF3GCt3Ko6d18R32lrg1CQazEUOaTd0GTc/r6EHZAcoQAeaCYpymYyIw8e509Obwl+rtf1tLWbWwsT/W71fBcPEyRqsBCRXmad</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");
+        byte[] cifrato = Cifratura.Cifra(compresso, ChiavePubblica.Xml);
         // The file is written under a .tmp name and then moved. A failed write never leaves a
         // partial file under the .analisi name. An existing file is deleted first because
         // File.Move without overwrite throws if the target exists.
@@ -842,7 +842,7 @@ internal class Analisi
         return sb.ToString();
     }
 
-    private static string NomeWindows()
+    internal static string NomeWindows()
     {
         try
         {
@@ -860,7 +860,7 @@ internal class Analisi
         catch { return Environment.OSVersion.VersionString; }
     }
 
-    private static string Cella(string? s) { return "\"" + (s ?? "").Replace("\"", "\"\"") + "\""; }
+    internal static string Cella(string? s) { return "\"" + (s ?? "").Replace("\"", "\"\"") + "\""; }
 
     public static string Dimensione(long b)
     {
