@@ -22,6 +22,7 @@ typedef void *HANDLE;
 typedef struct { uint32_t d1; uint16_t d2, d3; uint8_t d4[8]; } GUID;
 
 #define ERROR_FILE_NOT_FOUND 2
+#define ERROR_ACCESS_DENIED 5
 #define ERROR_INVALID_HANDLE 6
 #define ERROR_INVALID_PARAMETER 87
 #define ERROR_INSUFFICIENT_BUFFER 122
@@ -89,6 +90,13 @@ BOOL GetUserObjectInformationW(HANDLE obj, int index, void *info, DWORD length, 
     if (!info || length < sizeof name) return fail(ERROR_INSUFFICIENT_BUFFER);
     memcpy(info, name, sizeof name);
     return 1;
+}
+
+/* Nothing here takes injected input: none of the events goes in, as when Windows blocks them. */
+DWORD SendInput(DWORD count, void *inputs, int size)
+{
+    (void)count; (void)inputs; (void)size;
+    return fail(ERROR_ACCESS_DENIED);
 }
 
 /* ---- shell32 ---- */
