@@ -1,14 +1,19 @@
 using System.Security.Cryptography;
 using System.Text;
 
+using Torvizo.Desktop;
+
 namespace Torvizo.Tests;
 
+// La chiave delle analisi va in XDG_CONFIG_HOME (l'ApplicationData di Mono), qui una cartella della prova.
+[Collection("HOME")]
 public class AnalisiTests : IDisposable
 {
     // La chiave di prova: l'analisi si cifra per lei al posto di quella del produttore.
     static readonly RSACryptoServiceProvider TestKey = new(2048);
     readonly string _dir = Path.Combine(Path.GetTempPath(), "analisi-test-" + Guid.NewGuid().ToString("N"));
     readonly string _makerKey = ChiavePubblica.Xml;
+    readonly string? _config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 
     public AnalisiTests()
     {
@@ -17,11 +22,13 @@ public class AnalisiTests : IDisposable
         File.WriteAllBytes(Path.Combine(_dir, "cartella", "sotto", "conti.xlsx"), new byte[3000]);
         Directory.CreateDirectory(Path.Combine(_dir, "esiti"));
         ChiavePubblica.Xml = TestKey.ToXmlString(false);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_dir, "config"));
     }
 
     public void Dispose()
     {
         ChiavePubblica.Xml = _makerKey;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _config);
         Directory.Delete(_dir, true);
     }
 
@@ -36,12 +43,23 @@ public class AnalisiTests : IDisposable
         var file = Assert.Single(analisi.FileCreati);
         Assert.Equal("CLAN1", Encoding.ASCII.GetString(File.ReadAllBytes(file), 0, 5));
 
-        // Lo zip in chiaro porta i nomi delle voci.
-        var zip = Encoding.UTF8.GetString(Cifratura.Decifra(File.ReadAllBytes(file), TestKey));
+        File.WriteAllText(Path.Combine(_dir, "chiave.xml"), TestKey.ToXmlString(false));
+        Assert.NotNull(AnalysisKey.Import(Path.Combine(_dir, "chiave.xml"), "12345678"));
+        File.WriteAllText(Path.Combine(_dir, "chiave.xml"), TestKey.ToXmlString(true));
+        Assert.Null(AnalysisKey.Import(Path.Combine(_dir, "chiave.xml"), "12345678"));
+        Assert.StartsWith(Path.Combine(_dir, "config"), AnalysisKey.Folder);
+        Assert.Null(AnalysisKey.Open(file, "87654321"));
+
+        var parts = AnalysisKey.Open(file, "12345678")!;
         var name = Path.GetFileNameWithoutExtension(file);
-        foreach (var part in new[] { ".csv", ".txt", "_pc.txt", "_pc_programmi.csv", "_questionario.txt", "_riepilogo.ini" })
-            Assert.Contains(name + part, zip);
-        Assert.DoesNotContain(name + "_rete.txt", zip);
+        Assert.Equal(new[] { ".csv", ".txt", "_pc.txt", "_pc_programmi.csv", "_questionario.txt", "_riepilogo.ini" },
+            parts.Keys.Select(k => k.Substring(name.Length)).OrderBy(k => k, StringComparer.Ordinal));
+        Assert.Contains("lettera.txt", parts[name + ".txt"]);
+        Assert.Contains(@"sotto\conti.xlsx", parts[name + ".csv"]);
+        Assert.StartsWith("categoria;programma", parts[name + "_pc_programmi.csv"]);
+        Assert.Contains("Fate il backup?", parts[name + "_questionario.txt"]);
+        Assert.Contains("\nnome=" + Environment.MachineName + "\r\n", parts[name + "_riepilogo.ini"]);
+        Assert.Contains("contenuto=cartelle, pc", parts[name + "_riepilogo.ini"]);
     }
 
     [Fact]
