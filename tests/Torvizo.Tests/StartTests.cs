@@ -1,0 +1,67 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using Torvizo.Desktop;
+
+namespace Torvizo.Tests;
+
+// The local server and the main window, as Program.Main starts them (one class: LocalServer is static).
+public class StartTests
+{
+    static readonly string Server = Path.Combine(AppContext.BaseDirectory, "server", "TorvizoServer");
+
+    static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    static bool Answers(int port)
+    {
+        try
+        {
+            using var client = new TcpClient();
+            return client.ConnectAsync(IPAddress.Loopback, port).Wait(1000) && client.Connected;
+        }
+        catch { return false; }
+    }
+
+    static bool WaitFor(Func<bool> condition)
+    {
+        var until = DateTime.UtcNow.AddSeconds(60);
+        while (!condition() && DateTime.UtcNow < until) Thread.Sleep(200);
+        return condition();
+    }
+
+    [Fact]
+    public void StartsTheServerBesideTheProgramWhenNothingAnswersAndStopsIt()
+    {
+        var port = FreePort();
+        LocalServer.EnsureRunning($"http://127.0.0.1:{port}");
+        try
+        {
+            Assert.True(WaitFor(() => Answers(port)));
+        }
+        finally { LocalServer.StopIfStartedByUs(); }
+        Assert.True(WaitFor(() => !Answers(port)));
+    }
+
+    [Fact]
+    public void LeavesAServerItDidNotStartRunning()
+    {
+        var port = FreePort();
+        using var running = Process.Start(new ProcessStartInfo(Server, $"--urls http://127.0.0.1:{port}") { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(Server)! })!;
+        try
+        {
+            Assert.True(WaitFor(() => Answers(port)));
+            LocalServer.EnsureRunning($"http://localhost:{port}");
+            LocalServer.StopIfStartedByUs();
+            Assert.False(running.HasExited);
+            Assert.True(Answers(port));
+        }
+        finally { running.Kill(); }
+    }
+}
