@@ -35,7 +35,7 @@ internal static class Program
             }
             // The remaining arguments go through the checks below, so this option can precede
             // --servizio or --agente.
-            args = args[2..];
+            args = args.Skip(2).ToArray();
         }
 
         // Edizione cliente: con questo argomento gira come servizio di Windows.
