@@ -1,0 +1,304 @@
+using System.Security.Cryptography;
+using System.ServiceProcess;
+using System.Text.Json;
+using Torvizo.Shared;
+
+namespace Torvizo.Desktop;
+
+/// <summary>
+/// Il servizio di Windows (--servizio): finché gira, questo PC sta sul server col suo ID non
+/// presidiato (l'app dell'utente allora mette in pausa la sua connessione), risponde all'app sul
+/// canale, manda il rapporto della salute, i dati dal vivo e gli esiti dei comandi firmati. Le
+/// sessioni non presidiate le apre l'agente (--agente) nella sessione dell'utente.
+/// </summary>
+internal sealed class AgentService : ServiceBase
+{
+    private readonly CancellationTokenSource _stop = new();
+    private readonly HardwareSensors _sensors = new();
+    private readonly List<HardwareSensors.Snapshot> _samples = [];
+    private string? _serverUrl;
+    private Task? _running;
+    private UnattendedConfig _config = new();
+    private ServerConnection _server;
+    private HealthApi _api;
+    private AgentCommands? _commands;
+    private UnattendedChallenge _challenge;
+    private HealthTicket? _ticket;
+    private DateTimeOffset _liveUntil;
+    private (string Name, string? Message)? _supportRequest;
+    // La sessione aperta dall'agente: lo segnala l'agente stesso sul canale.
+    private string? _sessionTechnician;
+    private TaskCompletionSource<AgentPipeClient.AgentStatus>? _waitingAgent;
+
+    public AgentService(string? serverUrl = null)
+    {
+        ServiceName = ServiceSetup.Name;
+        CanStop = true;
+        CanShutdown = true;
+        _serverUrl = serverUrl;
+    }
+
+    protected override void OnStart(string[] args) => _running = Task.Run(() => RunAsync(_stop.Token));
+
+    protected override void OnStop()
+    {
+        _stop.Cancel();
+        try { _running?.Wait(TimeSpan.FromSeconds(10)); } catch { }
+    }
+
+    protected override void OnShutdown() => OnStop();
+
+    internal async Task RunAsync(CancellationToken stop)
+    {
+        LocalSessionLog.FilePath = UnattendedConfig.LogFilePath;
+        UnattendedConfig.SecureFolder();
+        _config = UnattendedConfig.Load() ?? new UnattendedConfig();
+        if (_config.DeviceKey is null)
+        {
+            _config.DeviceKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+            _config.Save();
+        }
+        _challenge = new UnattendedChallenge(_config);
+        _api = new HealthApi(TicketAsync);
+        _serverUrl ??= new AppSettings().EffectiveServerUrl;
+        _server = new ServerConnection(_serverUrl, _config.DeviceKey, null);
+        _server.Registered += () => _ = OnRegisteredAsync(stop);
+        _server.IncomingRequest += (sessionId, viewerId, timeout, name) => _ = OnIncomingAsync(sessionId, viewerId, name);
+        _server.AuthReceived += (sessionId, message) => _ = OnAuthAsync(sessionId, message);
+        _server.LiveRequested += () => _ = SendLiveAsync(stop);
+        _server.HealthConfigChanged += () => _ = SendReportAsync(stop);
+        _server.CommandsPending += () => _ = RunCommandsAsync(stop);
+        _server.UpdateNow += () => LocalSessionLog.Write("Aggiornamento richiesto dal server: si aggiorna con l'installatore");
+        LocalSessionLog.Write("Servizio avviato");
+
+        _ = _server.ConnectAsync();
+        var pipe = AgentPipeClient.ServeAsync(AnswerAsync, stop);
+        _ = PawnIoSetup.EnsureInstalledAsync(stop);
+        try
+        {
+            // Un campione ogni 10 secondi, il rapporto ogni 15 minuti (il primo dopo il primo minuto).
+            var nextReport = DateTimeOffset.UtcNow.AddMinutes(1);
+            while (!stop.IsCancellationRequested)
+            {
+                var sample = _sensors.Read(storage: false);
+                lock (_samples) _samples.Add(sample);
+                if (DateTimeOffset.UtcNow >= nextReport)
+                {
+                    nextReport = DateTimeOffset.UtcNow.AddMinutes(HealthLimits.ReportMinutes);
+                    await SendReportAsync(stop);
+                }
+                await Task.Delay(TimeSpan.FromSeconds(HealthLimits.SampleSeconds), stop);
+            }
+        }
+        catch (OperationCanceledException) { }
+        finally
+        {
+            try { await pipe; } catch { }
+            try { await _server.DisposeAsync(); } catch { }
+            _sensors.Dispose();
+            LocalSessionLog.Write("Servizio fermato");
+        }
+    }
+
+    private async Task OnRegisteredAsync(CancellationToken stop)
+    {
+        if (_server.MyId is { } id && id != _config.Id)
+        {
+            _config.Id = id;
+            _ticket = null;
+            _config.Save();
+        }
+        _commands = new AgentCommands(_config.Id!, _api, r => _api.SendResultAsync(_config.Id!, r, stop));
+        if (_supportRequest is { } request)
+        {
+            try { await _server.RequestSupportAsync(request.Name, request.Message); } catch { }
+        }
+        await RunCommandsAsync(stop);
+    }
+
+    /// <summary>Il permesso di questo PC: quello conservato finché vale, altrimenti uno nuovo dal server.</summary>
+    private async Task<HealthTicket?> TicketAsync()
+    {
+        _ticket ??= HealthStorage.LoadTicket();
+        if (_ticket is { } kept && kept.Scope == HealthLimits.DeviceScope(_config.Id ?? "")
+            && kept.Expires > DateTimeOffset.UtcNow.AddDays(1).ToUnixTimeSeconds())
+            return kept;
+        if (await _server.GetHealthTicketAsync() is not { } fresh)
+            return null;
+        HealthStorage.SaveTicket(fresh);
+        return _ticket = fresh;
+    }
+
+    private async Task RunCommandsAsync(CancellationToken stop)
+    {
+        try { if (_commands is not null) await _commands.FetchAndRunAsync(stop); }
+        catch (Exception ex) when (!stop.IsCancellationRequested) { LocalSessionLog.Write("Comandi non scaricati: " + ex.Message); }
+    }
+
+    // ---- Salute ----------------------------------------------------------------------------
+
+    private async Task SendReportAsync(CancellationToken stop)
+    {
+        if (_config.Id is not { } id)
+            return;
+        List<HardwareSensors.Snapshot> samples;
+        lock (_samples)
+        {
+            samples = [.. _samples];
+            _samples.Clear();
+        }
+        await SendOrQueueAsync(_api, id, BuildReport(samples), stop);
+        await RunCommandsAsync(stop);
+    }
+
+    /// <summary>Prima i rapporti in coda, in ordine, poi quello nuovo; se qualcosa non parte, il nuovo va in coda.</summary>
+    internal static async Task SendOrQueueAsync(HealthApi api, string deviceId, HealthReport report, CancellationToken stop)
+    {
+        try
+        {
+            foreach (var (file, queued) in HealthStorage.Queued())
+            {
+                await api.SendReportAsync(deviceId, queued, queued: true, stop);
+                File.Delete(file);
+            }
+            await api.SendReportAsync(deviceId, report, queued: false, stop);
+        }
+        catch (Exception ex) when (!stop.IsCancellationRequested)
+        {
+            HealthStorage.Enqueue(report);
+            LocalSessionLog.Write("Rapporto della salute in coda: " + ex.Message);
+        }
+    }
+
+    private HealthReport BuildReport(List<HardwareSensors.Snapshot> samples)
+    {
+        var disks = _sensors.Read(storage: true);
+        var cpu = samples.Where(s => s.CpuTemp is not null).ToList();
+        float? Avg(Func<HardwareSensors.Snapshot, float?> value) =>
+            samples.Select(value).Where(v => v is not null).DefaultIfEmpty(null).Average() is { } a ? MathF.Round(a, 1) : null;
+        var temps = new HealthTemps(disks.Temps.Count > 0, disks.CpuTemp, Avg(s => s.CpuTemp), cpu.Max(s => s.CpuTemp),
+            samples.Max(s => s.GpuTemp), Avg(s => s.CpuLoad), Avg(s => s.RamPct));
+        var volumes = DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Fixed && d.IsReady)
+            .Select(d => new VolumeHealth(d.Name.TrimEnd('\\'), d.VolumeLabel, Math.Round(d.TotalSize / 1e9, 1), Math.Round(d.AvailableFreeSpace / 1e9, 1)))
+            .ToList();
+        var pc = new PcInventory(Environment.MachineName, "", "", "", "", "", HardwareSensors.TotalMemoryGb(),
+            Environment.OSVersion.VersionString, Environment.OSVersion.Version.ToString(), Environment.OSVersion.Version.Build, "",
+            null, null, DateTimeOffset.Now - TimeSpan.FromMilliseconds(Environment.TickCount64));
+        return new HealthReport(1, DateTimeOffset.UtcNow, "servizio " + typeof(AgentService).Assembly.GetName().Version, pc, temps,
+            disks.Storage.Select(d => new DiskHealth(d.Name, "", "", null, d.LifePct, d.TempC, 0)).ToList(), volumes,
+            null, null, null, null, null, null);
+    }
+
+    /// <summary>I dati dal vivo ogni 2 secondi finché dura la richiesta del tecnico (30 secondi, rinnovabili).</summary>
+    private async Task SendLiveAsync(CancellationToken stop)
+    {
+        var running = DateTimeOffset.UtcNow < _liveUntil;
+        _liveUntil = DateTimeOffset.UtcNow.AddSeconds(HealthLimits.LiveLeaseSeconds);
+        if (running)
+            return;
+        try
+        {
+            while (DateTimeOffset.UtcNow < _liveUntil && !stop.IsCancellationRequested)
+            {
+                var s = _sensors.Read(storage: false);
+                await _server.SendLiveAsync(new LiveSensors(DateTimeOffset.UtcNow, s.CpuTemp, s.CpuLoad, s.RamPct, s.GpuTemp, 0, 0, s.Temps, s.Fans));
+                await Task.Delay(HealthLimits.LiveIntervalMs, stop);
+            }
+        }
+        catch (Exception ex) when (!stop.IsCancellationRequested) { LocalSessionLog.Write("Dati dal vivo interrotti: " + ex.Message); }
+    }
+
+    // ---- Accesso non presidiato ------------------------------------------------------------
+
+    /// <summary>Un tecnico chiede di collegarsi: con l'accesso attivo e l'agente pronto riceve la sfida, altrimenti un rifiuto.</summary>
+    private async Task OnIncomingAsync(string sessionId, string viewerId, string? technicianName)
+    {
+        try
+        {
+            if (!_config.Enabled || _config.Key is null || _waitingAgent is null || _sessionTechnician is not null)
+            {
+                LocalSessionLog.Write("Richiesta di controllo rifiutata: accesso non presidiato spento o nessun utente collegato");
+                await _server.RespondAsync(sessionId, false);
+                return;
+            }
+            LocalSessionLog.Write("Richiesta di controllo non presidiato da " + HostSession.Describe(viewerId, technicianName));
+            _pending[sessionId] = (viewerId, technicianName);
+            await _server.SendAuthAsync(sessionId, _challenge.Challenge(sessionId));
+        }
+        catch (Exception ex) { LocalSessionLog.Write("Richiesta non gestita: " + ex.Message); }
+    }
+
+    private readonly Dictionary<string, (string ViewerId, string? Name)> _pending = [];
+
+    private async Task OnAuthAsync(string sessionId, AuthMessage message)
+    {
+        try
+        {
+            var (open, reply) = _challenge.Answer(sessionId, message);
+            if (reply is not null)
+                await _server.SendAuthAsync(sessionId, reply);
+            if (!_pending.Remove(sessionId, out var request) || !open)
+                return;
+            // L'agente nella sessione dell'utente prende il posto del servizio sul server (stessa
+            // chiave, stesso ID: una connessione sola) e accetta la richiesta.
+            LocalSessionLog.Write("Password corretta: l'agente apre la sessione");
+            _sessionTechnician = request.Name ?? "ID " + MainForm.FormatId(request.ViewerId);
+            _waitingAgent?.TrySetResult(Status() with
+            {
+                Sessione = sessionId, Spettatore = request.ViewerId, Chiave = _config.DeviceKey, Indirizzo = _serverUrl
+            });
+        }
+        catch (Exception ex) { LocalSessionLog.Write("Risposta non gestita: " + ex.Message); }
+    }
+
+    // ---- Canale con l'app e l'agente --------------------------------------------------------
+
+    private AgentPipeClient.AgentStatus Status(string? error = null) => new(error is null, _server.MyId ?? _config.Id,
+        _sessionTechnician is not null, _sessionTechnician, _supportRequest is not null, null, _server.IsConnected, error);
+
+    private async Task<AgentPipeClient.AgentStatus> AnswerAsync(JsonElement request)
+    {
+        string? Text(string name) => request.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+        switch (Text("comando"))
+        {
+            case "stato":
+                return Status();
+            case "richiedi":
+                if (Limits.CleanText(Text("nome"), Limits.MaxNameLength) is not { } name)
+                    return Status("Scrivi il tuo nome.");
+                var message = Limits.CleanText(Text("messaggio"), Limits.MaxMessageLength);
+                if (!_server.IsConnected)
+                    return Status("Il servizio non è collegato al server: riprova tra poco.");
+                if (await _server.RequestSupportAsync(name, message) is { } error)
+                    return Status(error);
+                _supportRequest = (name, message);
+                return Status();
+            case "annulla":
+                _supportRequest = null;
+                try { await _server.CancelSupportAsync(); } catch { }
+                return Status();
+            case "interrompi":
+                if (_sessionTechnician is null || _waitingAgent is null)
+                    return Status("Nessuna sessione in corso.");
+                _waitingAgent.TrySetResult(Status() with { Assistenza = false });
+                return Status() with { Assistenza = false };
+            case "attendi":
+                // L'agente aspetta qui la prossima sessione, o durante una sessione la richiesta di
+                // interromperla; dopo mezz'ora la domanda si rinnova.
+                // Durante una sessione l'agente ha già preso l'ID sul server: il servizio lo lascia.
+                if (_sessionTechnician is not null)
+                    await _server.PauseAsync();
+                var waiting = _waitingAgent = new TaskCompletionSource<AgentPipeClient.AgentStatus>(TaskCreationOptions.RunContinuationsAsynchronously);
+                return await Task.WhenAny(waiting.Task, Task.Delay(TimeSpan.FromMinutes(30))) == waiting.Task ? waiting.Task.Result : Status();
+            case "fine":
+                // La sessione dell'agente è finita: il servizio riprende l'ID sul server.
+                _sessionTechnician = null;
+                _waitingAgent = null;
+                LocalSessionLog.Write("Sessione non presidiata terminata");
+                _ = _server.ConnectAsync();
+                return Status();
+            default:
+                return Status("Comando sconosciuto.");
+        }
+    }
+}
