@@ -109,13 +109,14 @@ public sealed class RemoteHub(HubState state, IHubContext<RemoteHub> context) : 
                 foreach (var s in state.Sessions.Values.Where(s => s.ViewerId == id || s.HostId == id).ToList())
                 {
                     state.Sessions.Remove(s.Id);
+                    if (s.Accepted) state.Support.Remove(s.HostId);
                     ended.Add((s, s.Other(id)));
                 }
             }
         }
         foreach (var (s, other) in ended)
             if (To(other) is { } peer) await peer.SendAsync(HubMethods.SessionEnded, s.Id, "Il computer remoto si è scollegato.");
-        if (supportChanged) await NotifySupportAsync();
+        if (supportChanged || ended.Count > 0) await NotifySupportAsync();
     }
 
     // ---- Richieste di controllo e sessione ----
@@ -162,7 +163,6 @@ public sealed class RemoteHub(HubState state, IHubContext<RemoteHub> context) : 
                 return false;
             if (accept) session.Accepted = true;
             else state.Sessions.Remove(sessionId);
-            state.Support.Remove(me.Id);
         }
         if (To(session.ViewerId) is { } viewer)
         {
@@ -182,6 +182,8 @@ public sealed class RemoteHub(HubState state, IHubContext<RemoteHub> context) : 
             if (me is null || !state.Sessions.TryGetValue(sessionId, out session) || (session.HostId != me.Id && session.ViewerId != me.Id))
                 return;
             state.Sessions.Remove(sessionId);
+            // Assistenza data: la richiesta del cliente è chiusa (durante la sessione resta "in corso").
+            if (session.Accepted) state.Support.Remove(session.HostId);
         }
         var reason = me.Id == session.ViewerId ? "Il tecnico ha chiuso la sessione." : "Il cliente ha interrotto la sessione.";
         if (To(session.Other(me.Id)) is { } peer) await peer.SendAsync(HubMethods.SessionEnded, sessionId, reason);
