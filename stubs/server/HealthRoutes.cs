@@ -80,7 +80,7 @@ public static class HealthRoutes
         // Tecnico ovunque; il PC solo sulle sue strade. Null: permesso concesso.
         static IResult? Deny(HttpRequest request, Tickets tickets, string? deviceId, bool device)
         {
-            if (deviceId is not null && !HealthLimits.ValidDeviceId(deviceId)) return Results.BadRequest("ID non valido.");
+            if (deviceId is not null && !HealthLimits.ValidDeviceId(deviceId)) return Results.Text("ID non valido.", statusCode: 400);
             var scope = tickets.Scope(request);
             if (scope is null) return Results.Text("Permesso non valido o scaduto.", statusCode: 401);
             if (scope == HealthLimits.TechnicianScope) return null;
@@ -126,7 +126,7 @@ public static class HealthRoutes
             {
                 var list = s.Pcs.TryGetValue(id, out var pc) ? pc.Commands : [];
                 var i = list.FindIndex(c => c.Comando.Id == cid);
-                if (i < 0) return Results.NotFound("Comando sconosciuto.");
+                if (i < 0) return Results.Text("Comando sconosciuto.", statusCode: 404);
                 list[i] = list[i] with { Esito = result };
                 return Results.Ok();
             }
@@ -136,7 +136,7 @@ public static class HealthRoutes
         {
             if (Deny(q, t, id, false) is { } no) return no;
             var queued = await q.ReadFromJsonAsync<QueuedCommand>();
-            if (queued is null || queued.Comando.Id != cid || queued.Comando.DeviceId != id) return Results.BadRequest("Comando non valido.");
+            if (queued is null || queued.Comando.Id != cid || queued.Comando.DeviceId != id) return Results.Text("Comando non valido.", statusCode: 400);
             lock (s.Gate)
             {
                 var pc = s.Get(id);
@@ -151,7 +151,7 @@ public static class HealthRoutes
             if (Deny(q, t, id, false) is { } no) return no;
             lock (s.Gate)
                 return s.Pcs.TryGetValue(id, out var pc) && pc.Commands.RemoveAll(c => c.Comando.Id == cid && c.Esito is null) > 0
-                    ? Results.Ok() : Results.NotFound("Nessun comando in attesa con questo codice.");
+                    ? Results.Ok() : Results.Text("Nessun comando in attesa con questo codice.", statusCode: 404);
         });
 
         g.MapGet("/pc/{id}/registro", (HttpRequest q, Tickets t, HealthStore s, string id, string? tutti) =>
@@ -167,14 +167,14 @@ public static class HealthRoutes
         g.MapPut("/pacchetti/{sha}", async (HttpRequest q, Tickets t, HealthStore s, string sha) =>
         {
             if (Deny(q, t, null, false) is { } no) return no;
-            if (sha.Length != 64 || !sha.All(char.IsAsciiHexDigitLower)) return Results.BadRequest("Nome del pacchetto non valido.");
+            if (sha.Length != 64 || !sha.All(char.IsAsciiHexDigitLower)) return Results.Text("Nome del pacchetto non valido.", statusCode: 400);
             var temp = Path.Combine(s.Packages, sha + ".part");
             await using (var file = File.Create(temp)) await q.Body.CopyToAsync(file);
             await using (var file = File.OpenRead(temp))
                 if (Convert.ToHexStringLower(await SHA256.HashDataAsync(file)) != sha)
                 {
                     File.Delete(temp);
-                    return Results.BadRequest("Il contenuto non corrisponde al nome.");
+                    return Results.Text("Il contenuto non corrisponde al nome.", statusCode: 400);
                 }
             File.Move(temp, Path.Combine(s.Packages, sha), true);
             return Results.Ok();
@@ -199,7 +199,7 @@ public static class HealthRoutes
         {
             if (Deny(q, t, id, false) is { } no) return no;
             var path = Path.Combine(s.Analyses, $"{id}-{cid}");
-            return cid.All(char.IsAsciiLetterOrDigit) && File.Exists(path) ? Results.File(path, "application/octet-stream") : Results.NotFound("Analisi non trovata.");
+            return cid.All(char.IsAsciiLetterOrDigit) && File.Exists(path) ? Results.File(path, "application/octet-stream") : Results.Text("Analisi non trovata.", statusCode: 404);
         });
 
         g.MapGet("/elenco", (HttpRequest q, Tickets t, HealthStore s) =>
@@ -213,14 +213,14 @@ public static class HealthRoutes
         {
             if (Deny(q, t, id, false) is { } no) return no;
             lock (s.Gate)
-                return s.Pcs.TryGetValue(id, out var pc) && pc.Settings is not null ? Results.Ok(HealthStore.Status(id, pc)) : Results.NotFound("PC non in cura.");
+                return s.Pcs.TryGetValue(id, out var pc) && pc.Settings is not null ? Results.Ok(HealthStore.Status(id, pc)) : Results.Text("PC non in cura.", statusCode: 404);
         });
 
         g.MapGet("/pc/{id}/ultimo", (HttpRequest q, Tickets t, HealthStore s, string id) =>
         {
             if (Deny(q, t, id, false) is { } no) return no;
             lock (s.Gate)
-                return s.Pcs.TryGetValue(id, out var pc) && pc.Latest is not null ? Results.Ok(pc.Latest) : Results.NotFound("Nessun rapporto.");
+                return s.Pcs.TryGetValue(id, out var pc) && pc.Latest is not null ? Results.Ok(pc.Latest) : Results.Text("Nessun rapporto.", statusCode: 404);
         });
 
         g.MapGet("/pc/{id}/storico", (HttpRequest q, Tickets t, HealthStore s, string id, int? giorni) =>
@@ -249,7 +249,7 @@ public static class HealthRoutes
         {
             if (Deny(q, t, id, false) is { } no) return no;
             var settings = await q.ReadFromJsonAsync<HealthSettings>();
-            if (settings is null || string.IsNullOrWhiteSpace(settings.Cliente)) return Results.BadRequest("Manca il cliente.");
+            if (settings is null || string.IsNullOrWhiteSpace(settings.Cliente)) return Results.Text("Manca il cliente.", statusCode: 400);
             lock (s.Gate) s.Get(id).Settings = settings;
             return Results.Ok();
         });
