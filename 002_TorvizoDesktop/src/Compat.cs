@@ -16,6 +16,12 @@ internal static class Compat
         public static long TickCount64 => Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency;
     }
 
+    // Su net48 nint non porta i membri di IntPtr.
+    extension(nint)
+    {
+        public static nint Zero => 0;
+    }
+
     static readonly ConditionalWeakTable<TextBox, Label> Placeholders = new();
 
     /// <summary>Il testo grigio che un TextBox vuoto mostra.</summary>

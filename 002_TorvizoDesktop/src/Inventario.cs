@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Microsoft.Win32;
+using Torvizo.Desktop;
 
 /// <summary>
 /// Inventario del PC: modello, processore, Windows, dischi e programmi installati (dalle chiavi Uninstall del registro).
@@ -48,6 +49,8 @@ internal class Inventario
         string bios = @"HARDWARE\DESCRIPTION\System\BIOS";
         Riepilogo["modello"] = (Leggi(bios, "SystemManufacturer") + " " + Leggi(bios, "SystemProductName")).Trim();
         Riepilogo["cpu"] = Leggi(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0", "ProcessorNameString").Trim();
+        double ram = HardwareSensors.TotalMemoryGb();
+        Riepilogo["ram"] = ram > 0 ? ram.ToString("N1", it) + " GB" : "";
         Riepilogo["windows"] = Analisi.NomeWindows();
         Riepilogo["dominio"] = Environment.UserDomainName;
         try

@@ -1,7 +1,8 @@
 using System.Security.Cryptography;
 using System.Text;
-
+using System.Text.Json;
 using Torvizo.Desktop;
+using Torvizo.Shared;
 
 namespace Torvizo.Tests;
 
@@ -32,6 +33,25 @@ public class AnalisiTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
+    void ImportTestKey()
+    {
+        File.WriteAllText(Path.Combine(_dir, "chiave.xml"), TestKey.ToXmlString(true));
+        Assert.Null(AnalysisKey.Import(Path.Combine(_dir, "chiave.xml"), "12345678"));
+    }
+
+    // Come la lancia il servizio: la richiesta in JSON, l'esito in fine.txt della cartella.
+    string RunHere(string json, string name, int code)
+    {
+        var folder = Path.Combine(_dir, name);
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "richiesta.json"), json);
+        Assert.Equal(code, AnalysisRunner.RunHere(Path.Combine(folder, "richiesta.json"), folder));
+        return File.ReadAllText(Path.Combine(folder, "fine.txt"));
+    }
+
+    string RunHere(string name) =>
+        RunHere(JsonSerializer.Serialize(new AnalysisRequest([Path.Combine(_dir, "cartella")], false, false)), name, 0);
+
     [Fact]
     public void AnalysisOfAFolderOpensWithEveryPart()
     {
@@ -45,8 +65,7 @@ public class AnalisiTests : IDisposable
 
         File.WriteAllText(Path.Combine(_dir, "chiave.xml"), TestKey.ToXmlString(false));
         Assert.NotNull(AnalysisKey.Import(Path.Combine(_dir, "chiave.xml"), "12345678"));
-        File.WriteAllText(Path.Combine(_dir, "chiave.xml"), TestKey.ToXmlString(true));
-        Assert.Null(AnalysisKey.Import(Path.Combine(_dir, "chiave.xml"), "12345678"));
+        ImportTestKey();
         Assert.StartsWith(Path.Combine(_dir, "config"), AnalysisKey.Folder);
         Assert.Null(AnalysisKey.Open(file, "87654321"));
 
@@ -60,6 +79,7 @@ public class AnalisiTests : IDisposable
         Assert.Contains("Fate il backup?", parts[name + "_questionario.txt"]);
         Assert.Contains("\nnome=" + Environment.MachineName + "\r\n", parts[name + "_riepilogo.ini"]);
         Assert.Contains("contenuto=cartelle, pc", parts[name + "_riepilogo.ini"]);
+        Assert.Matches(@"\nram=[0-9.,]+ GB\r\n", parts[name + "_riepilogo.ini"]);
     }
 
     [Fact]
@@ -84,5 +104,25 @@ public class AnalisiTests : IDisposable
         Assert.Throws<OperationCanceledException>(() => rete.Esegui());
         Assert.True(watch.Elapsed < TimeSpan.FromSeconds(20));
         Assert.Equal(0, rete.DispositiviTrovati);
+    }
+
+    [Fact]
+    public void RunHereWritesTheAnalysisOfTheRequestedFolder()
+    {
+        var done = RunHere("uno");
+        Assert.StartsWith("ok|", done);
+        var file = done.Substring(3);
+        Assert.Equal(Path.Combine(_dir, "uno"), Path.GetDirectoryName(file));
+        Assert.Equal("CLAN1", Encoding.ASCII.GetString(File.ReadAllBytes(file), 0, 5));
+        Assert.Contains("Ricerca dei file", File.ReadAllText(Path.Combine(_dir, "uno", "avanzamento.txt")));
+    }
+
+    [Theory]
+    [InlineData("{\"Cartelle\":[],\"Rete\":false,\"Pc\":false}", "errore|Richiesta non valida.")]
+    [InlineData("non è una richiesta", "errore|")]
+    public void RunHereRefusesAnInvalidRequest(string json, string done)
+    {
+        Assert.StartsWith(done, RunHere(json, "errata", 1));
+        Assert.Empty(Directory.GetFiles(Path.Combine(_dir, "errata"), "*.analisi"));
     }
 }
