@@ -12,7 +12,8 @@ namespace Torvizo.Desktop;
 /// </summary>
 internal static class AgentPipeClient
 {
-    internal const string PipeName = "TorvizoHelper.Servizio";
+    /// <summary>Il nome del canale; i test ne usano uno loro.</summary>
+    internal static string PipeName { get; set; } = "TorvizoHelper.Servizio";
 
     /// <summary>
     /// Lo stato che il servizio dà all'app; Errore dice perché un comando non è andato. Solo

@@ -8,7 +8,7 @@ namespace Torvizo.Desktop;
 // servizio, che legge la configurazione nuova.
 sealed class UnattendedSetupForm : Form
 {
-    private readonly CheckBox _enabled = new() { Text = "Consenti al tecnico di collegarsi senza che nessuno accetti", AutoSize = true };
+    private readonly CheckBox _enabled = new() { Text = "Consenti al tecnico di collegarsi senza conferma", AutoSize = true };
     private readonly TextBox _password = new() { Width = 260, UseSystemPasswordChar = true };
     private readonly TextBox _confirm = new() { Width = 260, UseSystemPasswordChar = true };
     private readonly Label _status = new() { AutoSize = true, MaximumSize = new Size(440, 0), ForeColor = Color.DimGray };

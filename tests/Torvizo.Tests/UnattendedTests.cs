@@ -7,8 +7,13 @@ namespace Torvizo.Tests;
 [Collection("unattended")]
 public class UnattendedTests
 {
-    internal static void UseTempFolder() =>
-        UnattendedConfig.BaseFolder = Path.Combine(Path.GetTempPath(), "torvizo-" + Guid.NewGuid().ToString("N"));
+    // Cartella e canale di prova propri: altri test dello stesso PC non li vedono.
+    internal static void UseTempFolder()
+    {
+        var name = "torvizo-" + Guid.NewGuid().ToString("N");
+        UnattendedConfig.BaseFolder = Path.Combine(Path.GetTempPath(), name);
+        AgentPipeClient.PipeName = name;
+    }
 
     [Fact]
     public void PackageIsReadOnlyFromAFolderThatOnlyTheAdministratorsReach()
@@ -28,6 +33,7 @@ public class UnattendedTests
     [Fact]
     public async Task AppReadsTheServiceStatusOverThePipe()
     {
+        UseTempFolder();
         using var stop = new CancellationTokenSource();
         var serving = AgentPipeClient.ServeAsync(request => request.GetProperty("comando").GetString() == "stato"
             ? Task.FromResult(new AgentPipeClient.AgentStatus(true, Id: "123456789", Server: true))
