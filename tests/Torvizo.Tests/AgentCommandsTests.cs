@@ -3,6 +3,7 @@ using Torvizo.Shared;
 
 namespace Torvizo.Tests;
 
+[Collection("unattended")]
 public class AgentCommandsTests
 {
     private readonly ECDsa _testKey = ECDsa.Create();
@@ -60,5 +61,28 @@ public class AgentCommandsTests
         await Runner(TestPublicKey).RunAsync(Signed(CommandKinds.PowerShell, new() { ["script"] = "Stop-Service -Name Spooler" }), CancellationToken.None);
         var result = Assert.Single(_results);
         Assert.Equal((AgentCommands.Refused, "lo script PowerShell non è di sola lettura"), (result.Stato, result.Output));
+    }
+
+    [Fact]
+    public async Task AnalysisRunsAndIsUploadedForTheTechnician()
+    {
+        using var server = new StubServer();
+        UnattendedTests.UseTempFolder();
+        UnattendedConfig.SecureFolder();
+        await using var technician = new ServerConnection(server.Url, Guid.NewGuid().ToString("N"), "TEC-PROVA-1");
+        await using var device = new ServerConnection(server.Url, Guid.NewGuid().ToString("N"), null);
+        await technician.ConnectAsync();
+        await device.ConnectAsync();
+        var runner = new AgentCommands(device.MyId!, new HealthApi(device.GetHealthTicketAsync),
+            r => { _results.Add(r); return Task.CompletedTask; }, TestPublicKey);
+        var now = DateTimeOffset.UtcNow;
+        var command = CommandSigning.Sign(new RemoteCommand(Guid.NewGuid().ToString("N"), device.MyId!, CommandKinds.Analysis,
+            new AnalysisRequest([], false, true).ToArgs(), now, now.AddDays(1)), _testKey);
+
+        await runner.RunAsync(command, CancellationToken.None);
+        Assert.Equal(AgentCommands.Done, _results.Last().Stato);
+        var copy = Path.Combine(UnattendedConfig.BaseFolder, "copia.analisi");
+        await new HealthApi(technician.GetTechnicianHealthTicketAsync).DownloadAnalysisAsync(device.MyId!, command.Id, copy);
+        Assert.True(new FileInfo(copy).Length > 0);
     }
 }
