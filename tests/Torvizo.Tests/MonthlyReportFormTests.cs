@@ -1,8 +1,9 @@
 using Torvizo.Desktop;
+using Torvizo.Shared;
 
 namespace Torvizo.Tests;
 
-public class MonthlyReportFormTests
+public class MonthlyReportFormTests(StubServer server) : IClassFixture<StubServer>
 {
     [Theory]
     [InlineData("Riepilogo marzo 2026 - Rossi: sede/uffici?", "Riepilogo marzo 2026 - Rossi_ sede_uffici_")]
@@ -12,4 +13,38 @@ public class MonthlyReportFormTests
     [InlineData("", "_")]
     public void SafeNameGivesANameWindowsAccepts(string title, string expected) =>
         Assert.Equal(expected, MonthlyReportForm.SafeName(title));
+
+    [Fact]
+    public async Task GathersTheMonthsProblemsAndWorkOfTheCustomersPcs()
+    {
+        await using var technician = new ServerConnection(server.Url, Guid.NewGuid().ToString("N"), "TEC-PROVA-1");
+        var connect = technician.ConnectAsync();
+        Assert.Same(connect, await Task.WhenAny(connect, Task.Delay(TimeSpan.FromSeconds(60))));
+        var api = new HealthApi(technician.GetTechnicianHealthTicketAsync);
+        var now = DateTimeOffset.UtcNow;
+        foreach (var (id, customer) in new[] { ("111111111", "Rossi srl"), ("222222222", "Bianchi spa") })
+        {
+            await api.SaveSettingsAsync(id, new HealthSettings(customer));
+            await api.SendReportAsync(id, new HealthReport(1, now, "1.0",
+                new PcInventory("PC-" + id, "mario", "Dell", "OptiPlex", "X1", "Intel i5", 16, "Windows 11", "23H2", 22631, "Pro", true, null, null),
+                new HealthTemps(true, 60, 70, 95, null, 20, 40), [], [], null,
+                new EventSummary(0, 0, 0, 0, []), new SecurityHealth("Defender", true, true, now, now, 0, true, false),
+                new BackupHealth("Cronologia file", now, false, ""), new UpdateHealth(now, 0, false, now), null), false, CancellationToken.None);
+            var command = new RemoteCommand(Guid.NewGuid().ToString("N"), id, "pulizia", new(), now, now.AddDays(7));
+            await api.QueueCommandAsync(command, CommandKinds.Describe(command));
+            await api.SendResultAsync(id, new CommandResult(command.Id, "riuscito", now, now, 0, ""), CancellationToken.None);
+        }
+
+        var statuses = await api.ListAsync();
+        // A form puts the WinForms context on this thread, with no message loop here to run the awaits.
+        var context = SynchronizationContext.Current;
+        using var form = new MonthlyReportForm(api, statuses);
+        SynchronizationContext.SetSynchronizationContext(context);
+        var month = TimeZoneInfo.ConvertTime(now, TimeZoneInfo.FindSystemTimeZoneById("Europe/Rome"));
+        var html = await form.BuildAsync(month.Year, month.Month, "Rossi srl");
+        Assert.Contains("PC-111111111", html);
+        Assert.DoesNotContain("PC-222222222", html);
+        Assert.Contains("Processore caldo: fino a 95", html);
+        Assert.Contains("Pulizia dei file temporanei", html);
+    }
 }
