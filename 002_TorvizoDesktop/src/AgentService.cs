@@ -1,3 +1,4 @@
+using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.ServiceProcess;
 using System.Text.Json;
@@ -22,10 +23,15 @@ internal sealed class AgentService : ServiceBase
     private ServerConnection _server;
     private HealthApi _api;
     private AgentCommands? _commands;
+    private string? _commandsId;
     private UnattendedChallenge _challenge;
     private HealthTicket? _ticket;
     private DateTimeOffset _liveUntil;
     private (string Name, string? Message)? _supportRequest;
+    // La richiesta salvata online (resta anche senza server) e il suo appuntamento.
+    private readonly SupportApi _support = new(new AppSettings().SupportApiUrl ?? SupportApi.DefaultBaseUrl, null);
+    private SupportApi.Created? _online;
+    private DateTimeOffset? _appointment;
     // La sessione aperta dall'agente: lo segnala l'agente stesso sul canale.
     private string? _sessionTechnician;
     private TaskCompletionSource<AgentPipeClient.AgentStatus>? _waitingAgent;
@@ -76,10 +82,13 @@ internal sealed class AgentService : ServiceBase
         _ = PawnIoSetup.EnsureInstalledAsync(stop);
         try
         {
-            // Un campione ogni 10 secondi, il rapporto ogni 15 minuti (il primo dopo il primo minuto).
+            // Un campione ogni 10 secondi, il rapporto ogni 15 minuti (il primo dopo il primo minuto),
+            // l'appuntamento ogni 2 minuti.
             var nextReport = DateTimeOffset.UtcNow.AddMinutes(1);
-            while (!stop.IsCancellationRequested)
+            for (var tick = 0; !stop.IsCancellationRequested; tick++)
             {
+                if (tick % 12 == 0)
+                    await RefreshAppointmentAsync();
                 var sample = _sensors.Read(storage: false);
                 lock (_samples) _samples.Add(sample);
                 if (DateTimeOffset.UtcNow >= nextReport)
@@ -108,7 +117,12 @@ internal sealed class AgentService : ServiceBase
             _ticket = null;
             _config.Save();
         }
-        _commands = new AgentCommands(_config.Id!, _api, r => _api.SendResultAsync(_config.Id!, r, stop));
+        // Uno solo per ID: i comandi già presi in carico non ripartono dopo una riconnessione.
+        if (_commands is null || _server.MyId != _commandsId)
+        {
+            _commandsId = _config.Id;
+            _commands = new AgentCommands(_config.Id!, _api, r => _api.SendResultAsync(_config.Id!, r, stop));
+        }
         if (_supportRequest is { } request)
         {
             try { await _server.RequestSupportAsync(request.Name, request.Message); } catch { }
@@ -198,14 +212,31 @@ internal sealed class AgentService : ServiceBase
             return;
         try
         {
+            var (lastIn, lastOut, lastAt) = (NetBytes(true), NetBytes(false), DateTimeOffset.UtcNow);
             while (DateTimeOffset.UtcNow < _liveUntil && !stop.IsCancellationRequested)
             {
                 var s = _sensors.Read(storage: false);
-                await _server.SendLiveAsync(new LiveSensors(DateTimeOffset.UtcNow, s.CpuTemp, s.CpuLoad, s.RamPct, s.GpuTemp, 0, 0, s.Temps, s.Fans));
+                var (bytesIn, bytesOut, at) = (NetBytes(true), NetBytes(false), DateTimeOffset.UtcNow);
+                var seconds = Math.Max((at - lastAt).TotalSeconds, 0.1);
+                await _server.SendLiveAsync(new LiveSensors(at, s.CpuTemp, s.CpuLoad, s.RamPct, s.GpuTemp,
+                    Math.Round((bytesIn - lastIn) * 8 / 1000.0 / seconds, 1), Math.Round((bytesOut - lastOut) * 8 / 1000.0 / seconds, 1), s.Temps, s.Fans));
+                (lastIn, lastOut, lastAt) = (bytesIn, bytesOut, at);
                 await Task.Delay(HealthLimits.LiveIntervalMs, stop);
             }
         }
         catch (Exception ex) when (!stop.IsCancellationRequested) { LocalSessionLog.Write("Dati dal vivo interrotti: " + ex.Message); }
+    }
+
+    /// <summary>I byte ricevuti o mandati finora dalle schede di rete attive.</summary>
+    private static long NetBytes(bool received)
+    {
+        try
+        {
+            return NetworkInterface.GetAllNetworkInterfaces()
+                .Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback && n.OperationalStatus == OperationalStatus.Up)
+                .Sum(n => received ? n.GetIPv4Statistics().BytesReceived : n.GetIPv4Statistics().BytesSent);
+        }
+        catch { return 0; }
     }
 
     // ---- Accesso non presidiato ------------------------------------------------------------
@@ -242,6 +273,10 @@ internal sealed class AgentService : ServiceBase
             // L'agente nella sessione dell'utente prende il posto del servizio sul server (stessa
             // chiave, stesso ID: una connessione sola) e accetta la richiesta.
             LocalSessionLog.Write("Password corretta: l'agente apre la sessione");
+            // Con un tecnico collegato la richiesta di assistenza è conclusa.
+            _supportRequest = null;
+            _online = null;
+            _appointment = null;
             _sessionTechnician = request.Name ?? "ID " + MainForm.FormatId(request.ViewerId);
             _waitingAgent?.TrySetResult(Status() with
             {
@@ -254,7 +289,21 @@ internal sealed class AgentService : ServiceBase
     // ---- Canale con l'app e l'agente --------------------------------------------------------
 
     private AgentPipeClient.AgentStatus Status(string? error = null) => new(error is null, _server.MyId ?? _config.Id,
-        _sessionTechnician is not null, _sessionTechnician, _supportRequest is not null, null, _server.IsConnected, error);
+        _sessionTechnician is not null, _sessionTechnician, _supportRequest is not null || _online is not null, _appointment,
+        _server.IsConnected, error);
+
+    private async Task RefreshAppointmentAsync()
+    {
+        if (_online is not { } online)
+            return;
+        try
+        {
+            var status = await _support.GetStatusAsync(online.Id, online.Token);
+            if (status is null || status.Stato == "chiusa") (_online, _appointment) = (null, null);
+            else _appointment = status.Appuntamento;
+        }
+        catch (SupportApiException) { } // senza rete si riprova al prossimo giro
+    }
 
     private async Task<AgentPipeClient.AgentStatus> AnswerAsync(JsonElement request)
     {
@@ -267,15 +316,33 @@ internal sealed class AgentService : ServiceBase
                 if (Limits.CleanText(Text("nome"), Limits.MaxNameLength) is not { } name)
                     return Status("Scrivi il tuo nome.");
                 var message = Limits.CleanText(Text("messaggio"), Limits.MaxMessageLength);
-                if (!_server.IsConnected)
-                    return Status("Il servizio non è collegato al server: riprova tra poco.");
-                if (await _server.RequestSupportAsync(name, message) is { } error)
-                    return Status(error);
-                _supportRequest = (name, message);
-                return Status();
+                // Come l'app: online (resta salvata anche senza rete) e dal vivo; basta una delle due.
+                string? onlineError = null;
+                try
+                {
+                    _online = await _support.CreateAsync(name, message, Text("preferenza"), Text("email"), _config.Id);
+                    _appointment = null;
+                }
+                catch (SupportApiException ex) { onlineError = ex.Message; }
+                string? liveError = "server non raggiungibile.";
+                if (_server.IsConnected)
+                {
+                    try { liveError = await _server.RequestSupportAsync(name, message); }
+                    catch (Exception ex) { liveError = "Errore di comunicazione con il server: " + ex.Message; }
+                }
+                if (liveError is null)
+                    _supportRequest = (name, message);
+                return onlineError is null || liveError is null ? Status() : Status("La richiesta non è partita: " + onlineError);
             case "annulla":
                 _supportRequest = null;
+                _appointment = null;
                 try { await _server.CancelSupportAsync(); } catch { }
+                if (_online is { } online)
+                {
+                    _online = null;
+                    try { await _support.CancelAsync(online.Id, online.Token); }
+                    catch (SupportApiException) { } // scade da sola
+                }
                 return Status();
             case "interrompi":
                 if (_sessionTechnician is null || _waitingAgent is null)

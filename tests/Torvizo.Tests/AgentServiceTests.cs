@@ -22,6 +22,12 @@ public class AgentServiceTests(StubServer server) : IClassFixture<StubServer>
         Assert.True(status is { Ok: true, Server: true });
         Assert.Equal(UnattendedConfig.ReadId(), status!.Id);
         Assert.Equal("Nessuna sessione in corso.", (await AgentPipeClient.SendAsync(new { comando = "interrompi" }, TimeSpan.FromSeconds(30)))!.Errore);
+        // La richiesta di assistenza parte dal servizio, col suo ID, e si annulla.
+        Assert.True((await AgentPipeClient.SendAsync(new { comando = "richiedi", nome = "Mario" }, TimeSpan.FromSeconds(60)))!.Richiesta);
+        await using var technician = new ServerConnection(server.Url, Guid.NewGuid().ToString("N"), "TEC-PROVA-1");
+        await technician.ConnectAsync();
+        Assert.Equal(status.Id, Assert.Single(await technician.GetSupportRequestsAsync()).DeviceId);
+        Assert.False((await AgentPipeClient.SendAsync(new { comando = "annulla" }, TimeSpan.FromSeconds(60)))!.Richiesta);
         stop.Cancel();
         await running;
     }
