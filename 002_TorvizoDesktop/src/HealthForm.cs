@@ -440,7 +440,7 @@ internal sealed class HealthForm : Form
         // picker was confirmed.
         using (key)
         using (var picker = new CommandPicker(_api,
-            selected.Count == 1 ? $"{selected[0].Impostazioni.Cliente} - {selected[0].Computer}" : $"{selected.Count} PC selezionati"))
+            selected.Count == 1 ? $"{selected[0].Impostazioni.Cliente} - {selected[0].Computer}" : $"{selected.Count} PC selezionati", []))
         {
             if (picker.ShowDialog(this) != DialogResult.OK || picker.Result is not { } spec)
                 return;

@@ -12,7 +12,13 @@ internal sealed class LineChart : Control
     {
         public string Name { get; } = name;
         public Color Color { get; } = color;
-        public List<(DateTime T, float V)> Points { get; } = [];
+        public PointList Points { get; } = [];
+    }
+
+    public sealed class PointList : List<(DateTime T, float V)>
+    {
+        // Lo spazio libero dei dischi arriva in double.
+        public void Add((DateTime T, double V) point) => base.Add((point.T, (float)point.V));
     }
 
     public string Unit { get; set; } = "";
