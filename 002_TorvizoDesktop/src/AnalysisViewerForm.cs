@@ -187,26 +187,26 @@ internal sealed class AnalysisViewerForm : Form
         Process.Start("explorer.exe", $"\"{target}\"");
     }
 
-    // Apre un'analisi a partire dal suo percorso: chiede il PIN, poi la mostra in chiaro.
-    public static bool OpenFile(IWin32Window owner, string path)
+    // Apre un'analisi a partire dal suo percorso: chiede il PIN, poi la mostra in chiaro. Le sue parti, o null.
+    public static Dictionary<string, string>? OpenFile(IWin32Window owner, string path)
     {
         // Only these error types are reported here; any other exception reaches the caller.
         try
         {
             var parts = AnalysisKey.Open(owner, path);
-            if (parts is null) return false; // PIN annullato o sbagliato
+            if (parts is null) return null; // PIN annullato o sbagliato
             // Shown without blocking, so several files picked in Choose open side by side.
             new AnalysisViewerForm(parts, path).Show();
-            return true;
+            return parts;
         }
         catch (Exception ex) when (ex is InvalidDataException or IOException or System.Security.Cryptography.CryptographicException or UnauthorizedAccessException)
         {
             MessageBox.Show(owner, $"Analisi non apribile:\n{ex.Message}", "Analisi", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            return false;
+            return null;
         }
     }
 
-    /// <summary>Sceglie uno o più file e apre le analisi.</summary>
+    /// <summary>Sceglie uno o più file e apre le analisi; di più analisi scrive anche il rapporto unico.</summary>
     public static void Choose(IWin32Window owner)
     {
         Directory.CreateDirectory(AnalysisKey.Folder);
@@ -217,9 +217,22 @@ internal sealed class AnalysisViewerForm : Form
             InitialDirectory = AnalysisKey.Folder,
             Multiselect = true,
         };
-        if (pick.ShowDialog(owner) == DialogResult.OK)
-            foreach (var file in pick.FileNames) OpenFile(owner, file);
+        if (pick.ShowDialog(owner) != DialogResult.OK) return;
+        var opened = new List<Tuple<string, Dictionary<string, string>>>();
+        foreach (var file in pick.FileNames)
+            if (OpenFile(owner, file) is { } parts) opened.Add(Tuple.Create(file, parts));
+        if (opened.Count < 2) return;
+        using var folder = new FolderBrowserDialog { Description = $"Cartella dove salvare il rapporto unico delle {opened.Count} analisi" };
+        if (folder.ShowDialog(owner) == DialogResult.OK)
+            MessageBox.Show(owner, "Rapporto unico scritto:\n" + string.Join("\n", Merge(opened, folder.SelectedPath)), "Analisi");
     }
+
+    // Unione legge le parti per il loro suffisso («_riepilogo.ini», «_rete_dispositivi.csv»...), non per il nome intero.
+    internal static List<string> Merge(List<Tuple<string, Dictionary<string, string>>> opened, string folder) =>
+        Unione.Scrivi(opened.Select(o => Tuple.Create(o.Item1, o.Item2.ToDictionary(
+            p => Analisi.Suffissi.FirstOrDefault(s => Path.GetFileNameWithoutExtension(p.Key).EndsWith(s, StringComparison.OrdinalIgnoreCase)) is { } s
+                ? s + Path.GetExtension(p.Key) : p.Key,
+            p => p.Value))).ToList(), folder);
 
     // Vero se il nome non termina con nessuno dei suffissi noti delle parti.
     internal static bool IsFolderPart(string key) =>

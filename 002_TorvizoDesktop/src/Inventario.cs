@@ -52,7 +52,7 @@ internal class Inventario
         double ram = HardwareSensors.TotalMemoryGb();
         Riepilogo["ram"] = ram > 0 ? ram.ToString("N1", it) + " GB" : "";
         Riepilogo["windows"] = Analisi.NomeWindows();
-        Riepilogo["dominio"] = Environment.UserDomainName;
+        Riepilogo["dominio"] = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().DomainName;
         try
         {
             Riepilogo["ip"] = string.Join(", ", Dns.GetHostAddresses(Dns.GetHostName())

@@ -125,4 +125,23 @@ public class AnalisiTests : IDisposable
         Assert.StartsWith(done, RunHere(json, "errata", 1));
         Assert.Empty(Directory.GetFiles(Path.Combine(_dir, "errata"), "*.analisi"));
     }
+
+    [Fact]
+    public void MergeOfTwoAnalysesNamesBothPcs()
+    {
+        var first = RunHere("uno").Substring(3);
+        var second = RunHere("due").Substring(3);
+        ImportTestKey();
+        var a = AnalysisKey.Open(first, "12345678")!;
+        var b = AnalysisKey.Open(second, "12345678")!;
+        // Il secondo PC è la stessa macchina con un altro nome nel riepilogo.
+        var ini = b.Keys.Single(k => k.EndsWith("_riepilogo.ini"));
+        b[ini] = b[ini].Replace("nome=" + Environment.MachineName, "nome=ALTRO-PC");
+
+        var written = AnalysisViewerForm.Merge([Tuple.Create(first, a), Tuple.Create(second, b)], Path.Combine(_dir, "esiti"));
+        var report = File.ReadAllText(Assert.Single(written));
+        Assert.Contains("RAPPORTO UNICO DI 2 ANALISI", report);
+        Assert.Contains("● " + Environment.MachineName + " ", report);
+        Assert.Contains("● ALTRO-PC ", report);
+    }
 }
