@@ -80,6 +80,11 @@ public class AnalisiTests : IDisposable
         Assert.Contains("\nnome=" + Environment.MachineName + "\r\n", parts[name + "_riepilogo.ini"]);
         Assert.Contains("contenuto=cartelle, pc", parts[name + "_riepilogo.ini"]);
         Assert.Matches(@"\nram=[0-9.,]+ GB\r\n", parts[name + "_riepilogo.ini"]);
+
+        // Il visore ne fa una scheda per parte.
+        using var viewer = new AnalysisViewerForm(parts, file);
+        Assert.Equal(new[] { "Riepilogo", "PC", "Programmi", "Cartelle", "File", "Questionario" },
+            viewer.Controls.OfType<TabControl>().Single().TabPages.Cast<TabPage>().Select(t => t.Text));
     }
 
     [Fact]
