@@ -11,6 +11,9 @@ namespace Torvizo.Desktop;
 internal sealed class UnattendedAgent : ApplicationContext
 {
     public bool Started { get; }
+    private volatile bool _exited;
+    // Il thread dell'interfaccia: banner, appunti e cattura si creano lì (il resto gira a parte).
+    private readonly Control _ui = new();
 
     public UnattendedAgent()
     {
@@ -18,13 +21,13 @@ internal sealed class UnattendedAgent : ApplicationContext
         Started = UnattendedConfig.IsActiveForUsers();
         if (!Started)
             return;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        _ = RunAsync();
+        _ = _ui.Handle;
+        _ = Task.Run(RunAsync);
     }
 
     private async Task RunAsync()
     {
-        while (true)
+        while (!_exited)
         {
             var answer = await AgentPipeClient.SendAsync(new { comando = "attendi" }, TimeSpan.FromMinutes(31));
             if (answer is null)
@@ -34,12 +37,20 @@ internal sealed class UnattendedAgent : ApplicationContext
         }
     }
 
+    protected override void ExitThreadCore()
+    {
+        _exited = true;
+        base.ExitThreadCore();
+    }
+
     private async Task RunSessionAsync(string url, string key, string sessionId, string viewerId, string? technicianName)
     {
         var server = new ServerConnection(url, key, null);
         var ended = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         HostSession? host = null;
         SessionBanner? banner = null;
+        ClipboardSync? clipboard = null;
+        FileTransfer? files = null;
         try
         {
             await Task.WhenAny(server.ConnectAsync(), Task.Delay(TimeSpan.FromSeconds(20)));
@@ -48,23 +59,37 @@ internal sealed class UnattendedAgent : ApplicationContext
                 LocalSessionLog.Write("Sessione non presidiata non avviata: la richiesta non era più valida");
                 return;
             }
-            host = new HostSession(server, sessionId, viewerId, technicianName);
+            var session = host = new HostSession(server, sessionId, viewerId, technicianName);
             server.FrameAcked += (s, seq, keyframe) => { if (s == sessionId) host.OnFrameAcked(seq, keyframe); };
             server.InputReceived += (s, input) => { if (s == sessionId) host.ApplyInput(input); };
-            server.ControlReceived += (s, message) =>
+            // Come in MainForm: i messaggi della sessione si trattano nel thread dell'interfaccia.
+            server.ControlReceived += (s, message) => _ui.BeginInvoke((Action)(() =>
             {
                 if (s != sessionId) return;
-                if (message.Kind == "monitor") host.SelectMonitor(message.Number);
-                else if (message.Kind == "qualita") host.SetQuality(message.Number);
-                else if (message.Kind == "capacita") host.SetCapabilities(message.Text);
-            };
+                switch (message.Kind)
+                {
+                    case "appunti": clipboard?.SetFromRemote(message.Text); break;
+                    case "monitor": host.SelectMonitor(message.Number); break;
+                    case "qualita": host.SetQuality(message.Number); break;
+                    case "capacita": host.SetCapabilities(message.Text); files?.OnPeerCapabilities(message.Text); break;
+                    default: if (FileTransfer.IsFileKind(message.Kind)) files?.Handle(message); break;
+                }
+            }));
             server.SessionEnded += (s, reason) => { if (s == sessionId) ended.TrySetResult("Sessione terminata: " + reason); };
             server.ConnectionLost += () => ended.TrySetResult("Sessione terminata: connessione al server persa");
-            host.Start();
             LocalSessionLog.Write("Sessione non presidiata con " + host.ViewerDescription);
-            banner = new SessionBanner(technicianName ?? "ID " + Torvizo.Desktop.MainForm.FormatId(viewerId));
-            banner.StopRequested += () => ended.TrySetResult("Sessione interrotta dal cliente");
-            banner.Show();
+            _ui.Invoke((Action)(() =>
+            {
+                session.Start();
+                banner = new SessionBanner(technicianName ?? "ID " + Torvizo.Desktop.MainForm.FormatId(viewerId));
+                banner.StopRequested += () => ended.TrySetResult("Sessione interrotta dal cliente");
+                clipboard = new ClipboardSync(text => host.SendControlAsync(new ControlMessage("appunti", text)));
+                files = new FileTransfer(m => host.SendControlAsync(m), isHost: true, null, id => server.GetFileTicketAsync(sessionId, id));
+                _ = host.SendControlAsync(new ControlMessage("capacita", "file-r2"));
+                var shown = banner;
+                files.Activity += note => { LocalSessionLog.Write(note); shown.SetNote(note); };
+                banner.Show();
+            }));
 
             // Il servizio risponde a "attendi" quando l'app chiede di interrompere.
             var stopAsked = AgentPipeClient.SendAsync(new { comando = "attendi" }, TimeSpan.FromMinutes(31));
@@ -86,8 +111,13 @@ internal sealed class UnattendedAgent : ApplicationContext
         catch (Exception ex) { LocalSessionLog.Write("Sessione non presidiata interrotta: " + ex.Message); }
         finally
         {
-            host?.Stop();
-            banner?.CloseBanner();
+            _ui.Invoke((Action)(() =>
+            {
+                host?.Stop();
+                clipboard?.Dispose();
+                files?.Dispose();
+                banner?.CloseBanner();
+            }));
             try { await server.DisposeAsync(); } catch { }
             await AgentPipeClient.SendAsync(new { comando = "fine" }, TimeSpan.FromSeconds(30));
         }

@@ -62,7 +62,7 @@ public class AgentServiceTests(StubServer server) : IClassFixture<StubServer>
         await Task.WhenAny(task, Task.Delay(TimeSpan.FromSeconds(60))) == task ? await task : throw new TimeoutException();
 
     [Fact]
-    public async Task RightPasswordHandsTheSessionToTheAgentAWrongOneDoesNot()
+    public async Task AgentShowsTheScreenAfterTheRightPasswordOnlyAndGivesTheIdBack()
     {
         UnattendedTests.UseTempFolder();
         var salt = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
@@ -76,39 +76,72 @@ public class AgentServiceTests(StubServer server) : IClassFixture<StubServer>
         for (var i = 0; i < 120 && UnattendedConfig.ReadId() is null; i++)
             await Task.Delay(500);
         var id = UnattendedConfig.ReadId()!;
-        // L'agente aspetta la sessione.
-        var handover = AgentPipeClient.SendAsync(new { comando = "attendi" }, TimeSpan.FromMinutes(3));
+
+        UnattendedAgent? agent = null;
+        SynchronizationContext? agentThread = null;
+        var thread = new Thread(() =>
+        {
+            agent = new UnattendedAgent();
+            agentThread = SynchronizationContext.Current;
+            Application.Run(agent);
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
 
         await using var technician = new ServerConnection(server.Url, Guid.NewGuid().ToString("N"), "TEC-PROVA-1");
-        var messages = new BlockingCollection<AuthMessage>();
+        var sfide = new BlockingCollection<(string Session, AuthMessage Message)>();
         var accepted = new TaskCompletionSource<string>();
-        technician.AuthReceived += (_, m) => messages.Add(m);
+        var frame = new TaskCompletionSource<string>();
+        technician.AuthReceived += (s, m) => sfide.Add((s, m));
+        technician.SessionRejected += (s, _) => sfide.Add((s, new AuthMessage("rifiutata")));
         technician.SessionAccepted += s => accepted.TrySetResult(s);
+        technician.FrameReceived += (s, _, _) => frame.TrySetResult(s);
         await technician.ConnectAsync();
-        AuthMessage Next() => messages.TryTake(out var m, TimeSpan.FromSeconds(60)) ? m : throw new TimeoutException();
-        async Task<string> AnswerAsync(string password)
+        // Solo i messaggi della richiesta indicata: sotto carico arrivano anche le scadenze delle altre.
+        (string Session, AuthMessage Message) Take(string session)
         {
-            var sessionId = (await technician.RequestConnectionAsync(id)).SessionId!;
-            var sfida = Next();
-            var key = UnattendedCrypto.DeriveKey(password, Convert.FromBase64String(sfida.Salt!), sfida.Iterations);
-            var proof = UnattendedCrypto.Proof(key, sessionId, Convert.FromBase64String(sfida.Nonce!));
-            await technician.SendAuthAsync(sessionId, new AuthMessage(AuthKinds.Response, Proof: Convert.ToBase64String(proof)));
-            return sessionId;
+            while (sfide.TryTake(out var item, TimeSpan.FromSeconds(60)))
+                if (item.Session == session) return item;
+            throw new TimeoutException();
         }
-
+        // Finché l'agente non aspetta, il servizio rifiuta: si riprova.
+        (string Session, AuthMessage Message) sfida = ("", new AuthMessage("rifiutata"));
+        for (var i = 0; i < 30 && sfida.Message.Kind != AuthKinds.Challenge; i++)
+        {
+            sfida = Take((await technician.RequestConnectionAsync(id)).SessionId!);
+            if (sfida.Message.Kind != AuthKinds.Challenge) await Task.Delay(1000);
+        }
+        async Task AnswerAsync(string password)
+        {
+            var key = UnattendedCrypto.DeriveKey(password, salt, sfida.Message.Iterations);
+            var proof = UnattendedCrypto.Proof(key, sfida.Session, Convert.FromBase64String(sfida.Message.Nonce!));
+            await technician.SendAuthAsync(sfida.Session, new AuthMessage(AuthKinds.Response, Proof: Convert.ToBase64String(proof)));
+        }
+        // Password sbagliata: l'esito, e nessuna sessione.
         await AnswerAsync("Prato-Rosso-2024");
-        Assert.Equal(new AuthMessage(AuthKinds.Result), Next());
-        Assert.False(handover.IsCompleted);
+        Assert.Equal(new AuthMessage(AuthKinds.Result), Take(sfida.Session).Message);
+        Assert.False(accepted.Task.IsCompleted);
 
-        var right = await AnswerAsync("Prato-Verde-2024");
-        var session = (await Within(handover))!;
-        Assert.Equal(right, session.Sessione);
-        // L'agente prende l'ID con la stessa chiave e accetta: il tecnico entra.
-        await using var agent = new ServerConnection(session.Indirizzo!, session.Chiave!, null);
-        await agent.ConnectAsync();
-        Assert.Equal(id, agent.MyId);
-        Assert.True(await agent.RespondAsync(right, true));
-        Assert.Equal(right, await Within(accepted.Task));
+        sfida = Take((await technician.RequestConnectionAsync(id)).SessionId!);
+        Assert.Equal(AuthKinds.Challenge, sfida.Message.Kind);
+        await AnswerAsync("Prato-Verde-2024");
+
+        Assert.Equal(sfida.Session, await Within(accepted.Task));
+        Assert.Equal(sfida.Session, await Within(frame.Task));
+        Assert.True((await AgentPipeClient.StatusAsync())!.Assistenza);
+
+        // Il tecnico chiude: il servizio riprende l'ID.
+        await technician.EndSessionAsync(sfida.Session);
+        AgentPipeClient.AgentStatus? status = null;
+        for (var i = 0; i < 120 && status is not { Assistenza: false, Server: true }; i++)
+        {
+            await Task.Delay(500);
+            status = await AgentPipeClient.StatusAsync();
+        }
+        Assert.True(status is { Assistenza: false, Server: true });
+        Assert.Contains(id, await technician.GetOnlineDevicesAsync([id]));
+
+        (agentThread ?? new SynchronizationContext()).Post(_ => agent!.ExitThread(), null);
         stop.Cancel();
         await running;
     }

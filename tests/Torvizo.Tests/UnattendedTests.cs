@@ -4,6 +4,11 @@ using Torvizo.Shared;
 
 namespace Torvizo.Tests;
 
+// Cartella e canale sono di tutto il processo; la sessione dell'agente ha il suo thread
+// dell'interfaccia: questi test girano da soli.
+[CollectionDefinition("unattended", DisableParallelization = true)]
+public class UnattendedCollection;
+
 [Collection("unattended")]
 public class UnattendedTests
 {
