@@ -263,6 +263,9 @@ public sealed partial class MainForm : Form
         return false;
     }
 
+    /// <summary>"452 836 172" dalle 9 cifre nude.</summary>
+    public static string FormatId(string? id) => id?.Length == 9 ? $"{id[..3]} {id[3..6]} {id[6..]}" : id ?? "--- --- ---";
+
     /// <summary>
     /// Riporta la finestra in primo piano quando arriva qualcosa di importante. Su Windows 10/11 da sola non ci riesce più: l'accordo del sistema è che soli i processi in primo piano possono rubare il fuoco, quindi perfino una finestra nostra in secondo piano non sale. Il trucco "TopMost" forza il giro una volta sola.
     /// </summary>

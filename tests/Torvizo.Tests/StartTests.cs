@@ -64,4 +64,48 @@ public class StartTests
         }
         finally { running.Kill(); }
     }
+
+    [Fact]
+    public void MainFormShowsTheIdTheServerGave()
+    {
+        // In a domain of its own: Mono's Windows Forms serves one UI thread, and tests beside make theirs.
+        var domain = AppDomain.CreateDomain("MainForm", null, AppDomain.CurrentDomain.SetupInformation);
+        try
+        {
+            domain.DoCallBack(ShowMainForm);
+            Assert.Matches("^[0-9]{9}$", (string?)domain.GetData("shown"));
+        }
+        finally { AppDomain.Unload(domain); }
+    }
+
+    static void ShowMainForm()
+    {
+        UnattendedTests.UseTempFolder(); // a PC without unattended access
+        var url = $"http://127.0.0.1:{FreePort()}";
+        LocalServer.EnsureRunning(url);
+        var settings = AppSettings.Load("prova" + Guid.NewGuid().ToString("N").Substring(0, 20));
+        settings.ServerUrl = url;
+        try
+        {
+            using var form = new MainForm(settings, StartupOptions.Parse([]));
+            var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            var until = DateTime.UtcNow.AddSeconds(60);
+            timer.Tick += (_, _) =>
+            {
+                var shown = settings.LastKnownId is { } id && Labels(form).Contains(MainForm.FormatId(id)) ? id : null;
+                AppDomain.CurrentDomain.SetData("shown", shown);
+                if (shown is not null || DateTime.UtcNow > until) { timer.Stop(); form.Close(); }
+            };
+            timer.Start();
+            Application.Run(form);
+        }
+        finally
+        {
+            LocalServer.StopIfStartedByUs();
+            File.Delete(settings.FilePath);
+        }
+    }
+
+    static IEnumerable<string> Labels(Control parent) =>
+        parent.Controls.Cast<Control>().SelectMany(c => Labels(c).Prepend(c is Label ? c.Text : ""));
 }
