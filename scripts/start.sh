@@ -1,0 +1,25 @@
+#!/usr/bin/env bash
+# Starts the program: bash scripts/start.sh cliente|tecnico [options], e.g. --richiedi-assistenza --nome X.
+# Builds first when a source is newer than the program; runs it with mono through the Windows stand-in.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+
+edition=${1:-}
+case $edition in
+  cliente) props=(); exe=002_TorvizoDesktop/bin/Debug/net48/Torvizo.Desktop.exe ;;
+  tecnico) props=(-p:Edition=Tecnico); exe=002_TorvizoDesktop/bin/Tecnico/Debug/net48/Torvizo.Tecnico.exe ;;
+  *) echo "usage: bash scripts/start.sh cliente|tecnico [options]" >&2; exit 2 ;;
+esac
+shift
+
+lib=stubs/winapi/libwinapi.so
+if [ ! -f $lib ] || [ stubs/winapi/winapi.c -nt $lib ]; then
+  gcc -shared -fPIC -O2 -o $lib stubs/winapi/winapi.c
+fi
+if [ ! -f "$exe" ] || [ -n "$(find 001_TorvizoShared 002_TorvizoDesktop stubs -newer "$exe" -type f \
+    -not -path '*/bin/*' -not -path '*/obj/*' -not -path 'stubs/winapi/*' -print -quit)" ]; then
+  # One build at a time: both editions share the library's and the server's build folders.
+  mkdir -p 002_TorvizoDesktop/obj
+  ( flock 9; dotnet build 002_TorvizoDesktop/Torvizo.Desktop.csproj "${props[@]}" -c Debug -nologo -v q -clp:ErrorsOnly ) 9>002_TorvizoDesktop/obj/start.lock
+fi
+LD_LIBRARY_PATH="$PWD/stubs/winapi${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" exec mono --config stubs/winapi/mono.config "$exe" "$@"
