@@ -18,6 +18,10 @@ public class UnattendedTests
         var name = "torvizo-" + Guid.NewGuid().ToString("N");
         UnattendedConfig.BaseFolder = Path.Combine(Path.GetTempPath(), name);
         AgentPipeClient.PipeName = name;
+        // Un tentativo di installare il driver dei sensori appena fatto: il servizio non lo scarica.
+        UnattendedConfig.SecureFolder();
+        Directory.CreateDirectory(Path.Combine(UnattendedConfig.Folder, "salute"));
+        File.WriteAllText(Path.Combine(UnattendedConfig.Folder, "salute", "pawnio-tentativo.txt"), DateTime.UtcNow.Ticks.ToString());
     }
 
     [Fact]
