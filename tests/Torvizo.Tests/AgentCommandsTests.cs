@@ -68,7 +68,6 @@ public class AgentCommandsTests
     {
         using var server = new StubServer();
         UnattendedTests.UseTempFolder();
-        UnattendedConfig.SecureFolder();
         await using var technician = new ServerConnection(server.Url, Guid.NewGuid().ToString("N"), "TEC-PROVA-1");
         await using var device = new ServerConnection(server.Url, Guid.NewGuid().ToString("N"), null);
         await technician.ConnectAsync();

@@ -36,7 +36,6 @@ public class AgentServiceTests(StubServer server) : IClassFixture<StubServer>
     public async Task UnsentReportsWaitInTheQueueAndGoOutInOrder()
     {
         UnattendedTests.UseTempFolder();
-        UnattendedConfig.SecureFolder();
         await using var technician = new ServerConnection(server.Url, Guid.NewGuid().ToString("N"), "TEC-PROVA-1");
         await using var device = new ServerConnection(server.Url, Guid.NewGuid().ToString("N"), null);
         await technician.ConnectAsync();
