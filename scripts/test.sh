@@ -20,7 +20,7 @@ out=tests/Torvizo.Tests/bin/Debug/net48
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
 xml=$(mktemp)
 status=0
-LD_LIBRARY_PATH="$PWD/stubs/winapi" xvfb-run -a -s "-screen 0 1280x800x24" mono --config stubs/winapi/mono.config "$runner" "$out/Torvizo.Tests.dll" -noshadow -xml "$xml" || status=$?
+MONO_CONFIG="$PWD/stubs/winapi/mono.config" LD_LIBRARY_PATH="$PWD/stubs/winapi" xvfb-run -a -s "-screen 0 1280x800x24" mono "$runner" "$out/Torvizo.Tests.dll" -noshadow -xml "$xml" || status=$?
 python3 - "$xml" <<'PY'
 import sys, xml.etree.ElementTree as ET
 passed = failed = skipped = 0

@@ -12,8 +12,8 @@ namespace Torvizo.Desktop;
 /// </summary>
 internal static class AgentPipeClient
 {
-    /// <summary>Il nome del canale; i test ne usano uno loro.</summary>
-    internal static string PipeName { get; set; } = "TorvizoHelper.Servizio";
+    /// <summary>Il nome del canale; i test ne usano uno loro (per l'agente che il servizio avvia, con TORVIZO_CANALE).</summary>
+    internal static string PipeName { get; set; } = Environment.GetEnvironmentVariable("TORVIZO_CANALE") ?? "TorvizoHelper.Servizio";
 
     /// <summary>
     /// Lo stato che il servizio dà all'app; Errore dice perché un comando non è andato. Solo
@@ -45,9 +45,10 @@ internal static class AgentPipeClient
 
     /// <summary>
     /// Il lato del servizio: risponde a ogni app che si collega finché non si ferma. Gli utenti
-    /// del PC possono scrivere sul canale, che però appartiene a SISTEMA.
+    /// del PC possono scrivere sul canale, che però appartiene a SISTEMA. A chi risponde passa
+    /// anche un'attività che finisce quando l'app chiude il collegamento.
     /// </summary>
-    public static async Task ServeAsync(Func<JsonElement, Task<AgentStatus>> answer, CancellationToken stop)
+    public static async Task ServeAsync(Func<JsonElement, Task, Task<AgentStatus>> answer, CancellationToken stop)
     {
         while (!stop.IsCancellationRequested)
         {
@@ -81,7 +82,7 @@ internal static class AgentPipeClient
         }
     }
 
-    private static async Task AnswerAsync(NamedPipeServerStream pipe, Func<JsonElement, Task<AgentStatus>> answer)
+    private static async Task AnswerAsync(NamedPipeServerStream pipe, Func<JsonElement, Task, Task<AgentStatus>> answer)
     {
         using (pipe)
         {
@@ -90,17 +91,19 @@ internal static class AgentPipeClient
                 var reader = new StreamReader(pipe, Encoding.UTF8);
                 var line = await reader.ReadLineAsync();
                 if (line is null) return;
+                // L'app non scrive altro: la lettura finisce quando chiude (o muore).
+                var closed = reader.ReadLineAsync();
                 AgentStatus status;
                 try
                 {
                     using var request = JsonDocument.Parse(line);
-                    status = await answer(request.RootElement.Clone());
+                    status = await answer(request.RootElement.Clone(), closed);
                 }
                 catch (Exception ex) { status = new AgentStatus(false, Errore: ex.Message); }
                 var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
                 await writer.WriteLineAsync(JsonSerializer.Serialize(status));
                 // Si chiude quando l'app ha letto e chiuso: prima, la risposta andrebbe persa.
-                await reader.ReadLineAsync();
+                await closed;
             }
             catch { } // l'app se n'è andata
         }

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.ServiceProcess;
@@ -10,7 +11,8 @@ namespace Torvizo.Desktop;
 /// Il servizio di Windows (--servizio): finché gira, questo PC sta sul server col suo ID non
 /// presidiato (l'app dell'utente allora mette in pausa la sua connessione), risponde all'app sul
 /// canale, manda il rapporto della salute, i dati dal vivo e gli esiti dei comandi firmati. Le
-/// sessioni non presidiate le apre l'agente (--agente) nella sessione dell'utente.
+/// sessioni non presidiate le apre l'agente (--agente), che il servizio avvia nella sessione della
+/// console.
 /// </summary>
 internal sealed class AgentService : ServiceBase
 {
@@ -35,6 +37,8 @@ internal sealed class AgentService : ServiceBase
     // La sessione aperta dall'agente: lo segnala l'agente stesso sul canale.
     private string? _sessionTechnician;
     private TaskCompletionSource<AgentPipeClient.AgentStatus>? _waitingAgent;
+    // L'agente avviato dal servizio.
+    private nint _agentProcess;
 
     public AgentService(string? serverUrl = null)
     {
@@ -89,6 +93,7 @@ internal sealed class AgentService : ServiceBase
             {
                 if (tick % 12 == 0)
                     await RefreshAppointmentAsync();
+                StartAgent();
                 var sample = _sensors.Read(storage: false);
                 lock (_samples) _samples.Add(sample);
                 if (DateTimeOffset.UtcNow >= nextReport)
@@ -103,6 +108,11 @@ internal sealed class AgentService : ServiceBase
         finally
         {
             try { await pipe; } catch { }
+            if (_agentProcess != nint.Zero)
+            {
+                AnalysisRunner.TerminateProcess(_agentProcess, 0);
+                AnalysisRunner.CloseHandle(_agentProcess);
+            }
             try { await _server.DisposeAsync(); } catch { }
             _sensors.Dispose();
             LocalSessionLog.Write("Servizio fermato");
@@ -286,6 +296,27 @@ internal sealed class AgentService : ServiceBase
         catch (Exception ex) { LocalSessionLog.Write("Risposta non gestita: " + ex.Message); }
     }
 
+    /// <summary>Con l'accesso attivo e nessun agente collegato né in vita, ne avvia uno.</summary>
+    private void StartAgent()
+    {
+        if (!_config.Enabled || _waitingAgent is not null || _sessionTechnician is not null)
+            return;
+        if (_agentProcess != nint.Zero)
+        {
+            if (AnalysisRunner.WaitForSingleObject(_agentProcess, 0) != 0)
+                return; // ancora in vita: si sta collegando
+            AnalysisRunner.CloseHandle(_agentProcess);
+            _agentProcess = nint.Zero;
+        }
+        try
+        {
+            _agentProcess = UnattendedAgent.StartInConsoleSession();
+            if (_agentProcess != nint.Zero)
+                LocalSessionLog.Write("Agente avviato nella sessione della console");
+        }
+        catch (Win32Exception ex) { LocalSessionLog.Write("Agente non avviato: " + ex.Message); }
+    }
+
     // ---- Canale con l'app e l'agente --------------------------------------------------------
 
     private AgentPipeClient.AgentStatus Status(string? error = null) => new(error is null, _server.MyId ?? _config.Id,
@@ -305,7 +336,7 @@ internal sealed class AgentService : ServiceBase
         catch (SupportApiException) { } // senza rete si riprova al prossimo giro
     }
 
-    private async Task<AgentPipeClient.AgentStatus> AnswerAsync(JsonElement request)
+    private async Task<AgentPipeClient.AgentStatus> AnswerAsync(JsonElement request, Task closed)
     {
         string? Text(string name) => request.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
         switch (Text("comando"))
@@ -356,7 +387,20 @@ internal sealed class AgentService : ServiceBase
                 if (_sessionTechnician is not null)
                     await _server.PauseAsync();
                 var waiting = _waitingAgent = new TaskCompletionSource<AgentPipeClient.AgentStatus>(TaskCreationOptions.RunContinuationsAsynchronously);
-                return await Task.WhenAny(waiting.Task, Task.Delay(TimeSpan.FromMinutes(30))) == waiting.Task ? waiting.Task.Result : Status();
+                var first = await Task.WhenAny(waiting.Task, closed, Task.Delay(TimeSpan.FromMinutes(30)));
+                if (first == closed && _waitingAgent == waiting)
+                {
+                    // L'agente se n'è andato senza "fine": il servizio lo dimentica e, se c'era una
+                    // sessione, riprende l'ID sul server.
+                    _waitingAgent = null;
+                    if (_sessionTechnician is not null)
+                    {
+                        _sessionTechnician = null;
+                        LocalSessionLog.Write("Agente scollegato: sessione non presidiata terminata");
+                        _ = _server.ConnectAsync();
+                    }
+                }
+                return first == waiting.Task ? waiting.Task.Result : Status();
             case "fine":
                 // La sessione dell'agente è finita: il servizio riprende l'ID sul server.
                 _sessionTechnician = null;

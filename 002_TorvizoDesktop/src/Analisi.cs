@@ -178,7 +178,7 @@ internal class Analisi
         Radici = radici.Select(Normalizza).ToList();
         ConRete = conRete; ConPc = conPc;
         this.questionario = questionario ?? new Dictionary<string, string>();
-        percorsoEseguibile = Environment.ProcessPath!;
+        percorsoEseguibile = typeof(Analisi).Assembly.Location;
         string macchina = Environment.MachineName;
         // The name changes once per second. Two runs in the same second on one machine get the
         // same name, and the later one replaces the earlier .analisi.

@@ -35,7 +35,7 @@ internal static class AnalysisRunner
     [DllImport("wtsapi32.dll")]
     private static extern void WTSFreeMemory(nint memory);
     [DllImport("kernel32.dll")]
-    private static extern uint WTSGetActiveConsoleSessionId();
+    internal static extern uint WTSGetActiveConsoleSessionId();
     [DllImport("wtsapi32.dll", SetLastError = true)]
     private static extern bool WTSQueryUserToken(uint session, out nint token);
     [DllImport("userenv.dll", SetLastError = true)]
@@ -43,13 +43,13 @@ internal static class AnalysisRunner
     [DllImport("userenv.dll")]
     private static extern bool DestroyEnvironmentBlock(nint environment);
     [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool CloseHandle(nint h);
+    internal static extern bool CloseHandle(nint h);
     [DllImport("kernel32.dll")]
-    private static extern uint WaitForSingleObject(nint h, uint ms);
+    internal static extern uint WaitForSingleObject(nint h, uint ms);
     [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool TerminateProcess(nint h, uint code);
+    internal static extern bool TerminateProcess(nint h, uint code);
     [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-    private static extern bool CreateProcessAsUser(nint token, string application, string commandLine, nint processAttributes,
+    internal static extern bool CreateProcessAsUser(nint token, string application, string commandLine, nint processAttributes,
         nint threadAttributes, bool inheritHandles, uint flags, nint environment, string currentDirectory,
         ref STARTUPINFO startup, out PROCESS_INFORMATION info);
 
@@ -192,7 +192,7 @@ internal static class AnalysisRunner
                 File.WriteAllText(requestFile, JsonSerializer.Serialize(request));
             });
 
-            var programma = Environment.ProcessPath ?? throw new InvalidOperationException("Percorso del programma sconosciuto.");
+            var programma = typeof(AnalysisRunner).Assembly.Location;
             // With inherit false the block holds only the user's environment, not the service's.
             // It is Unicode, hence CREATE_UNICODE_ENVIRONMENT below.
             if (!CreateEnvironmentBlock(out environment, token.DangerousGetHandle(), false))
@@ -413,7 +413,7 @@ internal static class AnalysisRunner
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct STARTUPINFO
+    internal struct STARTUPINFO
     {
         public int cb;
         public string? lpReserved, lpDesktop, lpTitle;
@@ -422,7 +422,7 @@ internal static class AnalysisRunner
         public nint lpReserved2, hStdInput, hStdOutput, hStdError;
     }
 
-    private struct PROCESS_INFORMATION
+    internal struct PROCESS_INFORMATION
     {
         public nint hProcess, hThread;
         public int dwProcessId, dwThreadId;

@@ -1,3 +1,6 @@
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
 using Torvizo.Shared;
 
 namespace Torvizo.Desktop;
@@ -6,7 +9,7 @@ namespace Torvizo.Desktop;
 /// L'agente (--agente), senza finestre, nella sessione dell'utente: aspetta dal servizio una
 /// sessione non presidiata già accettata (password giusta), prende il posto del servizio sul server
 /// con la stessa chiave e lo stesso ID, e mostra lo schermo al tecnico col banner. A sessione finita
-/// lascia l'ID al servizio.
+/// lascia l'ID al servizio. Lo avvia il servizio nella sessione della console.
 /// </summary>
 internal sealed class UnattendedAgent : ApplicationContext
 {
@@ -21,8 +24,53 @@ internal sealed class UnattendedAgent : ApplicationContext
         Started = UnattendedConfig.IsActiveForUsers();
         if (!Started)
             return;
+        // Il tecnico segue anche la richiesta dell'UAC sul desktop sicuro, non le schermate di accesso.
+        DesktopSwitcher.Enabled = DesktopSwitcher.OnlyDefault = true;
         _ = _ui.Handle;
         _ = Task.Run(RunAsync);
+    }
+
+    private const uint MAXIMUM_ALLOWED = 0x02000000;
+    private const int TokenSessionId = 12;
+
+    [DllImport("advapi32.dll", SetLastError = true)]
+    private static extern bool OpenProcessToken(nint process, uint access, out nint token);
+    [DllImport("advapi32.dll", SetLastError = true)]
+    private static extern bool DuplicateTokenEx(nint token, uint access, nint attributes, int level, int type, out nint newToken);
+    [DllImport("advapi32.dll", SetLastError = true)]
+    private static extern bool SetTokenInformation(nint token, int information, ref uint value, int length);
+
+    /// <summary>
+    /// Avvia l'agente nella sessione della console col token del servizio spostato in quella
+    /// sessione (solo così raggiunge il desktop sicuro dell'UAC). Restituisce il processo, o zero
+    /// se alla console non c'è nessuna sessione.
+    /// </summary>
+    public static nint StartInConsoleSession()
+    {
+        var session = AnalysisRunner.WTSGetActiveConsoleSessionId();
+        if (session == uint.MaxValue)
+            return nint.Zero;
+        nint own = nint.Zero, token = nint.Zero;
+        try
+        {
+            using var self = Process.GetCurrentProcess();
+            if (!OpenProcessToken(self.Handle, MAXIMUM_ALLOWED, out own)
+                || !DuplicateTokenEx(own, MAXIMUM_ALLOWED, nint.Zero, 2 /* SecurityImpersonation */, 1 /* TokenPrimary */, out token)
+                || !SetTokenInformation(token, TokenSessionId, ref session, sizeof(uint)))
+                throw new Win32Exception();
+            var programma = typeof(UnattendedAgent).Assembly.Location;
+            var startup = new AnalysisRunner.STARTUPINFO { cb = Marshal.SizeOf<AnalysisRunner.STARTUPINFO>(), lpDesktop = @"winsta0\default" };
+            if (!AnalysisRunner.CreateProcessAsUser(token, programma, $"\"{programma}\" --agente", nint.Zero, nint.Zero, false, 0,
+                nint.Zero, Path.GetDirectoryName(programma)!, ref startup, out var info))
+                throw new Win32Exception();
+            AnalysisRunner.CloseHandle(info.hThread);
+            return info.hProcess;
+        }
+        finally
+        {
+            if (own != nint.Zero) AnalysisRunner.CloseHandle(own);
+            if (token != nint.Zero) AnalysisRunner.CloseHandle(token);
+        }
     }
 
     private async Task RunAsync()

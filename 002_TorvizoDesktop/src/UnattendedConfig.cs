@@ -20,8 +20,8 @@ internal sealed class UnattendedConfig
     public int Iterations { get; set; }
     public byte[]? Key { get; set; }
 
-    /// <summary>La cartella comune del programma; i test la spostano.</summary>
-    public static string BaseFolder { get; set; } = Path.Combine(
+    /// <summary>La cartella comune del programma; i test la spostano (per l'agente che il servizio avvia, con TORVIZO_CARTELLA).</summary>
+    public static string BaseFolder { get; set; } = Environment.GetEnvironmentVariable("TORVIZO_CARTELLA") ?? Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TorvizoHelper");
 
     public static string Folder => Path.Combine(BaseFolder, "nonpresidiato");

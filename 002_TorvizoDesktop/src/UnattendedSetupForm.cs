@@ -44,6 +44,7 @@ sealed class UnattendedSetupForm : Form
 
         var buttons = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Dock = DockStyle.Fill };
         var cancel = new Button { Text = "Chiudi", AutoSize = true, DialogResult = DialogResult.Cancel };
+        cancel.Click += (_, _) => Close();
         var save = new Button { Text = "Salva", AutoSize = true };
         save.Click += async (_, _) => { save.Enabled = false; await SaveAsync(); save.Enabled = true; };
         AcceptButton = save;

@@ -3,17 +3,26 @@
  * wintrust) under Mono on Linux: exactly the entry points that the desktop code P/Invokes,
  * mapped to this library by the <dllentry> lines of mono.config. Each one answers as Windows
  * would on a PC where it cannot do the thing, unless Linux gives the same fact cheaply
- * (known folders under $HOME, memory from /proc/meminfo). errno is what Mono hands back as
- * the last Win32 error.
+ * (known folders under $HOME, memory from /proc/meminfo) or can do the work (a console
+ * session while $DISPLAY is set, where the service's own token starts a process for real).
+ * errno is what Mono hands back as the last Win32 error.
  *
  * Build (from the repository root): gcc -shared -fPIC -O2 -o stubs/winapi/libwinapi.so stubs/winapi/winapi.c
  */
+#define _GNU_SOURCE
 #include <errno.h>
+#include <pthread.h>
+#include <signal.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <strings.h>
 #include <sys/stat.h>
+#include <sys/syscall.h>
+#include <sys/wait.h>
+#include <time.h>
+#include <unistd.h>
 
 typedef int32_t BOOL;
 typedef uint32_t DWORD;
@@ -27,6 +36,9 @@ typedef struct { uint32_t d1; uint16_t d2, d3; uint8_t d4[8]; } GUID;
 #define ERROR_INVALID_PARAMETER 87
 #define ERROR_INSUFFICIENT_BUFFER 122
 #define ERROR_PRIVILEGE_NOT_HELD 1314
+#define ERROR_NO_SUCH_LOGON_SESSION 1312
+#define WAIT_TIMEOUT 0x102
+#define CONSOLE_SESSION 1
 #define TRUST_E_NOSIGNATURE ((int32_t)0x800B0100)
 
 static BOOL fail(int error) { errno = error; return 0; }
@@ -126,6 +138,41 @@ WCHAR *SHGetKnownFolderPath(const GUID *id, DWORD flags, HANDLE token)
     return NULL;
 }
 
+/* ---- Handles this library hands out: tokens, and the processes it starts with their threads ---- */
+
+enum kind { TOKEN = 1, PROCESS, THREAD };
+typedef struct { enum kind kind; DWORD session; pid_t pid; int exited; } OBJECT;
+
+static OBJECT *objects[256];
+static pthread_mutex_t objects_lock = PTHREAD_MUTEX_INITIALIZER;
+
+static HANDLE new_object(enum kind kind, DWORD session, pid_t pid)
+{
+    OBJECT *o = calloc(1, sizeof *o);
+    if (!o) return NULL;
+    *o = (OBJECT){ kind, session, pid, 0 };
+    pthread_mutex_lock(&objects_lock);
+    for (size_t i = 0; i < sizeof objects / sizeof objects[0]; i++)
+        if (!objects[i]) { objects[i] = o; pthread_mutex_unlock(&objects_lock); return o; }
+    pthread_mutex_unlock(&objects_lock);
+    free(o);
+    return NULL;
+}
+
+/* The object behind a handle of this library, or NULL; with take, the handle is closed too. */
+static OBJECT *object(HANDLE h, enum kind kind, int take)
+{
+    OBJECT *found = NULL;
+    pthread_mutex_lock(&objects_lock);
+    for (size_t i = 0; i < sizeof objects / sizeof objects[0]; i++)
+        if (h && objects[i] == h && (!kind || objects[i]->kind == kind)) {
+            found = objects[i];
+            if (take) objects[i] = NULL;
+        }
+    pthread_mutex_unlock(&objects_lock);
+    return found;
+}
+
 /* ---- wtsapi32: no user session this process could reach ---- */
 
 /* Only session 0, the services' one, with nobody connected. */
@@ -152,15 +199,51 @@ void WTSFreeMemory(void *memory) { (void)memory; }
 
 /* ---- kernel32 ---- */
 
-/* No session is attached to the console. */
-DWORD WTSGetActiveConsoleSessionId(void) { return 0xFFFFFFFF; }
+/* With a display there is a console session (nobody is logged on to it, see WTSQueryUserToken);
+ * without one, no session is attached to the console. */
+DWORD WTSGetActiveConsoleSessionId(void) { return getenv("DISPLAY") ? CONSOLE_SESSION : 0xFFFFFFFF; }
 
-/* This library never hands out a kernel handle, so every handle it is given is invalid. */
-BOOL CloseHandle(HANDLE h) { (void)h; return fail(ERROR_INVALID_HANDLE); }
+/* Only the handles this library handed out are valid. */
+BOOL CloseHandle(HANDLE h)
+{
+    OBJECT *o = object(h, 0, 1);
+    if (!o) return fail(ERROR_INVALID_HANDLE);
+    free(o);
+    return 1;
+}
 
-DWORD WaitForSingleObject(HANDLE h, DWORD ms) { (void)h; (void)ms; errno = ERROR_INVALID_HANDLE; return 0xFFFFFFFF; /* WAIT_FAILED */ }
+/* Has the process ended? Reaps it the first time. */
+static int exited(OBJECT *p)
+{
+    int status;
+    if (!p->exited) {
+        pid_t r = waitpid(p->pid, &status, WNOHANG);
+        p->exited = r == p->pid || (r < 0 && errno == ECHILD);
+    }
+    return p->exited;
+}
 
-BOOL TerminateProcess(HANDLE h, DWORD code) { (void)h; (void)code; return fail(ERROR_INVALID_HANDLE); }
+/* A process started here: WAIT_OBJECT_0 once it has ended, WAIT_TIMEOUT after ms. */
+DWORD WaitForSingleObject(HANDLE h, DWORD ms)
+{
+    OBJECT *p = object(h, PROCESS, 0);
+    struct timespec step = { 0, 10 * 1000 * 1000 };
+    if (!p) { errno = ERROR_INVALID_HANDLE; return 0xFFFFFFFF; /* WAIT_FAILED */ }
+    for (DWORD waited = 0; !exited(p); waited += 10) {
+        if (ms != 0xFFFFFFFF /* INFINITE */ && waited >= ms) return WAIT_TIMEOUT;
+        nanosleep(&step, NULL);
+    }
+    return 0;
+}
+
+BOOL TerminateProcess(HANDLE h, DWORD code)
+{
+    OBJECT *p = object(h, PROCESS, 0);
+    (void)code;
+    if (!p) return fail(ERROR_INVALID_HANDLE);
+    if (!exited(p)) kill(p->pid, SIGKILL);
+    return 1;
+}
 
 /* There are no drive letters: "\\.\C:" is not found. */
 HANDLE CreateFileW(const WCHAR *name, DWORD access, DWORD share, void *security, DWORD mode, DWORD attributes, HANDLE model)
@@ -215,15 +298,118 @@ BOOL GlobalMemoryStatusEx(MEMORYSTATUSEX *m)
     return 1;
 }
 
-/* ---- advapi32, userenv: no user token to act with ---- */
+/* ---- advapi32, userenv: this process's own token, moved into the console session ---- */
 
+/* This process's token: it runs in session 0, the services' one. */
+BOOL OpenProcessToken(HANDLE process, DWORD access, HANDLE *token)
+{
+    (void)process; (void)access;
+    return (*token = new_object(TOKEN, 0, 0)) ? 1 : fail(ERROR_INVALID_PARAMETER);
+}
+
+BOOL DuplicateTokenEx(HANDLE existing, DWORD access, void *attributes, int level, int type, HANDLE *token)
+{
+    OBJECT *t = object(existing, TOKEN, 0);
+    (void)access; (void)attributes; (void)level; (void)type;
+    *token = NULL;
+    if (!t) return fail(ERROR_INVALID_HANDLE);
+    return (*token = new_object(TOKEN, t->session, 0)) ? 1 : fail(ERROR_INVALID_PARAMETER);
+}
+
+/* Only TokenSessionId (12) is set here. */
+BOOL SetTokenInformation(HANDLE token, int information, void *value, DWORD length)
+{
+    OBJECT *t = object(token, TOKEN, 0);
+    if (!t) return fail(ERROR_INVALID_HANDLE);
+    if (information != 12 || length != sizeof(DWORD)) return fail(ERROR_INVALID_PARAMETER);
+    t->session = *(DWORD *)value;
+    return 1;
+}
+
+/* UTF-16 to a malloc'd UTF-8 string. */
+static char *utf8(const WCHAR *w)
+{
+    size_t n = 0, o = 0;
+    while (w[n]) n++;
+    char *s = malloc(n * 3 + 1);
+    if (!s) return NULL;
+    for (size_t i = 0; i < n; i++) {
+        uint32_t cp = w[i];
+        if (cp >= 0xD800 && cp < 0xDC00 && i + 1 < n) cp = 0x10000 + ((cp - 0xD800) << 10) + (w[++i] - 0xDC00);
+        if (cp < 0x80) s[o++] = (char)cp;
+        else if (cp < 0x800) { s[o++] = 0xC0 | (cp >> 6); s[o++] = 0x80 | (cp & 0x3F); }
+        else if (cp < 0x10000) { s[o++] = 0xE0 | (cp >> 12); s[o++] = 0x80 | ((cp >> 6) & 0x3F); s[o++] = 0x80 | (cp & 0x3F); }
+        else { s[o++] = 0xF0 | (cp >> 18); s[o++] = 0x80 | ((cp >> 12) & 0x3F); s[o++] = 0x80 | ((cp >> 6) & 0x3F); s[o++] = 0x80 | (cp & 0x3F); }
+    }
+    s[o] = 0;
+    return s;
+}
+
+/* A Windows command line split into arguments in place: spaces apart from "quoted" parts,
+ * \" a quote inside one. */
+static int split(char *line, char **argv, int max)
+{
+    int argc = 0;
+    char *in = line, *out = line;
+    while (*in && argc < max) {
+        while (*in == ' ' || *in == '\t') in++;
+        if (!*in) break;
+        argv[argc++] = out;
+        for (int quoted = 0; *in && (quoted || (*in != ' ' && *in != '\t')); in++) {
+            if (*in == '\\' && in[1] == '"') *out++ = *++in;
+            else if (*in == '"') quoted = !quoted;
+            else *out++ = *in;
+        }
+        if (*in) in++;
+        *out++ = 0;
+    }
+    argv[argc] = NULL;
+    return argc;
+}
+
+typedef struct { HANDLE hProcess, hThread; DWORD dwProcessId, dwThreadId; } PROCESS_INFORMATION;
+
+/* Starts the command line for real in the console session, with this process's environment
+ * (an environment block is never made here: CreateEnvironmentBlock fails) and none of its
+ * handles: a .exe through mono, anything else as it is. */
 BOOL CreateProcessAsUserW(HANDLE token, const WCHAR *application, WCHAR *commandLine, void *processAttributes,
     void *threadAttributes, BOOL inheritHandles, DWORD flags, void *environment, const WCHAR *currentDirectory,
-    void *startup, void *info)
+    void *startup, PROCESS_INFORMATION *info)
 {
-    (void)token; (void)application; (void)commandLine; (void)processAttributes; (void)threadAttributes;
-    (void)inheritHandles; (void)flags; (void)environment; (void)currentDirectory; (void)startup; (void)info;
-    return fail(ERROR_INVALID_HANDLE);
+    OBJECT *t = object(token, TOKEN, 0);
+    char *line, *dir, *argv[66];
+    int argc;
+    (void)processAttributes; (void)threadAttributes; (void)inheritHandles; (void)flags; (void)startup;
+    if (!t) return fail(ERROR_INVALID_HANDLE);
+    if (t->session != WTSGetActiveConsoleSessionId()) return fail(ERROR_NO_SUCH_LOGON_SESSION);
+    if (environment || !commandLine) return fail(ERROR_INVALID_PARAMETER);
+    line = utf8(commandLine);
+    dir = currentDirectory ? utf8(currentDirectory) : NULL;
+    argv[0] = "mono";
+    argc = line ? split(line, argv + 1, 64) : 0;
+    if (argc == 0) { free(line); free(dir); return fail(ERROR_INVALID_PARAMETER); }
+    if (application) argv[1] = utf8(application);
+    size_t n = strlen(argv[1]);
+    char **run = n > 4 && strcasecmp(argv[1] + n - 4, ".exe") == 0 ? argv : argv + 1;
+
+    pid_t pid = fork();
+    if (pid == 0) {
+        sigset_t none;
+        sigemptyset(&none);
+        sigprocmask(SIG_SETMASK, &none, NULL);
+        syscall(SYS_close_range, 3, ~0U, 0);
+        if (!dir || chdir(dir) == 0) execvp(run[0], run);
+        _exit(127);
+    }
+    int error = errno;
+    if (application) free(argv[1]);
+    free(line);
+    free(dir);
+    if (pid < 0) return fail(error);
+    info->hProcess = new_object(PROCESS, t->session, pid);
+    info->hThread = new_object(THREAD, t->session, pid);
+    info->dwProcessId = info->dwThreadId = (DWORD)pid;
+    return 1;
 }
 
 BOOL CreateEnvironmentBlock(void **environment, HANDLE token, BOOL inherit)

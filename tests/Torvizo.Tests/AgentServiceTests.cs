@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using Torvizo.Desktop;
 using Torvizo.Shared;
 
@@ -60,87 +61,129 @@ public class AgentServiceTests(StubServer server) : IClassFixture<StubServer>
     private static async Task<T> Within<T>(Task<T> task) =>
         await Task.WhenAny(task, Task.Delay(TimeSpan.FromSeconds(60))) == task ? await task : throw new TimeoutException();
 
-    [Fact]
-    public async Task AgentShowsTheScreenAfterTheRightPasswordOnlyAndGivesTheIdBack()
+    static readonly byte[] Salt = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
+
+    // Il servizio con l'accesso attivo: l'agente lo avvia lui stesso, nella sessione della console.
+    async Task<(Task Running, string Id)> StartServiceAsync(CancellationToken stop)
     {
         UnattendedTests.UseTempFolder();
-        var salt = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
         new UnattendedConfig
         {
-            Enabled = true, Salt = salt, Iterations = AuthKinds.MinIterations,
-            Key = UnattendedCrypto.DeriveKey("Prato-Verde-2024", salt, AuthKinds.MinIterations)
+            Enabled = true, Salt = Salt, Iterations = AuthKinds.MinIterations,
+            Key = UnattendedCrypto.DeriveKey("Prato-Verde-2024", Salt, AuthKinds.MinIterations)
         }.Save();
-        using var stop = new CancellationTokenSource();
-        var running = new AgentService(server.Url).RunAsync(stop.Token);
+        var running = new AgentService(server.Url).RunAsync(stop);
         for (var i = 0; i < 120 && UnattendedConfig.ReadId() is null; i++)
             await Task.Delay(500);
-        var id = UnattendedConfig.ReadId()!;
+        return (running, UnattendedConfig.ReadId()!);
+    }
 
-        UnattendedAgent? agent = null;
-        SynchronizationContext? agentThread = null;
-        var thread = new Thread(() =>
+    // Il tecnico: le sfide e gli esiti, la sessione accettata e il primo fotogramma.
+    sealed class Technician(ServerConnection connection)
+    {
+        public readonly BlockingCollection<(string Session, AuthMessage Message)> Sfide = new();
+        public readonly TaskCompletionSource<string> Accepted = new(), Frame = new();
+        public (string Session, AuthMessage Message) Sfida;
+
+        public async Task ConnectAsync()
         {
-            agent = new UnattendedAgent();
-            agentThread = SynchronizationContext.Current;
-            Application.Run(agent);
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
+            connection.AuthReceived += (s, m) => Sfide.Add((s, m));
+            connection.SessionRejected += (s, _) => Sfide.Add((s, new AuthMessage("rifiutata")));
+            connection.SessionAccepted += s => Accepted.TrySetResult(s);
+            connection.FrameReceived += (s, _, _) => Frame.TrySetResult(s);
+            await connection.ConnectAsync();
+        }
 
-        await using var technician = new ServerConnection(server.Url, Guid.NewGuid().ToString("N"), "TEC-PROVA-1");
-        var sfide = new BlockingCollection<(string Session, AuthMessage Message)>();
-        var accepted = new TaskCompletionSource<string>();
-        var frame = new TaskCompletionSource<string>();
-        technician.AuthReceived += (s, m) => sfide.Add((s, m));
-        technician.SessionRejected += (s, _) => sfide.Add((s, new AuthMessage("rifiutata")));
-        technician.SessionAccepted += s => accepted.TrySetResult(s);
-        technician.FrameReceived += (s, _, _) => frame.TrySetResult(s);
-        await technician.ConnectAsync();
         // Solo i messaggi della richiesta indicata: sotto carico arrivano anche le scadenze delle altre.
-        (string Session, AuthMessage Message) Take(string session)
+        public (string Session, AuthMessage Message) Take(string session)
         {
-            while (sfide.TryTake(out var item, TimeSpan.FromSeconds(60)))
+            while (Sfide.TryTake(out var item, TimeSpan.FromSeconds(60)))
                 if (item.Session == session) return item;
             throw new TimeoutException();
         }
+
         // Finché l'agente non aspetta, il servizio rifiuta: si riprova.
-        (string Session, AuthMessage Message) sfida = ("", new AuthMessage("rifiutata"));
-        for (var i = 0; i < 30 && sfida.Message.Kind != AuthKinds.Challenge; i++)
+        public async Task RequestUntilChallengedAsync(string id)
         {
-            sfida = Take((await technician.RequestConnectionAsync(id)).SessionId!);
-            if (sfida.Message.Kind != AuthKinds.Challenge) await Task.Delay(1000);
+            Sfida = ("", new AuthMessage("rifiutata"));
+            for (var i = 0; i < 60 && Sfida.Message.Kind != AuthKinds.Challenge; i++)
+            {
+                Sfida = Take((await connection.RequestConnectionAsync(id)).SessionId!);
+                if (Sfida.Message.Kind != AuthKinds.Challenge) await Task.Delay(1000);
+            }
+            Assert.Equal(AuthKinds.Challenge, Sfida.Message.Kind);
         }
-        async Task AnswerAsync(string password)
+
+        public async Task AnswerAsync(string password)
         {
-            var key = UnattendedCrypto.DeriveKey(password, salt, sfida.Message.Iterations);
-            var proof = UnattendedCrypto.Proof(key, sfida.Session, Convert.FromBase64String(sfida.Message.Nonce!));
-            await technician.SendAuthAsync(sfida.Session, new AuthMessage(AuthKinds.Response, Proof: Convert.ToBase64String(proof)));
+            var key = UnattendedCrypto.DeriveKey(password, Salt, Sfida.Message.Iterations);
+            var proof = UnattendedCrypto.Proof(key, Sfida.Session, Convert.FromBase64String(Sfida.Message.Nonce!));
+            await connection.SendAuthAsync(Sfida.Session, new AuthMessage(AuthKinds.Response, Proof: Convert.ToBase64String(proof)));
         }
-        // Password sbagliata: l'esito, e nessuna sessione.
-        await AnswerAsync("Prato-Rosso-2024");
-        Assert.Equal(new AuthMessage(AuthKinds.Result), Take(sfida.Session).Message);
-        Assert.False(accepted.Task.IsCompleted);
+    }
 
-        sfida = Take((await technician.RequestConnectionAsync(id)).SessionId!);
-        Assert.Equal(AuthKinds.Challenge, sfida.Message.Kind);
-        await AnswerAsync("Prato-Verde-2024");
-
-        Assert.Equal(sfida.Session, await Within(accepted.Task));
-        Assert.Equal(sfida.Session, await Within(frame.Task));
-        Assert.True((await AgentPipeClient.StatusAsync())!.Assistenza);
-
-        // Il tecnico chiude: il servizio riprende l'ID.
-        await technician.EndSessionAsync(sfida.Session);
+    static async Task<AgentPipeClient.AgentStatus?> WaitForIdBackAsync()
+    {
         AgentPipeClient.AgentStatus? status = null;
         for (var i = 0; i < 120 && status is not { Assistenza: false, Server: true }; i++)
         {
             await Task.Delay(500);
             status = await AgentPipeClient.StatusAsync();
         }
-        Assert.True(status is { Assistenza: false, Server: true });
-        Assert.Contains(id, await technician.GetOnlineDevicesAsync([id]));
+        return status;
+    }
 
-        (agentThread ?? new SynchronizationContext()).Post(_ => agent!.ExitThread(), null);
+    [Fact]
+    public async Task AgentShowsTheScreenAfterTheRightPasswordOnlyAndGivesTheIdBack()
+    {
+        using var stop = new CancellationTokenSource();
+        var (running, id) = await StartServiceAsync(stop.Token);
+        await using var connection = new ServerConnection(server.Url, Guid.NewGuid().ToString("N"), "TEC-PROVA-1");
+        var technician = new Technician(connection);
+        await technician.ConnectAsync();
+
+        // Password sbagliata: l'esito, e nessuna sessione.
+        await technician.RequestUntilChallengedAsync(id);
+        await technician.AnswerAsync("Prato-Rosso-2024");
+        Assert.Equal(new AuthMessage(AuthKinds.Result), technician.Take(technician.Sfida.Session).Message);
+        Assert.False(technician.Accepted.Task.IsCompleted);
+
+        await technician.RequestUntilChallengedAsync(id);
+        await technician.AnswerAsync("Prato-Verde-2024");
+        Assert.Equal(technician.Sfida.Session, await Within(technician.Accepted.Task));
+        Assert.Equal(technician.Sfida.Session, await Within(technician.Frame.Task));
+        Assert.True((await AgentPipeClient.StatusAsync())!.Assistenza);
+
+        // Il tecnico chiude: il servizio riprende l'ID.
+        await connection.EndSessionAsync(technician.Sfida.Session);
+        Assert.True(await WaitForIdBackAsync() is { Assistenza: false, Server: true });
+        Assert.Contains(id, await connection.GetOnlineDevicesAsync([id]));
+        stop.Cancel();
+        await running;
+    }
+
+    [Fact]
+    public async Task AfterItsAgentIsKilledTheServiceTakesTheIdBackAndStartsANewAgent()
+    {
+        using var stop = new CancellationTokenSource();
+        var (running, id) = await StartServiceAsync(stop.Token);
+        await using var connection = new ServerConnection(server.Url, Guid.NewGuid().ToString("N"), "TEC-PROVA-1");
+        var technician = new Technician(connection);
+        await technician.ConnectAsync();
+        await technician.RequestUntilChallengedAsync(id);
+        await technician.AnswerAsync("Prato-Verde-2024");
+        await Within(technician.Frame.Task);
+
+        // L'agente muore durante la sessione (è figlio di questo processo, come del servizio).
+        Process.Start("pkill", $"-KILL -P {Process.GetCurrentProcess().Id} -f -- --agente")!.WaitForExit();
+        Assert.True(await WaitForIdBackAsync() is { Assistenza: false, Server: true });
+
+        await using var secondConnection = new ServerConnection(server.Url, Guid.NewGuid().ToString("N"), "TEC-PROVA-1");
+        var second = new Technician(secondConnection);
+        await second.ConnectAsync();
+        await second.RequestUntilChallengedAsync(id);
+        await second.AnswerAsync("Prato-Verde-2024");
+        Assert.Equal(second.Sfida.Session, await Within(second.Frame.Task));
         stop.Cancel();
         await running;
     }

@@ -18,6 +18,9 @@ public class UnattendedTests
         var name = "torvizo-" + Guid.NewGuid().ToString("N");
         UnattendedConfig.BaseFolder = Path.Combine(Path.GetTempPath(), name);
         AgentPipeClient.PipeName = name;
+        // Anche per l'agente che il servizio avvia.
+        Environment.SetEnvironmentVariable("TORVIZO_CARTELLA", UnattendedConfig.BaseFolder);
+        Environment.SetEnvironmentVariable("TORVIZO_CANALE", name);
         // Un tentativo di installare il driver dei sensori appena fatto: il servizio non lo scarica.
         UnattendedConfig.SecureFolder();
         Directory.CreateDirectory(Path.Combine(UnattendedConfig.Folder, "salute"));
@@ -44,7 +47,7 @@ public class UnattendedTests
     {
         UseTempFolder();
         using var stop = new CancellationTokenSource();
-        var serving = AgentPipeClient.ServeAsync(request => request.GetProperty("comando").GetString() == "stato"
+        var serving = AgentPipeClient.ServeAsync((request, _) => request.GetProperty("comando").GetString() == "stato"
             ? Task.FromResult(new AgentPipeClient.AgentStatus(true, Id: "123456789", Server: true))
             : throw new InvalidOperationException("comando sconosciuto"), stop.Token);
 
