@@ -1,7 +1,12 @@
+using System.Diagnostics;
+using System.Diagnostics.Eventing.Reader;
+using System.Globalization;
+using System.Management;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.ServiceProcess;
 using System.Text.Json;
+using Microsoft.Win32;
 using Torvizo.Shared;
 
 namespace Torvizo.Desktop;
@@ -184,7 +189,7 @@ internal sealed class AgentService : ServiceBase
         }
     }
 
-    private HealthReport BuildReport(List<HardwareSensors.Snapshot> samples)
+    internal HealthReport BuildReport(List<HardwareSensors.Snapshot> samples)
     {
         var disks = _sensors.Read(storage: true);
         var cpu = samples.Where(s => s.CpuTemp is not null).ToList();
@@ -198,9 +203,125 @@ internal sealed class AgentService : ServiceBase
         var pc = new PcInventory(Environment.MachineName, "", "", "", "", "", HardwareSensors.TotalMemoryGb(),
             Environment.OSVersion.VersionString, Environment.OSVersion.Version.ToString(), Environment.OSVersion.Version.Build, "",
             null, null, DateTimeOffset.Now - TimeSpan.FromMilliseconds(Environment.TickCount64));
+        // Ogni parte dalla sua fonte di Windows; dove la fonte manca il valore resta sconosciuto (null).
+        var programs = Read(() => new Inventario(() => false, _ => { }).Programmi()
+            .Select(p => new InstalledProgram(p.Item2, p.Item3 == "" ? null : p.Item3, p.Item4 == "" ? null : p.Item4)).ToList());
         return new HealthReport(1, DateTimeOffset.UtcNow, "servizio " + typeof(AgentService).Assembly.GetName().Version, pc, temps,
             disks.Storage.Select(d => new DiskHealth(d.Name, "", "", null, d.LifePct, d.TempC, 0)).ToList(), volumes,
-            null, null, null, null, null, null);
+            Read(Battery), Read(Events) ?? new EventSummary(0, 0, 0, 0, []), Security(), Backup(), Updates(),
+            programs is { Count: > 0 } ? programs : null);
+    }
+
+    /// <summary>Una lettura la cui fonte può mancare (altro sistema, niente permessi): il suo errore dà null.</summary>
+    private static T Read<T>(Func<T> read)
+    {
+        try { return read(); }
+        catch { return default!; }
+    }
+
+    /// <summary>Il primo oggetto WMI che risponde alla domanda, o null.</summary>
+    private static ManagementBaseObject? Wmi(string scope, string query)
+    {
+        using var searcher = new ManagementObjectSearcher(scope, query);
+        return searcher.Get().Cast<ManagementBaseObject>().FirstOrDefault();
+    }
+
+    private static object? RegistryValue(string path, string name)
+    {
+        using var key = Registry.LocalMachine.OpenSubKey(path);
+        return key?.GetValue(name);
+    }
+
+    /// <summary>Dal registro di sistema degli ultimi 7 giorni: schermate blu, spegnimenti improvvisi, errori dei dischi.</summary>
+    private static EventSummary Events()
+    {
+        var since = DateTime.Now.AddDays(-7);
+        var (blue, off, diskErrors, diskWarnings) = (0, 0, 0, 0);
+        var recent = new List<EventItem>();
+        using var log = new EventLog("System");
+        for (var i = log.Entries.Count - 1; i >= 0; i--)
+        {
+            var e = log.Entries[i];
+            if (e.TimeGenerated < since)
+                break;
+            var id = (int)(e.InstanceId & 0xFFFF);
+            if (e.Source == "BugCheck" && id == 1001) blue++;
+            else if (e.Source == "Microsoft-Windows-Kernel-Power" && id == 41 || e.Source == "EventLog" && id == 6008) off++;
+            else if (e.Source == "disk" && e.EntryType == EventLogEntryType.Error) diskErrors++;
+            else if (e.Source == "disk" && e.EntryType == EventLogEntryType.Warning) diskWarnings++;
+            else continue;
+            if (recent.Count < 20)
+                recent.Add(new EventItem(e.TimeGenerated, e.Source, id, e.Message.Split('\n')[0].Trim()));
+        }
+        return new EventSummary(blue, off, diskErrors, diskWarnings, recent);
+    }
+
+    /// <summary>L'antivirus dal Centro sicurezza, il firewall dal registro, BitLocker del disco C:.</summary>
+    private static SecurityHealth Security()
+    {
+        var av = Read(() => Wmi(@"root\SecurityCenter2", "SELECT displayName, productState FROM AntiVirusProduct"));
+        // Nello stato del prodotto il bit 0x1000 è la protezione accesa.
+        bool? on = av?["productState"] is uint state ? (state & 0x1000) != 0 : null;
+        const string Firewall = @"SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\";
+        var profiles = Read(() => new[] { "DomainProfile", "StandardProfile", "PublicProfile" }
+            .Select(p => RegistryValue(Firewall + p, "EnableFirewall")).OfType<int>().ToList()) ?? [];
+        var bitLocker = Read(() => Wmi(@"root\CIMV2\Security\MicrosoftVolumeEncryption",
+            "SELECT ProtectionStatus FROM Win32_EncryptableVolume WHERE DriveLetter='C:'")?["ProtectionStatus"]) is uint protection
+            ? protection == 1 : (bool?)null;
+        return new SecurityHealth(av?["displayName"] as string, on, null, null, null, 0,
+            profiles.Count > 0 ? profiles.All(v => v == 1) : null, bitLocker);
+    }
+
+    /// <summary>Il backup di Windows dal suo registro eventi: 4 è un backup riuscito, un errore uno fallito.</summary>
+    private static BackupHealth Backup()
+    {
+        var backup = Read(() =>
+        {
+            using var reader = new EventLogReader(new EventLogQuery("Microsoft-Windows-Backup", PathType.LogName) { ReverseDirection = true });
+            BackupHealth? found = null;
+            // Dal più recente fino al primo riuscito: un errore prima di lui è un backup fallito dopo l'ultimo riuscito.
+            for (var e = reader.ReadEvent(); e is not null; e = reader.ReadEvent())
+                using (e)
+                {
+                    found ??= new BackupHealth("Backup di Windows", null, false, null!);
+                    if (e.Id == 4)
+                        return found with { LastOk = e.TimeCreated };
+                    if (e.Level == (byte)StandardEventLevel.Error)
+                        found = found with { LastFailed = true };
+                }
+            return found;
+        });
+        return backup ?? new BackupHealth(null!, null, false, null!);
+    }
+
+    /// <summary>L'ultimo aggiornamento installato e il riavvio in sospeso; quanti ne aspettano resta non noto.</summary>
+    private static UpdateHealth Updates()
+    {
+        var last = Read(() =>
+        {
+            using var searcher = new ManagementObjectSearcher("SELECT InstalledOn FROM Win32_QuickFixEngineering");
+            return searcher.Get().Cast<ManagementBaseObject>()
+                .Select(q => DateTime.TryParse(q["InstalledOn"] as string, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : (DateTime?)null)
+                .Max() is { } at ? new DateTimeOffset(at) : (DateTimeOffset?)null;
+        });
+        var reboot = Read(() =>
+        {
+            using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired");
+            return key is not null;
+        });
+        return new UpdateHealth(last, null, reboot, DateTimeOffset.UtcNow);
+    }
+
+    /// <summary>La batteria, se c'è: la carica, e la capacità di oggi rispetto a quella di progetto (WMI).</summary>
+    private static BatteryHealth? Battery()
+    {
+        var power = SystemInformation.PowerStatus;
+        if (power.BatteryChargeStatus.HasFlag(BatteryChargeStatus.NoSystemBattery))
+            return null;
+        var capacity = Read(() => Wmi(@"root\WMI", "SELECT FullChargedCapacity FROM BatteryFullChargedCapacity")?["FullChargedCapacity"] is uint full
+            && Wmi(@"root\WMI", "SELECT DesignedCapacity FROM BatteryStaticData")?["DesignedCapacity"] is uint design && design > 0
+            ? (int)Math.Round(100.0 * full / design) : (int?)null);
+        return new BatteryHealth(capacity, (int)Math.Round(power.BatteryLifePercent * 100));
     }
 
     /// <summary>I dati dal vivo ogni 2 secondi finché dura la richiesta del tecnico (30 secondi, rinnovabili).</summary>

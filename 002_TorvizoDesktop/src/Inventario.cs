@@ -115,7 +115,7 @@ internal class Inventario
     }
 
     /// <summary>I programmi delle chiavi Uninstall (categoria, nome, versione, editore), senza componenti di sistema né aggiornamenti.</summary>
-    private List<Tuple<string, string, string, string>> Programmi()
+    internal List<Tuple<string, string, string, string>> Programmi()
     {
         var trovati = new Dictionary<string, Tuple<string, string, string, string>>(StringComparer.OrdinalIgnoreCase);
         const string percorso = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";

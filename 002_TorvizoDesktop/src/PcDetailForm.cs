@@ -331,7 +331,7 @@ sealed class PcDetailForm : Form
         catch (Exception ex) { _liveState.Text = "Dati non letti: " + ex.Message; }
     }
 
-    void ShowReport(HealthReport r)
+    internal void ShowReport(HealthReport r)
     {
         _lastReport = r;
         _events.BeginUpdate(); _events.Items.Clear();

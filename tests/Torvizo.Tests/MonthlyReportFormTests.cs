@@ -22,14 +22,14 @@ public class MonthlyReportFormTests(StubServer server) : IClassFixture<StubServe
         Assert.Same(connect, await Task.WhenAny(connect, Task.Delay(TimeSpan.FromSeconds(60))));
         var api = new HealthApi(technician.GetTechnicianHealthTicketAsync);
         var now = DateTimeOffset.UtcNow;
+        // Il rapporto come lo fa il servizio (qui quasi tutte le fonti di Windows mancano).
+        using var service = new AgentService();
+        var built = service.BuildReport([]);
         foreach (var (id, customer) in new[] { ("111111111", "Rossi srl"), ("222222222", "Bianchi spa") })
         {
             await api.SaveSettingsAsync(id, new HealthSettings(customer));
-            await api.SendReportAsync(id, new HealthReport(1, now, "1.0",
-                new PcInventory("PC-" + id, "mario", "Dell", "OptiPlex", "X1", "Intel i5", 16, "Windows 11", "23H2", 22631, "Pro", true, null, null),
-                new HealthTemps(true, 60, 70, 95, null, 20, 40), [], [], null,
-                new EventSummary(0, 0, 0, 0, []), new SecurityHealth("Defender", true, true, now, now, 0, true, false),
-                new BackupHealth("Cronologia file", now, false, ""), new UpdateHealth(now, 0, false, now), null), false, CancellationToken.None);
+            await api.SendReportAsync(id, built with { Pc = built.Pc! with { Computer = "PC-" + id }, Temps = built.Temps! with { CpuMax = 95 } },
+                false, CancellationToken.None);
             var command = new RemoteCommand(Guid.NewGuid().ToString("N"), id, "pulizia", new(), now, now.AddDays(7));
             await api.QueueCommandAsync(command, CommandKinds.Describe(command));
             await api.SendResultAsync(id, new CommandResult(command.Id, "riuscito", now, now, 0, ""), CancellationToken.None);
