@@ -197,8 +197,9 @@ internal sealed class AgentService : ServiceBase
             samples.Select(value).Where(v => v is not null).DefaultIfEmpty(null).Average() is { } a ? MathF.Round(a, 1) : null;
         var temps = new HealthTemps(disks.Temps.Count > 0, disks.CpuTemp, Avg(s => s.CpuTemp), cpu.Max(s => s.CpuTemp),
             samples.Max(s => s.GpuTemp), Avg(s => s.CpuLoad), Avg(s => s.RamPct));
+        // La lettera senza i due punti ("C"): chi legge il rapporto li aggiunge.
         var volumes = DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Fixed && d.IsReady)
-            .Select(d => new VolumeHealth(d.Name.TrimEnd('\\'), d.VolumeLabel, Math.Round(d.TotalSize / 1e9, 1), Math.Round(d.AvailableFreeSpace / 1e9, 1)))
+            .Select(d => new VolumeHealth(d.Name.TrimEnd('\\').TrimEnd(':'), d.VolumeLabel, Math.Round(d.TotalSize / 1e9, 1), Math.Round(d.AvailableFreeSpace / 1e9, 1)))
             .ToList();
         var pc = new PcInventory(Environment.MachineName, "", "", "", "", "", HardwareSensors.TotalMemoryGb(),
             Environment.OSVersion.VersionString, Environment.OSVersion.Version.ToString(), Environment.OSVersion.Version.Build, "",
