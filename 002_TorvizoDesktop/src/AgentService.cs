@@ -84,7 +84,11 @@ internal sealed class AgentService : ServiceBase
 
         _ = _server.ConnectAsync();
         var pipe = AgentPipeClient.ServeAsync(AnswerAsync, stop);
-        _ = PawnIoSetup.EnsureInstalledAsync(stop);
+        // Con il driver dei sensori appena installato i sensori si riaprono, e lo trovano.
+        _ = PawnIoSetup.EnsureInstalledAsync(stop).ContinueWith(t =>
+        {
+            if (t.Status == TaskStatus.RanToCompletion && t.Result) _sensors.Reopen();
+        }, TaskScheduler.Default);
         try
         {
             // Un campione ogni 10 secondi, il rapporto ogni 15 minuti (il primo dopo il primo minuto),
