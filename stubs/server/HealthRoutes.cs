@@ -30,7 +30,8 @@ public sealed class HealthStore(string folder)
     public static List<HealthProblem> ProblemsOf(Pc pc)
     {
         List<HealthProblem> list = [];
-        if (pc.LastAt is { } last && DateTimeOffset.UtcNow - last > TimeSpan.FromDays(pc.Settings?.GiorniSpento ?? 7))
+        // GiorniSpento 0: mai.
+        if (pc.LastAt is { } last && (pc.Settings?.GiorniSpento ?? 7) is > 0 and var days && DateTimeOffset.UtcNow - last > TimeSpan.FromDays(days))
             list.Add(new("spento", "giallo", $"Nessun rapporto da {(int)(DateTimeOffset.UtcNow - last).TotalDays} giorni."));
         var r = pc.Latest;
         if (r?.Temps?.CpuMax is float cpu && cpu >= HealthLimits.CpuYellow)
@@ -57,7 +58,9 @@ public sealed class HealthStore(string folder)
     {
         pc.Points.Add(new HealthPoint(report.At, report.Temps?.CpuMax, report.Temps?.CpuAvg, report.Temps?.GpuMax,
             report.Temps?.CpuLoadAvg, report.Temps?.RamPctAvg,
-            (report.Volumes ?? []).GroupBy(v => v.Letter).ToDictionary(g => g.Key, g => g.First().FreeGb),
+            // Lo storico del disco è in percentuale di spazio libero, come il grafico della scheda del PC.
+            (report.Volumes ?? []).Where(v => v.TotalGb > 0).GroupBy(v => v.Letter)
+                .ToDictionary(g => g.Key, g => Math.Round(100 * g.First().FreeGb / g.First().TotalGb, 1)),
             report.Temps?.CpuMaxAt, report.Temps?.GpuMaxAt));
         if (pc.LastAt is { } last && report.At < last) return; // un rapporto della coda, più vecchio
         pc.Latest = report;
