@@ -67,7 +67,8 @@ internal sealed class MonthlyReportForm : SimpleDialog
             {
                 File.WriteAllText(save.FileName, await BuildAsync(month.Year, month.Month, customer), new UTF8Encoding(true));
                 _status.Text = "Salvato: " + Path.GetFileName(save.FileName);
-                Process.Start(new ProcessStartInfo(save.FileName) { UseShellExecute = true });
+                try { Process.Start(new ProcessStartInfo(save.FileName) { UseShellExecute = true }); }
+                catch (Exception ex) { _status.Text = $"Salvato in {save.FileName}, non aperto: {ex.Message}"; }
             }
             catch (Exception ex)
             {
