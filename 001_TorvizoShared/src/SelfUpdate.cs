@@ -31,6 +31,8 @@ namespace Torvizo.Shared
         /// verification under the other.
         /// </summary>
         public const string ServerTag = "torvizo-helper-server-v1";
+        /// <summary>Etichetta del manifesto di Torvizo Helper, sui PC dei clienti.</summary>
+        public const string HelperTag = "torvizo-helper-v1";
         /// <summary>
         /// 400 MiB, i.e. 419,430,400 bytes, the largest Size a manifest may declare.
         /// </summary>

@@ -79,7 +79,7 @@ internal sealed class AgentService : ServiceBase
         _server.LiveRequested += () => _ = SendLiveAsync(stop);
         _server.HealthConfigChanged += () => _ = SendReportAsync(stop);
         _server.CommandsPending += () => _ = RunCommandsAsync(stop);
-        _server.UpdateNow += () => LocalSessionLog.Write("Aggiornamento richiesto dal server: si aggiorna con l'installatore");
+        _server.UpdateNow += () => _ = _commands?.UpdateNowAsync(stop);
         LocalSessionLog.Write("Servizio avviato");
 
         _ = _server.ConnectAsync();
@@ -130,7 +130,7 @@ internal sealed class AgentService : ServiceBase
         if (_commands is null || _server.MyId != _commandsId)
         {
             _commandsId = _config.Id;
-            _commands = new AgentCommands(_config.Id!, _api, r => _api.SendResultAsync(_config.Id!, r, stop));
+            _commands = new AgentCommands(_config.Id!, _api, r => _api.SendResultAsync(_config.Id!, r, stop), exit: () => Task.Run(Stop));
         }
         if (_supportRequest is { } request)
         {

@@ -56,6 +56,14 @@ public class AgentCommandsTests
     }
 
     [Fact]
+    public async Task HelperUpdateChecksTheUpdateSiteAndReportsItsError()
+    {
+        await Runner(TestPublicKey).RunAsync(Signed(CommandKinds.UpdateHelper, []), CancellationToken.None);
+        Assert.Equal([AgentCommands.Running, AgentCommands.Failed], _results.Select(r => r.Stato));
+        Assert.StartsWith("Controllo degli aggiornamenti non riuscito: ", _results[1].Output);
+    }
+
+    [Fact]
     public async Task PowerShellScriptThatChangesThePcIsRefused()
     {
         await Runner(TestPublicKey).RunAsync(Signed(CommandKinds.PowerShell, new() { ["script"] = "Stop-Service -Name Spooler" }), CancellationToken.None);
