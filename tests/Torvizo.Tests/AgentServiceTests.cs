@@ -79,8 +79,9 @@ public class AgentServiceTests(StubServer server) : IClassFixture<StubServer>
     }
 
     // Il tecnico: le sfide e gli esiti, la sessione accettata e il primo fotogramma.
-    sealed class Technician(ServerConnection connection)
+    sealed class Technician(string url) : IAsyncDisposable
     {
+        readonly ServerConnection connection = new(url, Guid.NewGuid().ToString("N"), "TEC-PROVA-1");
         public readonly BlockingCollection<(string Session, AuthMessage Message)> Sfide = new();
         public readonly TaskCompletionSource<string> Accepted = new(), Frame = new();
         public (string Session, AuthMessage Message) Sfida;
@@ -120,6 +121,18 @@ public class AgentServiceTests(StubServer server) : IClassFixture<StubServer>
             var proof = UnattendedCrypto.Proof(key, Sfida.Session, Convert.FromBase64String(Sfida.Message.Nonce!));
             await connection.SendAuthAsync(Sfida.Session, new AuthMessage(AuthKinds.Response, Proof: Convert.ToBase64String(proof)));
         }
+
+        // Con la password giusta: la sessione del primo fotogramma.
+        public async Task<string> OpenSessionAsync(string id)
+        {
+            await RequestUntilChallengedAsync(id);
+            await AnswerAsync("Prato-Verde-2024");
+            return await Within(Frame.Task);
+        }
+
+        public Task EndSessionAsync() => connection.EndSessionAsync(Sfida.Session);
+        public Task<List<string>> OnlineAsync(string id) => connection.GetOnlineDevicesAsync([id]);
+        public ValueTask DisposeAsync() => connection.DisposeAsync();
     }
 
     static async Task<AgentPipeClient.AgentStatus?> WaitForIdBackAsync()
@@ -138,8 +151,7 @@ public class AgentServiceTests(StubServer server) : IClassFixture<StubServer>
     {
         using var stop = new CancellationTokenSource();
         var (running, id) = await StartServiceAsync(stop.Token);
-        await using var connection = new ServerConnection(server.Url, Guid.NewGuid().ToString("N"), "TEC-PROVA-1");
-        var technician = new Technician(connection);
+        await using var technician = new Technician(server.Url);
         await technician.ConnectAsync();
 
         // Password sbagliata: l'esito, e nessuna sessione.
@@ -148,16 +160,13 @@ public class AgentServiceTests(StubServer server) : IClassFixture<StubServer>
         Assert.Equal(new AuthMessage(AuthKinds.Result), technician.Take(technician.Sfida.Session).Message);
         Assert.False(technician.Accepted.Task.IsCompleted);
 
-        await technician.RequestUntilChallengedAsync(id);
-        await technician.AnswerAsync("Prato-Verde-2024");
-        Assert.Equal(technician.Sfida.Session, await Within(technician.Accepted.Task));
-        Assert.Equal(technician.Sfida.Session, await Within(technician.Frame.Task));
+        Assert.Equal(await technician.OpenSessionAsync(id), await Within(technician.Accepted.Task));
         Assert.True((await AgentPipeClient.StatusAsync())!.Assistenza);
 
         // Il tecnico chiude: il servizio riprende l'ID.
-        await connection.EndSessionAsync(technician.Sfida.Session);
+        await technician.EndSessionAsync();
         Assert.True(await WaitForIdBackAsync() is { Assistenza: false, Server: true });
-        Assert.Contains(id, await connection.GetOnlineDevicesAsync([id]));
+        Assert.Contains(id, await technician.OnlineAsync(id));
         stop.Cancel();
         await running;
     }
@@ -167,23 +176,18 @@ public class AgentServiceTests(StubServer server) : IClassFixture<StubServer>
     {
         using var stop = new CancellationTokenSource();
         var (running, id) = await StartServiceAsync(stop.Token);
-        await using var connection = new ServerConnection(server.Url, Guid.NewGuid().ToString("N"), "TEC-PROVA-1");
-        var technician = new Technician(connection);
+        await using var technician = new Technician(server.Url);
         await technician.ConnectAsync();
-        await technician.RequestUntilChallengedAsync(id);
-        await technician.AnswerAsync("Prato-Verde-2024");
-        await Within(technician.Frame.Task);
+        await technician.OpenSessionAsync(id);
 
         // L'agente muore durante la sessione (è figlio di questo processo, come del servizio).
         Process.Start("pkill", $"-KILL -P {Process.GetCurrentProcess().Id} -f -- --agente")!.WaitForExit();
         Assert.True(await WaitForIdBackAsync() is { Assistenza: false, Server: true });
 
-        await using var secondConnection = new ServerConnection(server.Url, Guid.NewGuid().ToString("N"), "TEC-PROVA-1");
-        var second = new Technician(secondConnection);
+        await using var second = new Technician(server.Url);
         await second.ConnectAsync();
-        await second.RequestUntilChallengedAsync(id);
-        await second.AnswerAsync("Prato-Verde-2024");
-        Assert.Equal(second.Sfida.Session, await Within(second.Frame.Task));
+        var session = await second.OpenSessionAsync(id);
+        Assert.Equal(second.Sfida.Session, session);
         stop.Cancel();
         await running;
     }
