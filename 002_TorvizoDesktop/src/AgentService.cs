@@ -83,7 +83,8 @@ internal sealed class AgentService : ServiceBase
         _server.LiveRequested += () => _ = SendLiveAsync(stop);
         _server.HealthConfigChanged += () => _ = SendReportAsync(stop);
         _server.CommandsPending += () => _ = RunCommandsAsync(stop);
-        _server.UpdateNow += () => _ = _commands?.UpdateNowAsync(stop);
+        // Mai durante un'assistenza.
+        _server.UpdateNow += () => { if (_sessionTechnician is null) _ = _commands?.UpdateNowAsync(stop); };
         LocalSessionLog.Write("Servizio avviato");
 
         _ = _server.ConnectAsync();
