@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using Torvizo.Shared;
 
 namespace Torvizo.Desktop;
@@ -38,13 +37,15 @@ public sealed class ClipboardSync : IDisposable
     {
         if (string.IsNullOrEmpty(text) || text.Length > ControlKinds.MaxClipboardLength) return;
         _last = text;
-        try { Clipboard.SetText(text); } catch (ExternalException) { /* appunti occupati da un altro programma */ }
+        try { Clipboard.SetText(text); } catch (Exception) { /* appunti occupati da un altro programma */ }
     }
 
     private static string? Read()
     {
         try { return Clipboard.ContainsText() ? Clipboard.GetText() : null; }
-        catch (ExternalException) { return null; }
+        // Windows: ExternalException se un altro programma tiene gli appunti; Mono: anche
+        // SerializationException o ExecutionEngineException con il testo di un altro programma X.
+        catch (Exception) { return null; }
     }
 
     public void Dispose() => _timer.Dispose();

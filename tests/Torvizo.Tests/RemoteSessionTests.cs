@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using Torvizo.Desktop;
 using Torvizo.Shared;
 
@@ -35,12 +36,19 @@ public class RemoteSessionTests(StubServer server) : IClassFixture<StubServer>
     [Fact]
     public void ClipboardCrossesWithoutComingBack()
     {
+        // Another X program holds text on the clipboard that Mono's Clipboard throws on reading.
+        using var other = Process.Start(new ProcessStartInfo("python3", "-c \"import tkinter as t; r = t.Tk(); r.withdraw(); " +
+            "r.clipboard_clear(); r.clipboard_append('perché'); r.update(); print(1, flush=True); r.after(60000, r.destroy); r.mainloop()\"")
+            { UseShellExecute = false, RedirectStandardOutput = true })!;
+        Assert.Equal("1", other.StandardOutput.ReadLine());
         using var s = new Session(server.Url);
 
         Assert.True(s.Host.SendControlAsync(new ControlMessage(ControlKinds.Clipboard, "dal cliente")).Wait(Patience));
         var deadline = DateTime.UtcNow + Patience;
-        while ((string)s.Viewer.Invoke(() => Clipboard.GetText()) != "dal cliente")
+        while (true)
         {
+            try { if ((string)s.Viewer.Invoke(() => Clipboard.GetText()) == "dal cliente") break; }
+            catch { /* the other program's text, until the viewer puts its own */ }
             Assert.True(DateTime.UtcNow < deadline, "Gli appunti del tecnico non hanno ricevuto il testo.");
             Thread.Sleep(100);
         }
@@ -53,6 +61,7 @@ public class RemoteSessionTests(StubServer server) : IClassFixture<StubServer>
         do Assert.True(s.HostControls.TryTake(out message, Patience));
         while (message.Kind != ControlKinds.Clipboard);
         Assert.Equal("dal tecnico", message.Text);
+        other.Kill();
     }
 
     sealed class Session : IDisposable
