@@ -55,6 +55,8 @@ public sealed partial class MainForm : Form
     private bool HasSupportRequest => _supportRequest is not null || _settings.PendingSupportId is not null;
     private bool _autoSupportPending;
     private bool _askingSupport;
+    // --chiudi-a-fine-sessione, all'avvio o inoltrato da un secondo avvio: l'app si chiude a fine sessione.
+    private bool _closeWhenDone;
     private readonly SupportApi _supportApi;
     private SupportApi.Status? _appointment;
     private AppointmentsForm? _appointmentsForm;
@@ -77,6 +79,7 @@ public sealed partial class MainForm : Form
         // Consumed once: the Shown handler and OnRegisteredAsync both check it and clear it before
         // asking. Whichever runs first makes the request.
         _autoSupportPending = options.RequestSupport;
+        _closeWhenDone = options.CloseWhenDone;
 
         Text = AppEdition.Name;
         Icon = AppIcon.Value;
@@ -569,6 +572,7 @@ public sealed partial class MainForm : Form
     public async Task HandleForwardedOptionsAsync(StartupOptions options)
     {
         BringToFront();
+        _closeWhenDone |= options.CloseWhenDone;
         if (options.RequestSupport && _hostSession is null && !HasSupportRequest
             && (!_agentMode || _agent is not { Assistenza: true }))
         {
@@ -841,6 +845,7 @@ public sealed partial class MainForm : Form
         {
             try { await _server.EndSessionAsync(host.SessionId); } catch { }
         }
+        if (_closeWhenDone) Close();
     }
 
     // ---- Accesso non presidiato (host) ----------------------------------------------------

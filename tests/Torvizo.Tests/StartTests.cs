@@ -106,6 +106,64 @@ public class StartTests
         }
     }
 
+    [Fact]
+    public void MainFormClosesWhenTheSessionEndsWithChiudiAFineSessione()
+    {
+        var domain = AppDomain.CreateDomain("MainForm", null, AppDomain.CurrentDomain.SetupInformation);
+        try
+        {
+            domain.DoCallBack(EndSession);
+            Assert.Equal(true, domain.GetData("closed"));
+        }
+        finally { AppDomain.Unload(domain); }
+    }
+
+    static void EndSession()
+    {
+        UnattendedTests.UseTempFolder();
+        var url = $"http://127.0.0.1:{FreePort()}";
+        LocalServer.EnsureRunning(url);
+        var settings = AppSettings.Load("prova" + Guid.NewGuid().ToString("N").Substring(0, 20));
+        settings.ServerUrl = url;
+        // Il codice tecnico di stubs/server/settings.json.
+        var technician = new ServerConnection(url, Guid.NewGuid().ToString("N"), "TEC-PROVA-1");
+        try
+        {
+            using var form = new MainForm(settings, StartupOptions.Parse(["--chiudi-a-fine-sessione"]));
+            var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            var until = DateTime.UtcNow.AddSeconds(60);
+            string? sessionId = null;
+            bool asked = false, ending = false;
+            timer.Tick += async (_, _) =>
+            {
+                if (DateTime.UtcNow > until) { timer.Stop(); form.Close(); return; }
+                if (!asked && settings.LastKnownId is { } id)
+                {
+                    asked = true;
+                    await technician.ConnectAsync();
+                    sessionId = (await technician.RequestConnectionAsync(id)).SessionId;
+                }
+                // The customer accepts; once the banner shows, the technician ends the session.
+                foreach (var consent in Application.OpenForms.OfType<ConsentForm>().ToList()) { consent.DialogResult = DialogResult.Yes; consent.Close(); }
+                if (!ending && sessionId is not null && Application.OpenForms.OfType<SessionBanner>().Any())
+                {
+                    ending = true;
+                    await technician.EndSessionAsync(sessionId);
+                }
+            };
+            timer.Start();
+            Application.Run(form);
+            timer.Stop();
+            AppDomain.CurrentDomain.SetData("closed", ending && DateTime.UtcNow <= until);
+        }
+        finally
+        {
+            technician.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(10));
+            LocalServer.StopIfStartedByUs();
+            File.Delete(settings.FilePath);
+        }
+    }
+
     static IEnumerable<string> Labels(Control parent) =>
         parent.Controls.Cast<Control>().SelectMany(c => Labels(c).Prepend(c is Label ? c.Text : ""));
 }
