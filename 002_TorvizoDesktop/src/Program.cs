@@ -24,12 +24,14 @@ internal static class Program
             // A non-numeric id skips the wait, but the two arguments are still dropped.
             if (int.TryParse(args[1], out var waitForProcess))
             {
+                // At most 20 seconds; after that startup continues even if the old process is
+                // still running. Under Mono WaitForExit and HasExited do not see the end of a
+                // process this one did not start: it is over when GetProcessById no longer finds it.
+                var until = DateTime.UtcNow.AddSeconds(20);
                 try
                 {
-                    using var old = Process.GetProcessById(waitForProcess);
-                    // At most 20 seconds; after that startup continues even if the old process is
-                    // still running.
-                    old.WaitForExit(20000);
+                    while (DateTime.UtcNow < until)
+                        using (Process.GetProcessById(waitForProcess)) Thread.Sleep(200);
                 }
                 catch { /* già chiuso, o mai partito: avanti così */ }
             }

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using Torvizo.Desktop;
 
 namespace Torvizo.Tests;
@@ -104,6 +105,28 @@ public class StartTests
             LocalServer.StopIfStartedByUs();
             File.Delete(settings.FilePath);
         }
+    }
+
+    [Fact]
+    public void AfterAnUpdateWaitsForTheOldProcess()
+    {
+        // A process this one did not start: the shell's child, left running when the shell ends.
+        using var shell = Process.Start(new ProcessStartInfo("sh", "-c \"sleep 3 >/dev/null & echo $!\"") { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var domain = AppDomain.CreateDomain("Main", null, AppDomain.CurrentDomain.SetupInformation);
+        domain.SetData("pid", shell.StandardOutput.ReadLine());
+        var watch = Stopwatch.StartNew();
+        try
+        {
+            // --agente without unattended access ends at once, after the wait.
+            domain.DoCallBack(() =>
+            {
+                UnattendedTests.UseTempFolder();
+                typeof(MainForm).Assembly.GetType("Torvizo.Desktop.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!
+                    .Invoke(null, [new[] { "--dopo-aggiornamento", (string)AppDomain.CurrentDomain.GetData("pid"), "--agente" }]);
+            });
+        }
+        finally { AppDomain.Unload(domain); }
+        Assert.InRange(watch.Elapsed.TotalSeconds, 2.5, 20);
     }
 
     [Fact]
