@@ -33,6 +33,14 @@ public abstract class SimpleDialog : Form
         Controls.Add(Body);
     }
 
+    protected override void OnLoad(EventArgs e)
+    {
+        base.OnLoad(e);
+        // Under Mono a label that wraps gives the height of one line as its preferred size, so
+        // the body (and the form with it) comes out shorter than its controls: it grows to them.
+        Body.MinimumSize = new Size(0, Body.Controls.Cast<Control>().Max(c => c.Bottom + c.Margin.Bottom) + Body.Padding.Bottom);
+    }
+
     protected Label AddText(string text, bool bold = false, Color? color = null)
     {
         // Width is capped at 400 with height 0, so long text wraps onto as many lines as it needs
