@@ -42,7 +42,7 @@ internal sealed class AnalysisRequestForm : Form
 
         _otherFolders = new TextBox
         {
-            Multiline = true, Height = 90, Width = 420, ScrollBars = ScrollBars.Vertical,
+            Multiline = true, AcceptsReturn = true, Height = 90, Width = 420, ScrollBars = ScrollBars.Vertical,
         };
 
         _network = new CheckBox { Text = "Analizza la rete (dispositivi, stampanti, NAS, Wi-Fi)", AutoSize = true, Checked = true };
