@@ -22,4 +22,5 @@ if [ ! -f "$exe" ] || [ -n "$(find 001_TorvizoShared 002_TorvizoDesktop stubs -n
   mkdir -p 002_TorvizoDesktop/obj
   ( flock 9; dotnet build 002_TorvizoDesktop/Torvizo.Desktop.csproj "${props[@]}" -c Debug -nologo -v q -clp:ErrorsOnly ) 9>002_TorvizoDesktop/obj/start.lock
 fi
+export PATH="$PWD/stubs/explorer:$PATH" # the stand-in for Windows Explorer
 LD_LIBRARY_PATH="$PWD/stubs/winapi${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" exec mono --config stubs/winapi/mono.config "$exe" "$@"
