@@ -77,6 +77,7 @@ internal sealed class AnalysisRequestForm : Form
         body.Controls.Add(buttons);
 
         Controls.Add(body);
+        Load += (_, _) => SimpleDialog.FitBody(body);
         AcceptButton = go;
         CancelButton = cancel;
 

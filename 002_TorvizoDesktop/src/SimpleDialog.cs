@@ -36,10 +36,15 @@ public abstract class SimpleDialog : Form
     protected override void OnLoad(EventArgs e)
     {
         base.OnLoad(e);
-        // Under Mono a label that wraps gives the height of one line as its preferred size, so
-        // the body (and the form with it) comes out shorter than its controls: it grows to them.
-        Body.MinimumSize = new Size(0, Body.Controls.Cast<Control>().Max(c => c.Bottom + c.Margin.Bottom) + Body.Padding.Bottom);
+        FitBody(Body);
     }
+
+    /// <summary>
+    /// Under Mono a label that wraps gives the height of one line as its preferred size, so an
+    /// AutoSize body (and the form with it) comes out shorter than its controls: it grows to them.
+    /// </summary>
+    internal static void FitBody(Panel body) =>
+        body.MinimumSize = new Size(0, body.Controls.Cast<Control>().Max(c => c.Bottom + c.Margin.Bottom) + body.Padding.Bottom);
 
     protected Label AddText(string text, bool bold = false, Color? color = null)
     {
