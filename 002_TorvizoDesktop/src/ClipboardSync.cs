@@ -37,7 +37,7 @@ public sealed class ClipboardSync : IDisposable
     {
         if (string.IsNullOrEmpty(text) || text.Length > ControlKinds.MaxClipboardLength) return;
         _last = text;
-        try { Clipboard.SetText(text); } catch (Exception) { /* appunti occupati da un altro programma */ }
+        try { Clipboard.SetDataObject(text, true); } catch (Exception) { /* appunti occupati da un altro programma */ }
     }
 
     private static string? Read()

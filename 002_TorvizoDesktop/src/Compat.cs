@@ -44,6 +44,7 @@ internal static class Compat
                     label.Font = box.Font;
                     box.Controls.Add(label);
                     Placeholders.Add(box, label);
+                    Refresh();
                 }
                 label.Text = value;
             }

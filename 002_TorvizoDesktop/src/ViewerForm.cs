@@ -25,7 +25,8 @@ public sealed class ViewerForm : Form
     private readonly ToolStripDropDownButton _quality = new("Qualità") { Enabled = false };
     private readonly ToolStripButton _sendFile = new("Invia un file...") { Enabled = false };
     private readonly ToolStripButton _remoteFiles = new("File del PC remoto...") { Enabled = false };
-    private readonly ToolStripLabel _transfer = new() { Alignment = ToolStripItemAlignment.Right };
+    // Never: under Mono a label wider than the room left went into the overflow chevron, out of sight.
+    private readonly ToolStripLabel _transfer = new() { Alignment = ToolStripItemAlignment.Right, Overflow = ToolStripItemOverflow.Never };
     private ClipboardSync? _clipboard;
     private RemoteFilesForm? _remoteFilesForm;
     // The remote screen as the frames have drawn it so far; null until the first keyframe.

@@ -113,8 +113,8 @@ DWORD SendInput(DWORD count, void *inputs, int size)
 
 /* ---- shell32 ---- */
 
-/* The user's Desktop, Documents and Downloads under $HOME; like Windows without
- * KF_FLAG_CREATE, a folder that does not exist is an error. Mono ignores PreserveSig = false
+/* The user's Desktop, Documents and Downloads under $HOME. A Windows profile always has
+ * them, and $HOME stands for that profile: a missing one is made. Mono ignores PreserveSig = false
  * on a DllImport: it passes no out parameter and takes the returned pointer as the string
  * (and frees it), so this returns the path, or NULL (a null string) where Windows fails. */
 WCHAR *SHGetKnownFolderPath(const GUID *id, DWORD flags, HANDLE token)
@@ -131,7 +131,7 @@ WCHAR *SHGetKnownFolderPath(const GUID *id, DWORD flags, HANDLE token)
     for (size_t i = 0; i < sizeof known / sizeof known[0]; i++) {
         if (memcmp(id, &known[i].id, sizeof(GUID)) != 0) continue;
         if (!home || snprintf(full, sizeof full, "%s/%s", home, known[i].folder) >= (int)sizeof full
-            || stat(full, &st) != 0 || !S_ISDIR(st.st_mode))
+            || (mkdir(full, 0755) != 0 && errno != EEXIST) || stat(full, &st) != 0 || !S_ISDIR(st.st_mode))
             return NULL;
         return utf16(full);
     }

@@ -36,10 +36,13 @@ public class RemoteSessionTests(StubServer server) : IClassFixture<StubServer>
     [Fact]
     public void ClipboardCrossesWithoutComingBack()
     {
-        // Another X program holds text on the clipboard that Mono's Clipboard throws on reading.
-        using var other = Process.Start(new ProcessStartInfo("python3", "-c \"import tkinter as t; r = t.Tk(); r.withdraw(); " +
-            "r.clipboard_clear(); r.clipboard_append('perché'); r.update(); print(1, flush=True); r.after(60000, r.destroy); r.mainloop()\"")
-            { UseShellExecute = false, RedirectStandardOutput = true })!;
+        // Another X program holds text on the clipboard that Mono's Clipboard throws on reading;
+        // later it copies each line it is given, as a user copies in another program.
+        using var other = Process.Start(new ProcessStartInfo("python3", "-c \"import tkinter as t, sys, select; r = t.Tk(); r.withdraw()\n" +
+            "def put(s): r.clipboard_clear(); r.clipboard_append(s); r.update(); print(1, flush=True)\n" +
+            "def poll(): select.select([sys.stdin], [], [], 0)[0] and put(sys.stdin.readline().strip()); r.after(100, poll)\n" +
+            "put('perché'); poll(); r.after(60000, r.destroy); r.mainloop()\"")
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true })!;
         Assert.Equal("1", other.StandardOutput.ReadLine());
         using var s = new Session(server.Url);
 
@@ -54,9 +57,12 @@ public class RemoteSessionTests(StubServer server) : IClassFixture<StubServer>
         }
 
         // A few ticks of the clipboard timer (500 ms): an echo would leave now. Then the
-        // technician copies something, which must be the first clipboard text the host gets.
+        // technician copies something in another program, which must be the first clipboard
+        // text the host gets.
         Thread.Sleep(1500);
-        s.Viewer.Invoke(() => Clipboard.SetText("dal tecnico"));
+        other.StandardInput.WriteLine("dal tecnico");
+        other.StandardInput.Flush();
+        Assert.Equal("1", other.StandardOutput.ReadLine());
         ControlMessage message;
         do Assert.True(s.HostControls.TryTake(out message, Patience));
         while (message.Kind != ControlKinds.Clipboard);
