@@ -36,7 +36,7 @@ internal static class Program
                 catch { /* già chiuso, o mai partito: avanti così */ }
             }
             // The remaining arguments go through the checks below, so this option can precede
-            // --servizio or --agente.
+            // --servizio, --agente or --installa-servizio.
             args = args.Skip(2).ToArray();
         }
 
