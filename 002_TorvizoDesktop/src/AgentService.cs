@@ -216,14 +216,26 @@ internal sealed class AgentService : ServiceBase
         var volumes = DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Fixed && d.IsReady)
             .Select(d => new VolumeHealth(d.Name.TrimEnd('\\').TrimEnd(':'), d.VolumeLabel, Math.Round(d.TotalSize / 1e9, 1), Math.Round(d.AvailableFreeSpace / 1e9, 1)))
             .ToList();
-        var pc = new PcInventory(Environment.MachineName, "", "", "", "", "", HardwareSensors.TotalMemoryGb(),
-            Environment.OSVersion.VersionString, Environment.OSVersion.Version.ToString(), Environment.OSVersion.Version.Build, "",
-            null, null, DateTimeOffset.Now - TimeSpan.FromMilliseconds(Environment.TickCount64));
-        // Ogni parte dalla sua fonte di Windows; dove la fonte manca il valore resta sconosciuto (null).
+        // Ogni parte dalla sua fonte di Windows; dove la fonte manca il valore resta sconosciuto ("" o null).
+        const string Version = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", Bios = @"HARDWARE\DESCRIPTION\System\BIOS";
+        string RegistryText(string path, string name) => Read(() => RegistryValue(path, name) as string)?.Trim() ?? "";
+        var pc = new PcInventory(Environment.MachineName,
+            Read(() => Wmi(@"root\CIMV2", "SELECT UserName FROM Win32_ComputerSystem")?["UserName"] as string) ?? "",
+            RegistryText(Bios, "SystemManufacturer"), RegistryText(Bios, "SystemProductName"),
+            Read(() => Wmi(@"root\CIMV2", "SELECT SerialNumber FROM Win32_BIOS")?["SerialNumber"] as string)?.Trim() ?? "",
+            RegistryText(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0", "ProcessorNameString"), HardwareSensors.TotalMemoryGb(),
+            Analisi.NomeWindows(), RegistryText(Version, "DisplayVersion"),
+            int.TryParse(RegistryText(Version, "CurrentBuildNumber"), out var build) ? build : 0, RegistryText(Version, "EditionID"),
+            // La licenza di Windows (il suo ApplicationID): 1 è attivata.
+            Read(() => Wmi(@"root\CIMV2", "SELECT LicenseStatus FROM SoftwareLicensingProduct WHERE PartialProductKey IS NOT NULL"
+                + " AND ApplicationID='55c92734-d682-4d71-983e-d6ec3f16059f'")?["LicenseStatus"]) is uint license ? license == 1 : null,
+            // InstallDate: secondi dal 1970.
+            Read(() => RegistryValue(Version, "InstallDate")) is int installed ? DateTimeOffset.FromUnixTimeSeconds((uint)installed) : null,
+            DateTimeOffset.Now - TimeSpan.FromMilliseconds(Environment.TickCount64));
         var programs = Read(() => new Inventario(() => false, _ => { }).Programmi()
             .Select(p => new InstalledProgram(p.Item2, p.Item3 == "" ? null : p.Item3, p.Item4 == "" ? null : p.Item4)).ToList());
         return new HealthReport(1, DateTimeOffset.UtcNow, "servizio " + typeof(AgentService).Assembly.GetName().Version, pc, temps,
-            disks.Storage.Select(d => new DiskHealth(d.Name, "", "", null, d.LifePct, d.TempC, 0)).ToList(), volumes,
+            Disks(disks.Storage), volumes,
             Read(Battery), Read(Events) ?? new EventSummary(0, 0, 0, 0, []), Security(), Backup(), Updates(),
             programs is { Count: > 0 } ? programs : null);
     }
@@ -235,11 +247,40 @@ internal sealed class AgentService : ServiceBase
         catch { return default!; }
     }
 
-    /// <summary>Il primo oggetto WMI che risponde alla domanda, o null.</summary>
-    private static ManagementBaseObject? Wmi(string scope, string query)
+    /// <summary>Gli oggetti WMI che rispondono alla domanda.</summary>
+    private static List<ManagementBaseObject> WmiAll(string scope, string query)
     {
         using var searcher = new ManagementObjectSearcher(scope, query);
-        return searcher.Get().Cast<ManagementBaseObject>().FirstOrDefault();
+        return searcher.Get().Cast<ManagementBaseObject>().ToList();
+    }
+
+    /// <summary>Il primo oggetto WMI che risponde alla domanda, o null.</summary>
+    private static ManagementBaseObject? Wmi(string scope, string query) => WmiAll(scope, query).FirstOrDefault();
+
+    /// <summary>
+    /// Un elemento per disco dai dati di archiviazione di Windows (MSFT_PhysicalDisk) e dal pronostico di guasto del
+    /// disco, con vita e temperatura dai sensori che lo chiamano con lo stesso nome; senza quei dati, i dischi dei sensori.
+    /// </summary>
+    private static List<DiskHealth> Disks(List<HardwareSensors.StorageInfo> sensors)
+    {
+        // Il pronostico è per istanza del driver, che si chiama come il PNPDeviceID del disco seguito da "_0".
+        var failing = Read(() => WmiAll(@"root\WMI", "SELECT InstanceName, PredictFailure FROM MSStorageDriver_FailurePredictStatus")
+            .ToDictionary(f => ((string)f["InstanceName"]).ToUpperInvariant(), f => (bool)f["PredictFailure"])) ?? [];
+        var instances = Read(() => WmiAll(@"root\CIMV2", "SELECT Index, PNPDeviceID FROM Win32_DiskDrive")
+            .ToDictionary(d => d["Index"].ToString(), d => ((string)d["PNPDeviceID"]).ToUpperInvariant() + "_0")) ?? [];
+        var disks = Read(() => WmiAll(@"root\Microsoft\Windows\Storage",
+            "SELECT DeviceId, FriendlyName, MediaType, BusType, HealthStatus, Size FROM MSFT_PhysicalDisk").Select(p =>
+        {
+            int Number(string name) => p[name] is ushort n ? n : -1;
+            var name = (p["FriendlyName"] as string ?? "").Trim();
+            var sensor = sensors.FirstOrDefault(s => string.Equals(s.Name.Trim(), name, StringComparison.OrdinalIgnoreCase));
+            // BusType 17 è NVMe; MediaType 3 un disco meccanico, 4 un SSD; HealthStatus 0 sano, 1 avviso, 2 guasto.
+            var media = Number("BusType") == 17 ? "NVMe" : Number("MediaType") switch { 3 => "HDD", 4 => "SSD", _ => "" };
+            var health = Number("HealthStatus") switch { 0 => "ok", 1 => "attenzione", 2 => "guasto", _ => "" };
+            bool? predict = instances.TryGetValue(p["DeviceId"] as string ?? "", out var instance) && failing.TryGetValue(instance, out var fails) ? fails : null;
+            return new DiskHealth(name, media, health, predict, sensor?.LifePct, sensor?.TempC, p["Size"] is ulong size ? Math.Round(size / 1e9, 1) : 0);
+        }).ToList());
+        return disks is { Count: > 0 } ? disks : sensors.Select(d => new DiskHealth(d.Name, "", "", null, d.LifePct, d.TempC, 0)).ToList();
     }
 
     private static object? RegistryValue(string path, string name)
@@ -272,7 +313,7 @@ internal sealed class AgentService : ServiceBase
         return new EventSummary(blue, off, diskErrors, diskWarnings, recent);
     }
 
-    /// <summary>L'antivirus dal Centro sicurezza, il firewall dal registro, BitLocker del disco C:.</summary>
+    /// <summary>L'antivirus dal Centro sicurezza e da Windows Defender, il firewall dal registro, BitLocker del disco C:.</summary>
     private static SecurityHealth Security()
     {
         var av = Read(() => Wmi(@"root\SecurityCenter2", "SELECT displayName, productState FROM AntiVirusProduct"));
@@ -284,7 +325,19 @@ internal sealed class AgentService : ServiceBase
         var bitLocker = Read(() => Wmi(@"root\CIMV2\Security\MicrosoftVolumeEncryption",
             "SELECT ProtectionStatus FROM Win32_EncryptableVolume WHERE DriveLetter='C:'")?["ProtectionStatus"]) is uint protection
             ? protection == 1 : (bool?)null;
-        return new SecurityHealth(av?["displayName"] as string, on, null, null, null, 0,
+        // Windows Defender, se c'è: la protezione in tempo reale, le firme, la fine dell'ultima scansione veloce o completa.
+        const string Defender = @"root\Microsoft\Windows\Defender";
+        var defender = Read(() => Wmi(Defender,
+            "SELECT RealTimeProtectionEnabled, AntivirusSignatureLastUpdated, QuickScanEndTime, FullScanEndTime FROM MSFT_MpComputerStatus"));
+        DateTimeOffset? When(string name) => Read(() => defender?[name] is string at ? new DateTimeOffset(ManagementDateTimeConverter.ToDateTime(at)) : (DateTimeOffset?)null);
+        // Le minacce degli ultimi 30 giorni non risolte: ThreatStatusID 1 è rilevata, da 100 in su un'azione non riuscita.
+        var since = DateTime.Now.AddDays(-30);
+        var threats = Read(() => WmiAll(Defender, "SELECT ThreatID, ThreatStatusID, InitialDetectionTime FROM MSFT_MpThreatDetection")
+            .Where(t => Convert.ToInt32(t["ThreatStatusID"] ?? 0) is 1 or >= 100
+                && t["InitialDetectionTime"] is string at && ManagementDateTimeConverter.ToDateTime(at) >= since)
+            .Select(t => Convert.ToString(t["ThreatID"], CultureInfo.InvariantCulture)).Distinct().Count());
+        return new SecurityHealth(av?["displayName"] as string, on, defender?["RealTimeProtectionEnabled"] as bool?,
+            When("AntivirusSignatureLastUpdated"), new[] { When("QuickScanEndTime"), When("FullScanEndTime") }.Max(), threats,
             profiles.Count > 0 ? profiles.All(v => v == 1) : null, bitLocker);
     }
 
@@ -315,8 +368,7 @@ internal sealed class AgentService : ServiceBase
     {
         var last = Read(() =>
         {
-            using var searcher = new ManagementObjectSearcher("SELECT InstalledOn FROM Win32_QuickFixEngineering");
-            return searcher.Get().Cast<ManagementBaseObject>()
+            return WmiAll(@"root\CIMV2", "SELECT InstalledOn FROM Win32_QuickFixEngineering")
                 .Select(q => DateTime.TryParse(q["InstalledOn"] as string, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : (DateTime?)null)
                 .Max() is { } at ? new DateTimeOffset(at) : (DateTimeOffset?)null;
         });
