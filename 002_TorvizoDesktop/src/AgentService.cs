@@ -218,7 +218,7 @@ internal sealed class AgentService : ServiceBase
             .ToList();
         // Ogni parte dalla sua fonte di Windows; dove la fonte manca il valore resta sconosciuto ("" o null).
         const string Version = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", Bios = @"HARDWARE\DESCRIPTION\System\BIOS";
-        string RegistryText(string path, string name) => Read(() => RegistryValue(path, name) as string)?.Trim() ?? "";
+        string RegistryText(string path, string name) => Inventario.Leggi(path, name).Trim();
         var pc = new PcInventory(Environment.MachineName,
             Read(() => Wmi(@"root\CIMV2", "SELECT UserName FROM Win32_ComputerSystem")?["UserName"] as string) ?? "",
             RegistryText(Bios, "SystemManufacturer"), RegistryText(Bios, "SystemProductName"),
@@ -366,12 +366,9 @@ internal sealed class AgentService : ServiceBase
     /// <summary>L'ultimo aggiornamento installato e il riavvio in sospeso; quanti ne aspettano resta non noto.</summary>
     private static UpdateHealth Updates()
     {
-        var last = Read(() =>
-        {
-            return WmiAll(@"root\CIMV2", "SELECT InstalledOn FROM Win32_QuickFixEngineering")
-                .Select(q => DateTime.TryParse(q["InstalledOn"] as string, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : (DateTime?)null)
-                .Max() is { } at ? new DateTimeOffset(at) : (DateTimeOffset?)null;
-        });
+        var last = Read(() => WmiAll(@"root\CIMV2", "SELECT InstalledOn FROM Win32_QuickFixEngineering")
+            .Select(q => DateTime.TryParse(q["InstalledOn"] as string, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : (DateTime?)null)
+            .Max() is { } at ? new DateTimeOffset(at) : (DateTimeOffset?)null);
         var reboot = Read(() =>
         {
             using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired");

@@ -148,7 +148,7 @@ internal class Inventario
         return categorie.FirstOrDefault(c => c.Item2.Any(n.Contains))?.Item1 ?? "Altri programmi";
     }
 
-    private static string Leggi(string chiave, string valore)
+    internal static string Leggi(string chiave, string valore)
     {
         try
         {
