@@ -271,7 +271,7 @@ solo dati tecnici (dischi, temperature, aggiornamenti, antivirus, backup): nessu
             if (h is not null)
             {
                 sb.Append($@"<div class=""blocco""><h3>Situazione al {Enc(Day(h.At))}</h3><table>");
-                foreach (var (name, val, level) in CurrentState(h, pc.Status))
+                foreach (var (name, val, level) in CurrentState(h, pc.Status, tz))
                     sb.Append($@"<tr><td class=""v""><span class=""pallino p-{level}""></span>{Enc(name)}</td><td>{val}</td></tr>");
                 sb.Append("</table></div>");
             }
@@ -423,7 +423,7 @@ solo dati tecnici (dischi, temperature, aggiornamenti, antivirus, backup): nessu
     }
 
     /// <summary>Situazione attuale del PC: una riga per area (nome, valore HTML, livello).</summary>
-    private static IEnumerable<(string Name, string Value, string Level)> CurrentState(HealthReport r, HealthStatus status)
+    private static IEnumerable<(string Name, string Value, string Level)> CurrentState(HealthReport r, HealthStatus status, TimeZoneInfo tz)
     {
         var dischi = r.Disks.Select(d =>
         {
@@ -451,13 +451,13 @@ solo dati tecnici (dischi, temperature, aggiornamenti, antivirus, backup): nessu
         var antivirus = s.Antivirus is not null
             ? Html(s.Antivirus) + ": "
                 + (s.AvEnabled == false || s.RealTime == false ? "non attivo" : "attivo")
-                + (s.SignatureAt is { } firme ? ", aggiornato il " + D(firme) : "")
+                + (s.SignatureAt is { } firme ? ", aggiornato il " + D(firme, tz) : "")
                 + (s.ActiveThreats > 0 ? $", {s.ActiveThreats} minacce da risolvere" : ", nessuna minaccia")
             : "nessun antivirus trovato";
         yield return ("Antivirus", antivirus, GroupStatus(["antivirus", "minacce", "firewall"], status));
 
         var aggiornamenti = r.Updates.LastInstalled is { } ultimo
-            ? "ultimo aggiornamento installato il " + D(ultimo)
+            ? "ultimo aggiornamento installato il " + D(ultimo, tz)
             : "data dell'ultimo aggiornamento non disponibile";
         if (r.Updates.RebootPending)
             aggiornamenti += ", serve un riavvio per completarlo";
@@ -474,7 +474,7 @@ solo dati tecnici (dischi, temperature, aggiornamenti, antivirus, backup): nessu
         var b = r.Backup;
         var backup = b.Source is not null
             ? (b.LastOk is { } ok
-                ? Html(b.Source) + ": ultimo backup riuscito il " + D(ok)
+                ? Html(b.Source) + ": ultimo backup riuscito il " + D(ok, tz)
                 : Html(b.Source) + ": nessun backup riuscito")
             : "nessun backup trovato";
         yield return ("Backup", backup, GroupStatus(["backup"], status));
@@ -487,7 +487,7 @@ solo dati tecnici (dischi, temperature, aggiornamenti, antivirus, backup): nessu
     /// <summary>HTML-encode che tratta null come stringa vuota.</summary>
     internal static string Enc(string? s) => WebUtility.HtmlEncode(s ?? "");
     internal static string Html(string? s) => WebUtility.HtmlEncode(s ?? "");
-    internal static string D(DateTimeOffset? t) => t?.ToLocalTime().ToString("dd/MM/yyyy", It) ?? "—";
+    internal static string D(DateTimeOffset? t, TimeZoneInfo tz) => t is { } v ? TimeZoneInfo.ConvertTime(v, tz).ToString("dd/MM/yyyy", It) : "—";
     /// <summary>
     /// SVG needs a '.' decimal separator whatever the culture. At most one decimal is kept: 21.27
     /// becomes "21.3" and 79.0 becomes "79".

@@ -58,6 +58,13 @@ public static class ReadOnlyCommands
         "-contains", "-notcontains", "-in", "-notin", "-ceq", "-cne", "-clike", "-cmatch", "-Value"
     };
 
+    /// <summary>Parameters that take no value: the word after them is positional.</summary>
+    private static readonly HashSet<string> Switches = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "-Oldest", "-Unique", "-Descending", "-AutoSize", "-Wrap", "-Sum", "-Average", "-Maximum", "-Minimum",
+        "-NoElement", "-Detailed", "-All", "-PresentOnly", "-IncludeUserName", "-Physical"
+    };
+
     /// <summary>
     /// Arguments reach these checks quote-trimmed and lower-cased, so the literals here are
     /// lowercase. Checks built on All also accept no arguments at all.
@@ -141,11 +148,11 @@ public static class ReadOnlyCommands
             foreach (string raw in args)
             {
                 // Every dash word counts as a parameter, which is why comparison operators sit in
-                // Parameters. A switch simply stays pending until the next parameter replaces it.
+                // Parameters. A switch leaves nothing pending, so the word after it is positional.
                 if (raw.StartsWith('-'))
                 {
                     if (!Parameters.Contains(raw)) return false;
-                    pending = raw;
+                    pending = Switches.Contains(raw) ? null : raw;
                     continue;
                 }
                 string value = raw.Trim('"', '\'');

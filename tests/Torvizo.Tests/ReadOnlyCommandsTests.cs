@@ -13,6 +13,7 @@ public class ReadOnlyCommandsTests
     [InlineData("Get-Service |", false)]
     [InlineData("ipconfig /release", false)]
     [InlineData("Get-WinEvent -LogName Security", false)]
+    [InlineData("Get-WinEvent -Oldest Security", false)]
     [InlineData("Get-Service -Name C:\\x", false)]
     [InlineData("Get-Process -First 501", false)]
     [InlineData("Get-CimInstance Win32_BIOS", true)]
