@@ -157,11 +157,12 @@ public sealed class AppointmentsForm : Form
         try
         {
             var result = await _api.ScheduleAsync(r.Id, form.When, form.Note);
-            // A missing result or a missing flag is read as "no email sent".
+            await LoadAsync();
+            // A missing result or a missing flag is read as "no email sent". The message is set
+            // after the reload, because LoadAsync overwrites the status line.
             _status.Text = result?.EmailCliente == true
                 ? "Appuntamento fissato: il cliente ha ricevuto l'email di conferma."
                 : "Appuntamento fissato (il cliente non ha lasciato l'email: avvisalo tu).";
-            await LoadAsync();
         }
         catch (SupportApiException ex)
         {

@@ -322,7 +322,10 @@ public sealed class FileTransfer : IDisposable
                 // its plain length plus 16. The receiver checks exactly this layout.
                 aes.Encrypt(Nonce(part), chunk.AsSpan(0, used), sealedPart.AsSpan(0, used), sealedPart.AsSpan(used, 16));
                 long sequence = part++;
-                await slots.WaitAsync(failed.Token);
+                // A failed upload cancels this wait: its error, not a user's cancel, ends the send.
+                try { await slots.WaitAsync(failed.Token); }
+                catch (OperationCanceledException) when (uploadError is not null && !token.IsCancellationRequested)
+                { throw new IOException(uploadError); }
                 var upToken = failed.Token;
                 pending.Add(Task.Run(() => UploadOne(sequence, sealedPart, upToken)));
                 // Parts the receiver has acknowledged need no cleanup any more: removing them from a fresh

@@ -116,8 +116,10 @@ public static class FramePacket
                 var rect = new Rectangle(reader.ReadInt32(), reader.ReadInt32(),
                     reader.ReadInt32(), reader.ReadInt32());
                 // A positive size plus Contains keeps every part inside the frame, which also
-                // rejects negative X or Y.
-                if (rect.Width <= 0 || rect.Height <= 0 || !frame.Contains(rect))
+                // rejects negative X or Y. Contains adds X and Width, which overflows for an X or Y
+                // near int.MaxValue, so the far edges are also checked by subtraction.
+                if (rect.Width <= 0 || rect.Height <= 0 || !frame.Contains(rect)
+                    || rect.X > width - rect.Width || rect.Y > height - rect.Height)
                     throw new InvalidDataException("Zona fuori dallo schermo.");
                 // Overlapping parts may cover the screen at most twice. For a 1920x1080 frame that
                 // is 4,147,200 pixels in total. Long arithmetic keeps the sum from overflowing.

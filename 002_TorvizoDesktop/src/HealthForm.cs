@@ -99,6 +99,7 @@ internal sealed class HealthForm : Form
     private readonly Func<string, Task> _connect;
     private readonly HealthApi _api;
     private bool _loading;
+    private Font? _bold;
 
     private readonly ListView _list = HealthUi.Details(
         ("Stato", 130), ("Cliente", 170), ("Computer", 120), ("ID", 95), ("Online", 60), ("Ultimo rapporto", 115), ("Problemi", 380));
@@ -164,7 +165,7 @@ internal sealed class HealthForm : Form
         // The timer starts only after the first load, so the list is filled before periodic
         // refreshes begin.
         Shown += async (_, _) => { await LoadAsync(); _timer.Start(); };
-        FormClosed += (_, _) => _timer.Dispose();
+        FormClosed += (_, _) => { _timer.Dispose(); _bold?.Dispose(); };
 
         Button Btn(string text, Func<Task> action)
         {
@@ -293,7 +294,7 @@ internal sealed class HealthForm : Form
                     Selected = s.DeviceId == wantedid,
                 };
                 item.SubItems[0].ForeColor = HealthUi.LevelColor(level);
-                item.SubItems[0].Font = new Font(_list.Font, FontStyle.Bold);
+                item.SubItems[0].Font = _bold ??= new Font(_list.Font, FontStyle.Bold);
                 if (!s.Impostazioni.Attivo)
                 {
                     foreach (ListViewItem.ListViewSubItem sub in item.SubItems)

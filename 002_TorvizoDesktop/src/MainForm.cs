@@ -1289,6 +1289,7 @@ public sealed partial class MainForm : Form
             LocalSessionLog.Write("Sessione terminata: app chiusa");
         }
         _hostClipboard?.Dispose();
+        _hostFiles?.Dispose();
         _banner?.CloseBanner();
         _pollTimer.Dispose();
         _updater?.Dispose();

@@ -35,15 +35,11 @@ public sealed class UserContext
     {
         return new UserContext(() =>
         {
-            uint sessionId;
-            using (var process = System.Diagnostics.Process.GetCurrentProcess())
-            {
-                sessionId = (uint)process.SessionId;
-            }
+            // The session of the logged-on user, not this process's: a service runs in session 0.
+            uint sessionId = AnalysisRunner.ActiveUserSession();
 
-            // This fails when no user is logged on in this process's session, for example at the
-            // sign-in screen. Every call that needs the token then throws
-            // InvalidOperationException.
+            // This fails when no user is logged on, for example at the sign-in screen. Every call
+            // that needs the token then throws InvalidOperationException.
             if (!WTSQueryUserToken(sessionId, out var token))
                 throw new InvalidOperationException(
                     $"Nessun utente collegato a Windows: i file non sono disponibili (es. PC alla schermata di accesso).");

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Torvizo.Desktop;
 using Torvizo.Shared;
 
@@ -17,13 +19,14 @@ public class FileTransferTests : IDisposable
     readonly FileTransfer _host, _tech;
     readonly List<ControlMessage> _fromTech = new();
     Func<ControlMessage, ControlMessage> _toTech = m => m;
+    Func<string, Task<FileTicket?>> _ticket = _ => Task.FromResult<FileTicket?>(null);
 
     public FileTransferTests()
     {
         Directory.CreateDirectory(Path.Combine(_root, "home", "Downloads"));
         Environment.SetEnvironmentVariable("HOME", Path.Combine(_root, "home"));
-        _host = new FileTransfer(m => { _tech!.Handle(_toTech(m)); return Task.CompletedTask; }, isHost: true);
-        _tech = new FileTransfer(m => { lock (_fromTech) _fromTech.Add(m); _host.Handle(m); return Task.CompletedTask; }, isHost: false);
+        _host = new FileTransfer(m => { _tech!.Handle(_toTech(m)); return Task.CompletedTask; }, isHost: true, ticket: id => _ticket(id));
+        _tech = new FileTransfer(m => { lock (_fromTech) _fromTech.Add(m); _host.Handle(m); return Task.CompletedTask; }, isHost: false, ticket: id => _ticket(id));
     }
 
     public void Dispose()
@@ -109,5 +112,40 @@ public class FileTransferTests : IDisposable
         Assert.Null(error);
         Assert.Equal(Path.Combine(ReceiveFolder, "note (2).txt"), file);
         Assert.Equal("già qui", File.ReadAllText(Path.Combine(ReceiveFolder, "note.txt")));
+    }
+
+    [Fact]
+    public async Task FailedCloudUploadIsReportedToBothSides()
+    {
+        // The bucket answers, but refuses every part after a second, while all three upload slots are busy.
+        var port = new TcpListener(IPAddress.Loopback, 0);
+        port.Start();
+        var url = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}";
+        port.Stop();
+        using var bucket = new HttpListener();
+        bucket.Prefixes.Add(url + "/");
+        bucket.Start();
+        _ = Task.Run(async () =>
+        {
+            while (bucket.IsListening)
+            {
+                var c = await bucket.GetContextAsync();
+                _ = Task.Run(async () =>
+                {
+                    c.Request.InputStream.CopyTo(Stream.Null);
+                    if (c.Request.HttpMethod == "PUT") { await Task.Delay(1000); c.Response.StatusCode = 403; }
+                    c.Response.Close();
+                });
+            }
+        });
+        _ticket = _ => Task.FromResult<FileTicket?>(new FileTicket(url, "prova", 0, "firma"));
+        _tech.PeerSupportsR2 = true;
+        var sent = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _tech.Finished += (_, _, _, error, receiving) => { if (!receiving) sent.TrySetResult(error); };
+        var received = Received(_host);
+        await _tech.SendFileAsync(HostFile("video.mp4", 3 * 8 * 1024 * 1024 + 1)); // four parts
+        Assert.Equal("Caricamento su R2 non riuscito (errore 403).", await Within(sent.Task));
+        Assert.Equal("Trasferimento annullato dall'altro computer.", (await Within(received)).Error);
+        Assert.Empty(Directory.GetFileSystemEntries(ReceiveFolder));
     }
 }

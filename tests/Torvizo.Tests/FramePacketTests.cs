@@ -27,6 +27,7 @@ public class FramePacketTests
 
     [Theory]
     [InlineData(20, 0, 16, 16, 0)]  // fuori dal fotogramma
+    [InlineData(int.MaxValue - 8, 0, 16, 16, 0)] // X + larghezza oltre int.MaxValue
     [InlineData(0, 0, 8, 8, 0)]     // immagine di 16x16 dichiarata 8x8
     [InlineData(0, 0, 16, 16, 100)] // troncato nell'immagine
     [InlineData(0, 0, 16, 16, 5)]   // troncato nell'intestazione
