@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using Torvizo.Desktop;
 using Torvizo.Shared;
 
@@ -118,10 +117,7 @@ public class FileTransferTests : IDisposable
     public async Task FailedCloudUploadIsReportedToBothSides()
     {
         // The bucket answers, but refuses every part after a second, while all three upload slots are busy.
-        var port = new TcpListener(IPAddress.Loopback, 0);
-        port.Start();
-        var url = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}";
-        port.Stop();
+        var url = $"http://127.0.0.1:{StartTests.FreePort()}";
         using var bucket = new HttpListener();
         bucket.Prefixes.Add(url + "/");
         bucket.Start();

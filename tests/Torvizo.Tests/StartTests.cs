@@ -11,7 +11,7 @@ public class StartTests
 {
     static readonly string Server = Path.Combine(AppContext.BaseDirectory, "server", "TorvizoServer");
 
-    static int FreePort()
+    internal static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
