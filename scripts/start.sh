@@ -16,7 +16,7 @@ lib=stubs/winapi/libwinapi.so
 if [ ! -f $lib ] || [ stubs/winapi/winapi.c -nt $lib ]; then
   gcc -shared -fPIC -O2 -o $lib stubs/winapi/winapi.c
 fi
-if [ ! -f "$exe" ] || [ -n "$(find 001_TorvizoShared 002_TorvizoDesktop stubs -newer "$exe" -type f \
+if [ ! -f "$exe" ] || [ -n "$(find Torvizo.Shared 002_TorvizoDesktop stubs -newer "$exe" -type f \
     -not -path '*/bin/*' -not -path '*/obj/*' -not -path 'stubs/winapi/*' -print -quit)" ]; then
   # One build at a time: both editions share the library's and the server's build folders.
   mkdir -p 002_TorvizoDesktop/obj
