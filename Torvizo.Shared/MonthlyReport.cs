@@ -60,7 +60,7 @@ public static class MonthlyReport
         // The peak time prefers Cta, the moment of the peak, and falls back to the reading's own
         // time T. Max over nullable floats yields null when no GPU value exists.
         return new Stats(points.Count, daysOn, daysInMonth,
-            Avg(p => p.Ca), (float?)peak?.Ct, (DateTimeOffset?)(peak?.Cta ?? peak?.T),
+            Avg(p => p.Ca), peak?.Ct, peak?.Cta ?? peak?.T,
             points.Where(p => p.Gt is not null).Select(p => p.Gt).Max(),
             Avg(p => p.Cl), Avg(p => p.Rp));
     }
@@ -166,7 +166,7 @@ public static class MonthlyReport
             else if (stats.RamAvg is { } ram && ram >= 80)
                 a.Add($"La memoria RAM è spesso piena (in media al {stats.RamAvg:0}%): aggiungerne rende il computer più veloce.");
         }
-        if (stats.CpuMax is { } cpu && cpu >= 85)
+        if (stats.CpuMax is { } cpu && cpu >= HealthLimits.CpuRed)
             a.Add($"Il processore ha raggiunto {cpu:0} °C: conviene una pulizia interna dalla polvere (ventole e dissipatore) e il cambio della pasta termica.");
         if (Had("schermate-blu"))
             a.Add("Ci sono state schermate blu (blocchi improvvisi di Windows): consigliamo un controllo di memoria, disco e driver.");
@@ -288,7 +288,7 @@ solo dati tecnici (dischi, temperature, aggiornamenti, antivirus, backup): nessu
                     // on the same local day read "il …, risolto". Problems with no end are still
                     // open.
                     var periodo = WindowCodes.Contains(e.Codice) ? $"il {Day(e.Dal)}"
-                        : e.Al is { } al20 ? (Day(e.Dal) == Day(al20) ? $"il {Day(e.Dal)}, risolto" : $"dal {Day(e.Dal)} al {Day(al20)}, risolto")
+                        : e.Al is { } al ? (Day(e.Dal) == Day(al) ? $"il {Day(e.Dal)}, risolto" : $"dal {Day(e.Dal)} al {Day(al)}, risolto")
                         : $"dal {Day(e.Dal)}, ancora presente";
                     // Every level other than "rosso" is labelled "Da tenere d'occhio".
                     sb.Append($@"<tr><td class=""v""><span class=""pallino p-{Enc(e.Livello)}""></span>{(e.Livello == "rosso" ? "Importante" : "Da tenere d'occhio")}</td><td>{Enc(CustomerProblem(e.Testo))}<br><span class=""nota"">{Enc(periodo)}</span></td></tr>");
@@ -303,8 +303,8 @@ solo dati tecnici (dischi, temperature, aggiornamenti, antivirus, backup): nessu
             else
             {
                 sb.Append("<ul>");
-                foreach (var (At, Text) in work)
-                    sb.Append($"<li>{Enc(Day(At))} – {Enc(Text)}</li>");
+                foreach (var (quando, testo) in work)
+                    sb.Append($"<li>{Enc(Day(quando))} – {Enc(testo)}</li>");
                 sb.Append("</ul>");
             }
             // The log keeps at most CommandLogMax entries. A full log whose oldest entry is after
@@ -369,22 +369,22 @@ solo dati tecnici (dischi, temperature, aggiornamenti, antivirus, backup): nessu
         if (byDay.Values.All(v => float.IsNaN(v.Max))) return "";
 
         // Asse verticale: da 20 °C fin sopra la massima vista, almeno fino a 100
-        var top20 = Math.Max(100, Math.Ceiling(byDay.Values.Where(v => !float.IsNaN(v.Max)).Max(v => v.Max) / 10f) * 10);
+        var axisTop = Math.Max(100, Math.Ceiling(byDay.Values.Where(v => !float.IsNaN(v.Max)).Max(v => v.Max) / 10f) * 10);
         // Days spread across the 638-unit plot width. With 31 days, day 0 sits at x=34, the last
         // day at 672, and the step is about 21.3. A single day is centred, which also avoids
         // dividing by zero.
         double X(int d) => left + (W - left - right) * (days <= 1 ? 0.5 : d / (double)(days - 1));
-        // The mapping puts 20 °C at the bottom of the plot and top20 at its top, and clamps values
-        // outside that span. With top20=100, Y(60) = 10 + 138 × 0.5 = 79.
-        double Y(double t) => top + (H - top - bottom) * (1 - (Math.Clamp(t, 20, top20) - 20) / (top20 - 20));
+        // The mapping puts 20 °C at the bottom of the plot and axisTop at its top, and clamps values
+        // outside that span. With axisTop=100, Y(60) = 10 + 138 × 0.5 = 79.
+        double Y(double t) => top + (H - top - bottom) * (1 - (Math.Clamp(t, 20, axisTop) - 20) / (axisTop - 20));
 
         var sb = new StringBuilder();
         sb.Append($@"<svg viewBox=""0 0 {Num(W)} {Num(H)}"" width=""100%"" style=""margin-top:6px"" xmlns=""http://www.w3.org/2000/svg"" font-family=""Segoe UI, Arial"" font-size=""9"">");
-        for (double t = 20; t <= top20; t += 20)
+        for (double t = 20; t <= axisTop; t += 20)
             sb.Append($@"<line x1=""{Num(left)}"" x2=""{Num(W - right)}"" y1=""{Num(Y(t))}"" y2=""{Num(Y(t))}"" stroke=""#f3f4f6""/><text x=""{Num(left - 4)}"" y=""{Num(Y(t) + 3)}"" text-anchor=""end"" fill=""#9ca3af"">{Num(t)}°</text>");
-        sb.Append($@"<line x1=""{Num(left)}"" x2=""{Num(W - right)}"" y1=""{Num(Y(70))}"" y2=""{Num(Y(70))}"" stroke=""#ca8a04"" stroke-dasharray=""4 3""/>");
+        sb.Append($@"<line x1=""{Num(left)}"" x2=""{Num(W - right)}"" y1=""{Num(Y(HealthLimits.CpuYellow))}"" y2=""{Num(Y(HealthLimits.CpuYellow))}"" stroke=""#ca8a04"" stroke-dasharray=""4 3""/>");
         // The red line at 85 °C matches the threshold used for the temperature advice.
-        sb.Append($@"<line x1=""{Num(left)}"" x2=""{Num(W - right)}"" y1=""{Num(Y(85))}"" y2=""{Num(Y(85))}"" stroke=""#dc2626"" stroke-dasharray=""4 3""/>");
+        sb.Append($@"<line x1=""{Num(left)}"" x2=""{Num(W - right)}"" y1=""{Num(Y(HealthLimits.CpuRed))}"" y2=""{Num(Y(HealthLimits.CpuRed))}"" stroke=""#dc2626"" stroke-dasharray=""4 3""/>");
         // Any month longer than 20 days labels every fifth day: 1, 6, 11, …, 31.
         for (int d = 0; d < days; d += days > 20 ? 5 : 1)
             sb.Append($@"<text x=""{Num(X(d))}"" y=""{Num(H - 6)}"" text-anchor=""middle"" fill=""#9ca3af"">{d + 1}</text>");
@@ -417,7 +417,7 @@ solo dati tecnici (dischi, temperature, aggiornamenti, antivirus, backup): nessu
         // on top of it.
         Line(v => v.Avg, "#0891b2", 1.6);   // media: sotto
         Line(v => v.Max, "#7c3aed", 2.0);   // massima: sopra
-        sb.Append($@"<text x=""{Num(W - right)}"" y=""{Num(12)}"" text-anchor=""end"" fill=""#6b7280""><tspan fill=""#7c3aed"">■</tspan> massima del giorno  <tspan fill=""#0891b2"">■</tspan> media  <tspan fill=""#dc2626"">- -</tspan> {Num(85)} °C</text>");
+        sb.Append($@"<text x=""{Num(W - right)}"" y=""{Num(12)}"" text-anchor=""end"" fill=""#6b7280""><tspan fill=""#7c3aed"">■</tspan> massima del giorno  <tspan fill=""#0891b2"">■</tspan> media  <tspan fill=""#dc2626"">- -</tspan> {Num(HealthLimits.CpuRed)} °C</text>");
         sb.Append("</svg>");
         return sb.ToString();
     }
@@ -435,38 +435,38 @@ solo dati tecnici (dischi, temperature, aggiornamenti, antivirus, backup): nessu
                 _ => "stato non disponibile",
             };
             var vita = d.LifePct is { } life ? $", vita residua {life:0}%" : "";
-            return $"{Html(d.Name)} ({d.SizeGb:0} GB): {stato}{vita}";
+            return $"{Enc(d.Name)} ({d.SizeGb:0} GB): {stato}{vita}";
         });
         yield return ("Dischi", r.Disks.Count == 0 ? "—" : string.Join("<br>", dischi), GroupStatus(["disco-", "errori-disco"], status));
 
         // The same 20 GB floor as the advice hides small volumes, and keeps the percentage from
         // dividing by zero.
         var volumi = r.Volumes.Where(v => v.TotalGb >= 20)
-            .Select(v => $"{Html(v.Letter)}: liberi {v.FreeGb:0} GB su {v.TotalGb:0} ({100 * v.FreeGb / v.TotalGb:0}%)");
+            .Select(v => $"{Enc(v.Letter)}: liberi {v.FreeGb:0} GB su {v.TotalGb:0} ({100 * v.FreeGb / v.TotalGb:0}%)");
         yield return ("Spazio libero", string.Join("<br>", volumi), GroupStatus(["spazio-"], status));
 
         var s = r.Security;
         // Only an explicit false for enabled or real-time protection reads as "non attivo".
         // Unknown values read as active.
         var antivirus = s.Antivirus is not null
-            ? Html(s.Antivirus) + ": "
+            ? Enc(s.Antivirus) + ": "
                 + (s.AvEnabled == false || s.RealTime == false ? "non attivo" : "attivo")
-                + (s.SignatureAt is { } firme ? ", aggiornato il " + D(firme, tz) : "")
+                + (s.SignatureAt is { } firme ? ", aggiornato il " + FormatDay(firme, tz) : "")
                 + (s.ActiveThreats > 0 ? $", {s.ActiveThreats} minacce da risolvere" : ", nessuna minaccia")
             : "nessun antivirus trovato";
         yield return ("Antivirus", antivirus, GroupStatus(["antivirus", "minacce", "firewall"], status));
 
         var aggiornamenti = r.Updates.LastInstalled is { } ultimo
-            ? "ultimo aggiornamento installato il " + D(ultimo, tz)
+            ? "ultimo aggiornamento installato il " + FormatDay(ultimo, tz)
             : "data dell'ultimo aggiornamento non disponibile";
         if (r.Updates.RebootPending)
             aggiornamenti += ", serve un riavvio per completarlo";
         yield return ("Aggiornamenti di Windows", aggiornamenti, GroupStatus(["aggiornamenti", "riavvio"], status));
 
-        var windows = Html(string.Join(" ", new[] { r.Pc.Os, r.Pc.OsVersion }.Where(x => !string.IsNullOrWhiteSpace(x))));
+        var windows = Enc(string.Join(" ", new[] { r.Pc.Os, r.Pc.OsVersion }.Where(x => !string.IsNullOrWhiteSpace(x))));
         var supporto = status.Problemi.FirstOrDefault(p => p.Codice == "windows-supporto");
         if (supporto is not null)
-            windows += "<br>" + Html(supporto.Testo);
+            windows += "<br>" + Enc(supporto.Testo);
         if (r.Pc.Activated == false)
             windows += "<br>non attivato";
         yield return ("Windows", windows, GroupStatus(["windows-supporto", "attivazione"], status));
@@ -474,8 +474,8 @@ solo dati tecnici (dischi, temperature, aggiornamenti, antivirus, backup): nessu
         var b = r.Backup;
         var backup = b.Source is not null
             ? (b.LastOk is { } ok
-                ? Html(b.Source) + ": ultimo backup riuscito il " + D(ok, tz)
-                : Html(b.Source) + ": nessun backup riuscito")
+                ? Enc(b.Source) + ": ultimo backup riuscito il " + FormatDay(ok, tz)
+                : Enc(b.Source) + ": nessun backup riuscito")
             : "nessun backup trovato";
         yield return ("Backup", backup, GroupStatus(["backup"], status));
 
@@ -486,8 +486,7 @@ solo dati tecnici (dischi, temperature, aggiornamenti, antivirus, backup): nessu
 
     /// <summary>HTML-encode che tratta null come stringa vuota.</summary>
     internal static string Enc(string? s) => WebUtility.HtmlEncode(s ?? "");
-    internal static string Html(string? s) => WebUtility.HtmlEncode(s ?? "");
-    internal static string D(DateTimeOffset? t, TimeZoneInfo tz) => t is { } v ? TimeZoneInfo.ConvertTime(v, tz).ToString("dd/MM/yyyy", It) : "—";
+    internal static string FormatDay(DateTimeOffset? t, TimeZoneInfo tz) => t is { } v ? TimeZoneInfo.ConvertTime(v, tz).ToString("dd/MM/yyyy", It) : "—";
     /// <summary>
     /// SVG needs a '.' decimal separator whatever the culture. At most one decimal is kept: 21.27
     /// becomes "21.3" and 79.0 becomes "79".
