@@ -27,14 +27,14 @@ public record HealthReport(
     string Agent,
     PcInventory? Pc,
     HealthTemps? Temps,
-    System.Collections.Generic.List<DiskHealth>? Disks,
-    System.Collections.Generic.List<VolumeHealth>? Volumes,
+    List<DiskHealth>? Disks,
+    List<VolumeHealth>? Volumes,
     BatteryHealth? Battery,
     EventSummary? Events,
     SecurityHealth? Security,
     BackupHealth? Backup,
     UpdateHealth? Updates,
-    System.Collections.Generic.List<InstalledProgram>? Programs);
+    List<InstalledProgram>? Programs);
 
 /// <summary>
 /// Per-customer settings. A record built from Cliente alone is active, has GiorniSpento at 7 and

@@ -1,5 +1,3 @@
-using Torvizo.Shared;
-
 namespace Torvizo.Shared;
 
 /// <summary>Un comando in attesa di essere confermato dalla rete.</summary>

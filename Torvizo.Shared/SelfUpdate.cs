@@ -10,7 +10,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using Torvizo.Shared;
 
 namespace Torvizo.Shared
 {
@@ -97,7 +96,7 @@ namespace Torvizo.Shared
         {
             // Il parametro cambia di minuto in minuto: si risponde subito a una
             // versione nuova uscita da poco.
-            var json = await http.GetStringAsync($"{BaseUrl}{manifestName}?t={DateTime.UtcNow.Ticks / 600000000}", cancel);
+            var json = await http.GetStringAsync($"{BaseUrl}{manifestName}?t={DateTime.UtcNow.Ticks / TimeSpan.TicksPerMinute}", cancel);
             var info = Parse(json, tag);
             // Only a strictly newer normalized version is returned; equal, older or unverifiable
             // manifests give null.
