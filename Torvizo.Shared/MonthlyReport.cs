@@ -74,7 +74,7 @@ public static class MonthlyReport
     /// <summary>Interventi riusciti nel mese: data e descrizione per il cliente.</summary>
     public static List<(DateTimeOffset At, string Text)> WorkInMonth(IEnumerable<CommandEntry> all,
         DateTimeOffset start, DateTimeOffset end)
-        => all.Where(c => c.Esito?.Stato == "riuscito" && c.Comando.Kind != "aggiorna-helper")
+        => all.Where(c => c.Esito?.Stato == "riuscito" && c.Comando.Kind != CommandKinds.UpdateHelper)
             .Select(c => (At: c.Esito!.Fine ?? c.Comando.CreatedAt, Text: CustomerText(c.Comando)))
             .Where(x => x.At >= start && x.At < end)
             .OrderBy(x => x.At).ToList();
@@ -93,15 +93,15 @@ public static class MonthlyReport
         // becomes an empty string.
         return c.Kind switch
         {
-            "winget-installa" => $"Installato il programma {Pretty(Arg("id"))}",
-            "winget-aggiorna" => Arg("id") == "tutti" ? "Aggiornati i programmi installati" : $"Aggiornato il programma {Pretty(Arg("id"))}",
-            "winget-aggiornamenti" => "Controllo degli aggiornamenti dei programmi",
-            "disinstalla" => $"Disinstallato il programma {Arg("nome")}",
-            "installa-file" => $"Installato il programma {Path.GetFileNameWithoutExtension(Arg("nome"))}",
-            "windows-update" => "Installati gli aggiornamenti di Windows",
-            "riavvia" => "Riavvio del computer",
-            "scansione-antivirus" => Arg("tipo") == "completa" ? "Scansione antivirus completa" : "Scansione antivirus rapida",
-            "pulizia" => "Pulizia dei file temporanei",
+            CommandKinds.WingetInstall => $"Installato il programma {Pretty(Arg("id"))}",
+            CommandKinds.WingetUpgrade => Arg("id") == "tutti" ? "Aggiornati i programmi installati" : $"Aggiornato il programma {Pretty(Arg("id"))}",
+            CommandKinds.WingetList => "Controllo degli aggiornamenti dei programmi",
+            CommandKinds.Uninstall => $"Disinstallato il programma {Arg("nome")}",
+            CommandKinds.InstallFile => $"Installato il programma {Path.GetFileNameWithoutExtension(Arg("nome"))}",
+            CommandKinds.WindowsUpdate => "Installati gli aggiornamenti di Windows",
+            CommandKinds.Restart => "Riavvio del computer",
+            CommandKinds.AntivirusScan => Arg("tipo") == "completa" ? "Scansione antivirus completa" : "Scansione antivirus rapida",
+            CommandKinds.Cleanup => "Pulizia dei file temporanei",
             _ => CommandKinds.Describe(c),
         };
     }
