@@ -137,7 +137,7 @@ public sealed class FileTransfer : IDisposable
                 // A seekable stream is required because the offer announces Length before any byte
                 // is read.
                 if (!stream.CanSeek) error = "Questo non è un file normale.";
-                else if (stream.Length > 4L * 1024 * 1024 * 1024) error = "File troppo grande (massimo 4 GB).";
+                else if (stream.Length > ControlKinds.MaxFileBytes) error = "File troppo grande (massimo 4 GB).";
             }
             catch (Exception ex) { error = "Impossibile aprire il file: " + ex.Message; }
             if (error is not null || stream is null)
@@ -145,7 +145,7 @@ public sealed class FileTransfer : IDisposable
                 stream?.Dispose();
                 error ??= "Impossibile aprire il file.";
                 Finished?.Invoke(id, name, null, error, false);
-                await SafeSend(new ControlMessage("file-esito", id + ":" + error));
+                await SafeSend(new ControlMessage(ControlKinds.FileResult, id + ":" + error));
                 return;
             }
             var o = new Outgoing(id, name, stream);
@@ -161,11 +161,11 @@ public sealed class FileTransfer : IDisposable
     /// <summary>Upload in pieces: never a serialization buffer that scales with file size. Every piece must be
     /// acknowledged before the next ones are released beyond a small window, which is the same backpressure
     /// the control channel has.</summary>
-    private const int ChunkSize = 96 * 1024; // 96 KB, 128 KB once in base64
+    private const int ChunkSize = ControlKinds.FileChunkBytes; // 96 KB, 128 KB once in base64
     /// <summary>Pieces in flight while sending. One at a time stalls on every round trip between the two PCs;
     /// this window keeps the wire busy while still bounding memory and the acknowledgement backlog.
     /// The receiver never writes pieces to disk out of order.</summary>
-    private const int Window = 8;
+    private const int Window = ControlKinds.FileWindow;
 
     private async Task SendLoopAsync(Outgoing o)
     {
@@ -186,7 +186,7 @@ public sealed class FileTransfer : IDisposable
                 return;
             }
 
-            await _send(new ControlMessage("file-offerta",
+            await _send(new ControlMessage(ControlKinds.FileOffer,
                 JsonSerializer.Serialize(new FileOffer(o.Id, o.Name, total))));
 
             using IncrementalHash sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
@@ -211,7 +211,7 @@ public sealed class FileTransfer : IDisposable
                 sha.AppendData(buffer, 0, n);
                 // The piece index travels as Number. At 96 KB per piece, 4 GB is about 43,700
                 // pieces, well inside an int.
-                await _send(new ControlMessage("file-pezzo", o.Id + ":" + Convert.ToBase64String(buffer, 0, n), (int)index));
+                await _send(new ControlMessage(ControlKinds.FileChunk, o.Id + ":" + Convert.ToBase64String(buffer, 0, n), (int)index));
                 index++; sent += n;
                 Notify();
             }
@@ -222,7 +222,7 @@ public sealed class FileTransfer : IDisposable
                     throw new TimeoutException("Trasferimento fermo: l'altro computer non risponde più.");
                 if (o.RemoteError is { } refusedEnd) throw new IOException(refusedEnd);
             }
-            await _send(new ControlMessage("file-fine", o.Id + ":" + Convert.ToHexString(sha.GetHashAndReset())));
+            await _send(new ControlMessage(ControlKinds.FileDone, o.Id + ":" + Convert.ToHexString(sha.GetHashAndReset())));
             // This waits for the receiver's hash check and its move to the final name.
             error = await o.Result.Task.WaitAsync(TimeSpan.FromSeconds(60), token); // other side confirms the hash and that it left the bin
         }
@@ -235,7 +235,7 @@ public sealed class FileTransfer : IDisposable
             // A local or remote cancel already ends both sides, so only other failures tell the
             // peer to drop its partial file.
             if (error is not null && error != "Trasferimento annullato.")
-                SafeSend(new ControlMessage("file-annulla", o.Id));
+                SafeSend(new ControlMessage(ControlKinds.FileCancel, o.Id));
             Finished?.Invoke(o.Id, o.Name, null, error, false);
             // These are disposed last, after removal from _out. An acknowledgement that raced the
             // removal can still hit a disposed Signal, which Handle tolerates.
@@ -249,36 +249,35 @@ public sealed class FileTransfer : IDisposable
     /// confirmed (same hash), or its error message; throws when the upload itself fails.</summary>
     private async Task<string?> SendR2Async(Outgoing o, FileTicket ticket, long total, CancellationToken token)
     {
-        const int partSize = 8 * 1024 * 1024;
         // A fresh 32-byte key per file travels only inside the offer on the session channel, so
         // the bucket only ever holds sealed bytes.
-        byte[] fileKey = System.Security.Cryptography.RandomNumberGenerator.GetBytes(32);
-        await _send(new ControlMessage("file-offerta", JsonSerializer.Serialize(new FileOffer(
+        byte[] fileKey = RandomNumberGenerator.GetBytes(32);
+        await _send(new ControlMessage(ControlKinds.FileOffer, JsonSerializer.Serialize(new FileOffer(
             o.Id, o.Name, total, Via: "r2", Key: Convert.ToBase64String(fileKey),
-            PartBytes: partSize))));
+            PartBytes: ControlKinds.R2PartBytes))));
         using AesGcm aes = new(fileKey, 16);
         using IncrementalHash sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        const int window = 3; // pieces uploading at once
+        const int parallelUploads = 3; // pieces uploading at once
         // This allows three PUTs at once, independently of the six-part lead over the
         // acknowledgements.
-        using var slots = new SemaphoreSlim(window);
+        using var slots = new SemaphoreSlim(parallelUploads);
         using var failed = CancellationTokenSource.CreateLinkedTokenSource(token);
         var pending = new List<Task>();
         var uploaded = new ConcurrentDictionary<long, string>(); // part → its URL, for cleanup
         string? uploadError = null;
         long part = 0, sent = 0;
-        async Task UploadOne(long part, byte[] sealedPart, CancellationToken upToken)
+        async Task UploadOne(long sequence, byte[] sealedPart, CancellationToken upToken)
         {
             try
             {
                 try
                 {
-                    string url = PartUrl(ticket, part);
+                    string url = PartUrl(ticket, sequence);
                     using var r = await RetryAsync(() => new HttpRequestMessage(HttpMethod.Put, url)
                         { Content = new ByteArrayContent(sealedPart) }, upToken);
                     if (!r.IsSuccessStatusCode) throw new IOException($"Caricamento su R2 non riuscito (errore {(int)r.StatusCode}).");
-                    uploaded[part] = url;
-                    await _send(new ControlMessage("file-parte", o.Id, (int)part));
+                    uploaded[sequence] = url;
+                    await _send(new ControlMessage(ControlKinds.FilePart, o.Id, (int)sequence));
                     // The tag is subtracted so progress counts file bytes. Parts finish in any
                     // order, so the total is added atomically.
                     Progress?.Invoke(o.Id, o.Name, Interlocked.Add(ref sent, sealedPart.Length - 16), total, false);
@@ -304,7 +303,7 @@ public sealed class FileTransfer : IDisposable
                 // This holds at most six parts ahead of the receiver's write cursor. With Acked at
                 // -1, parts 0 to 5 go out before the first wait. The receiver aborts anything more
                 // than 6 + 2 ahead of its own cursor.
-                while (part - Interlocked.Read(ref o.Acked) > 6)
+                while (part - Interlocked.Read(ref o.Acked) > ControlKinds.R2Window)
                 {
                     if (!await o.Signal.WaitAsync(TimeSpan.FromSeconds(120), token))
                         throw new TimeoutException("Trasferimento fermo: l'altro computer non scarica più.");
@@ -313,7 +312,7 @@ public sealed class FileTransfer : IDisposable
                 }
                 if (o.RemoteError is { } refused) throw new IOException(refused);
 
-                byte[] chunk = new byte[partSize];
+                byte[] chunk = new byte[ControlKinds.R2PartBytes];
                 int used = await ReadFullAsync(o.Stream, chunk, token);
                 if (used == 0) break;
                 sha.AppendData(chunk, 0, used);
@@ -345,13 +344,12 @@ public sealed class FileTransfer : IDisposable
             // An empty file has no parts for the receiver to fetch, so it waits for this -1
             // announcement before the hash.
             if (total == 0) // nothing was ever sent as pieces: tell the receiver it is empty
-                await _send(new ControlMessage("file-parte", o.Id, -1));
-            await _send(new ControlMessage("file-fine", o.Id + ":" + Convert.ToHexString(sha.GetHashAndReset())));
+                await _send(new ControlMessage(ControlKinds.FilePart, o.Id, -1));
+            await _send(new ControlMessage(ControlKinds.FileDone, o.Id + ":" + Convert.ToHexString(sha.GetHashAndReset())));
             // Every part is acknowledged by now, and the receiver deletes each part after
             // downloading it, so the finally has nothing left to delete.
             uploaded.Clear();
-            string? result = await o.Result.Task.WaitAsync(TimeSpan.FromSeconds(120), token);
-            return result;
+            return await o.Result.Task.WaitAsync(TimeSpan.FromSeconds(120), token);
         }
         finally
         {
@@ -383,16 +381,16 @@ public sealed class FileTransfer : IDisposable
         {
             switch (m.Kind)
             {
-                case "file-offerta":
+                case ControlKinds.FileOffer:
                     OnOffer(m.Text);
                     break;
-                case "file-pezzo":
+                case ControlKinds.FileChunk:
                     OnChunk(m.Text, m.Number);
                     break;
-                case "file-parte":
+                case ControlKinds.FilePart:
                     OnPart(m.Text, m.Number);
                     break;
-                case "file-ricevuto":
+                case ControlKinds.FileAck:
                     // Acknowledgement from the receiver: how far its WRITING has got. Advances the sender window.
                     if (m.Text is { } ackId && _out.TryGetValue(ackId, out var sending))
                     {
@@ -404,21 +402,21 @@ public sealed class FileTransfer : IDisposable
                         try { sending.Signal.Release(); } catch (ObjectDisposedException) { }
                     }
                     break;
-                case "file-fine":
+                case ControlKinds.FileDone:
                     OnDone(m.Text);
                     break;
-                case "file-esito":
+                case ControlKinds.FileResult:
                     // Final result: ok so the relaying side deletes its copy, anything else aborts transfers still in flight.
                     var outcome = Split(m.Text);
                     // A request the host could not even open arrives only as an outcome, never as
                     // an offer. It is reported here under the name asked for.
-                    if (outcome is { id: { } sid, result: { } res } && !_out.ContainsKey(sid) && res != "ok"
-                        && _requested.TryRemove(sid, out var reqName))
+                    if (outcome is { id: { } requestedId, result: { } res } && !_out.ContainsKey(requestedId) && res != "ok"
+                        && _requested.TryRemove(requestedId, out var reqName))
                     {
-                        Finished?.Invoke(sid, reqName, null, Limits.CleanText(res, 300), true);
+                        Finished?.Invoke(requestedId, reqName, null, Limits.CleanText(res, 300), true);
                         break;
                     }
-                    if (Split(m.Text) is { id: { } doneId, result: { } result } &&
+                    if (outcome is { id: { } doneId, result: { } result } &&
                         _out.TryGetValue(doneId, out var doneOut))
                     {
                         if (result == "ok") doneOut.Result.TrySetResult(null);
@@ -430,34 +428,34 @@ public sealed class FileTransfer : IDisposable
                         }
                     }
                     break;
-                case "file-annulla":
+                case ControlKinds.FileCancel:
                     if (m.Text is { } cancelId)
                     {
                         if (_out.TryGetValue(cancelId, out var cancelled)) cancelled.Cancel.Cancel();
                         if (_in.TryRemove(cancelId, out var dropped)) Abort(dropped, "Trasferimento annullato dall'altro computer.");
                     }
                     break;
-                case "file-elenco":
+                case ControlKinds.FileList:
                     if (_isHost) Task.Run(async () => await SendListingAsync(m.Text ?? ""));
-                    else if (m.Text is { Length: > 0 } j)
+                    else if (m.Text is { Length: > 0 } listingJson)
                     {
-                        var listing = JsonSerializer.Deserialize<FileListing>(j);
+                        var listing = JsonSerializer.Deserialize<FileListing>(listingJson);
                         if (listing is not null)
                             ListingReceived?.Invoke(listing with { Path = listing.Path ?? "",
                                 Items = (listing.Items ?? new()).Where(i => i is not null && i.N is not null).Take(5000).ToList(),
                                 Error = Limits.CleanText(listing.Error, 300) });
                     }
                     break;
-                case "file-scarica":
-                    if (_isHost && m.Text is { Length: > 0 } g)
+                case ControlKinds.FileGet:
+                    if (_isHost && m.Text is { Length: > 0 } requestJson)
                     {
-                        var req = JsonSerializer.Deserialize<FileRequest>(g);
+                        var req = JsonSerializer.Deserialize<FileRequest>(requestJson);
                         // Only paths of a sane length, a valid id, and no duplicate id.
-                        if (req is { Path: { } p, Id: var did } && p.Length > 0 && p.Length <= 1000
-                            && ValidId(did) && !_out.ContainsKey(did))
+                        if (req is { Path: { } p, Id: var requestId } && p.Length > 0 && p.Length <= 1000
+                            && ValidId(requestId) && !_out.ContainsKey(requestId))
                         {
                             Activity?.Invoke("Il tecnico sta copiando dal tuo PC: " + Limits.CleanText(p, 260));
-                            _ = SendFileAsync(p, did);
+                            _ = SendFileAsync(p, requestId);
                         }
                     }
                     break;
@@ -477,27 +475,26 @@ public sealed class FileTransfer : IDisposable
     private void OnOffer(string? json)
     {
         // A malformed offer is dropped without a reply.
-        if (json is not
-            { } raw) return;
-        var offer = JsonSerializer.Deserialize<FileOffer>(raw);
+        if (json is null) return;
+        var offer = JsonSerializer.Deserialize<FileOffer>(json);
         if (offer is null || !ValidId(offer.Id) || _in.ContainsKey(offer.Id)) return;
         // Deliberate download: unsolicited sends from the technician are refused.
         if (!_isHost && !_requested.TryRemove(offer.Id, out _)) return;
         // At most four receipts run at once.
-        if (_in.Count >= 4) { SafeSend(new ControlMessage("file-esito", offer.Id + ":Troppi file in arrivo insieme: riprova tra poco.")); return; }
+        if (_in.Count >= 4) { SafeSend(new ControlMessage(ControlKinds.FileResult, offer.Id + ":Troppi file in arrivo insieme: riprova tra poco.")); return; }
         string name = CleanName(offer.Name);
-        if (offer.Size < 0 || offer.Size > 4L * 1024 * 1024 * 1024)
+        if (offer.Size < 0 || offer.Size > ControlKinds.MaxFileBytes)
         {
-            SafeSend(new ControlMessage("file-esito", offer.Id + ":File troppo grande."));
+            SafeSend(new ControlMessage(ControlKinds.FileResult, offer.Id + ":File troppo grande."));
             return;
         }
         byte[]? fileKey = null;
         if (offer.Via == "r2")
         {
             try { fileKey = Convert.FromBase64String(offer.Key ?? ""); } catch (FormatException) { }
-            if (fileKey is not { Length: 32 } || offer.PartBytes is < 1024 * 1024 or > 8 * 1024 * 1024 || _ticket is null)
+            if (fileKey is not { Length: 32 } || offer.PartBytes is < 1024 * 1024 or > ControlKinds.R2PartBytes || _ticket is null)
             {
-                SafeSend(new ControlMessage("file-esito", offer.Id + ":Trasferimento via R2 non supportato da questo computer."));
+                SafeSend(new ControlMessage(ControlKinds.FileResult, offer.Id + ":Trasferimento via R2 non supportato da questo computer."));
                 return;
             }
         }
@@ -520,11 +517,11 @@ public sealed class FileTransfer : IDisposable
             Progress?.Invoke(offer.Id, name, 0, offer.Size, true);
             // An empty in-channel file has nothing to write, so it is acknowledged with -1
             // straight away.
-            if (offer.Size == 0 && fileKey is null) SafeSend(new ControlMessage("file-ricevuto", offer.Id, -1));
+            if (offer.Size == 0 && fileKey is null) SafeSend(new ControlMessage(ControlKinds.FileAck, offer.Id, -1));
         }
         catch (Exception ex)
         {
-            SafeSend(new ControlMessage("file-esito", offer.Id + ":Impossibile salvare il file: " + ex.Message));
+            SafeSend(new ControlMessage(ControlKinds.FileResult, offer.Id + ":Impossibile salvare il file: " + ex.Message));
             Finished?.Invoke(offer.Id, name, null, "Impossibile salvare il file: " + ex.Message, true);
         }
     }
@@ -545,7 +542,7 @@ public sealed class FileTransfer : IDisposable
             // Acknowledge the piece as soon as it is WRITTEN. Doing it on receive would let a fast network
             // fill this PC's memory with pieces faster than the disk can take them: with the acknowledgement
             // on the write, the sender's window bounds what can be in flight on both sides, on any disk.
-            SafeSend(new ControlMessage("file-ricevuto", id, number));
+            SafeSend(new ControlMessage(ControlKinds.FileAck, id, number));
             Progress?.Invoke(id, f.Name, f.Written, f.Size, true);
         }
         catch (Exception ex)
@@ -553,7 +550,7 @@ public sealed class FileTransfer : IDisposable
             // Removing the transfer first makes every later piece with this id a no-op.
             _in.TryRemove(id, out _);
             Abort(f, ex.Message);
-            SafeSend(new ControlMessage("file-esito", id + ":" + ex.Message));
+            SafeSend(new ControlMessage(ControlKinds.FileResult, id + ":" + ex.Message));
         }
     }
 
@@ -563,7 +560,7 @@ public sealed class FileTransfer : IDisposable
     {
         if (id is null || !_in.TryGetValue(id, out var incoming) || incoming.Key is null) return;
         // An empty R2 file has no parts, so the -1 announcement is answered with -1 straight away.
-        if (number == -1 && incoming.Size == 0) { SafeSend(new ControlMessage("file-ricevuto", id, -1)); return; }
+        if (number == -1 && incoming.Size == 0) { SafeSend(new ControlMessage(ControlKinds.FileAck, id, -1)); return; }
         lock (incoming.SeenGate)
         {
             // Re-announced parts are ignored so a part is never downloaded or written twice.
@@ -571,12 +568,12 @@ public sealed class FileTransfer : IDisposable
             if (number < 0 || number >= incoming.Parts || incoming.Seen.Contains(number)) return; // duplicate re-sends
             // The sender never uploads more than 6 parts ahead of the acknowledgements; a part further ahead
             // of the write cursor than that plus some slack is a sequence no conforming peer produces.
-            if (number > Interlocked.Read(ref incoming.Next) + 6 + 2)
+            if (number > Interlocked.Read(ref incoming.Next) + ControlKinds.R2Window + 2)
             {
                 if (_in.TryRemove(id, out _))
                 {
                     Abort(incoming, "Trasferimento interrotto: pezzi fuori sequenza.");
-                    SafeSend(new ControlMessage("file-esito", id + ":Pezzi fuori sequenza."));
+                    SafeSend(new ControlMessage(ControlKinds.FileResult, id + ":Pezzi fuori sequenza."));
                 }
                 return;
             }
@@ -637,17 +634,17 @@ public sealed class FileTransfer : IDisposable
                 // highest index.
                 if (acked >= 0)
                 {
-                    await SafeSend(new ControlMessage("file-ricevuto", id, (int)acked));
+                    await SafeSend(new ControlMessage(ControlKinds.FileAck, id, (int)acked));
                     Progress?.Invoke(id, incoming.Name, incoming.Written, incoming.Size, true);
                 }
             }
             catch (OperationCanceledException) { }
             catch (Exception ex)
             {
-                if (_in.TryRemove(id, out var dead))
+                if (_in.TryRemove(id, out _))
                 {
                     Abort(incoming, ex is CryptographicException ? "Il file è arrivato danneggiato: riprova." : ex.Message);
-                    await SafeSend(new ControlMessage("file-esito", id + ":" + (ex is CryptographicException ? "Pezzo danneggiato." : ex.Message)));
+                    await SafeSend(new ControlMessage(ControlKinds.FileResult, id + ":" + (ex is CryptographicException ? "Pezzo danneggiato." : ex.Message)));
                 }
             }
         });
@@ -685,14 +682,14 @@ public sealed class FileTransfer : IDisposable
                 File.Move(f.TempPath, target);
                 return target;
             });
-            SafeSend(new ControlMessage("file-esito", id + ":ok"));
+            SafeSend(new ControlMessage(ControlKinds.FileResult, id + ":ok"));
             if (_isHost) Activity?.Invoke("Ricevuto dal tecnico: " + final);
             Finished?.Invoke(id, f.Name, final, null, true);
         }
         catch (Exception ex)
         {
             Abort(f, ex.Message);
-            SafeSend(new ControlMessage("file-esito", id + ":" + ex.Message));
+            SafeSend(new ControlMessage(ControlKinds.FileResult, id + ":" + ex.Message));
         }
     }
 
@@ -729,7 +726,7 @@ public sealed class FileTransfer : IDisposable
     }
 
     /// <summary>Ask the other side for the listing of a folder ("" = the main folders of its account and its drives).</summary>
-    public Task RequestListingAsync(string path) => SafeSend(new ControlMessage("file-elenco", path));
+    public Task RequestListingAsync(string path) => SafeSend(new ControlMessage(ControlKinds.FileList, path));
 
     /// <summary>Ask the host to send one of its own files back (the same sender path, so the offer reaches our
     /// save folder).</summary>
@@ -741,7 +738,7 @@ public sealed class FileTransfer : IDisposable
         // Past 50 pending requests, older ids are forgotten, and late offers for them are refused.
         if (_requested.Count > 50) _requested.Clear();
         _requested[id] = Path.GetFileName(path);
-        return SafeSend(new ControlMessage("file-scarica",
+        return SafeSend(new ControlMessage(ControlKinds.FileGet,
             JsonSerializer.Serialize(new FileRequest(id, path))));
     }
 
@@ -764,7 +761,7 @@ public sealed class FileTransfer : IDisposable
                 Error = "Cartella con troppi elementi: ne mostro solo una parte." };
             json = JsonSerializer.Serialize(listing);
         }
-        await SafeSend(new ControlMessage("file-elenco", json));
+        await SafeSend(new ControlMessage(ControlKinds.FileList, json));
     }
 
     private static FileListing BuildListing(string path, List<(string name, string full)> main)
