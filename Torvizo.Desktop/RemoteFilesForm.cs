@@ -73,21 +73,21 @@ public sealed class RemoteFilesForm : Form
 
         // In alto Inizio, Su, il percorso e Vai; in basso il comando per prendere i file,
         // con la sua nota accanto
-        var path = new TableLayoutPanel
+        var pathBar = new TableLayoutPanel
         {
             Dock = DockStyle.Top,
             AutoSize = true,
             ColumnCount = 4,
             Padding = new Padding(8, 8, 8, 4),
         };
-        path.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-        path.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-        path.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        path.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-        path.Controls.Add(start, 0, 0);
-        path.Controls.Add(_up, 1, 0);
-        path.Controls.Add(_path, 2, 0);
-        path.Controls.Add(go, 3, 0);
+        pathBar.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+        pathBar.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+        pathBar.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        pathBar.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+        pathBar.Controls.Add(start, 0, 0);
+        pathBar.Controls.Add(_up, 1, 0);
+        pathBar.Controls.Add(_path, 2, 0);
+        pathBar.Controls.Add(go, 3, 0);
 
         var row = new FlowLayoutPanel
         {
@@ -113,7 +113,7 @@ public sealed class RemoteFilesForm : Form
         Controls.Add(listHost);
         Controls.Add(_info);
         Controls.Add(row);
-        Controls.Add(path);
+        Controls.Add(pathBar);
 
         _files.ListingReceived += OnListing;
         Shown += (_, _) => Browse("");

@@ -227,10 +227,10 @@ public sealed class ServerConnection : IAsyncDisposable
     /// <summary>How many PCs were told (all online ones when ids is null); -1 when the server was not reached.</summary>
     public Task<int> RequestUpdateNowAsync(List<string>? ids = null) => TryInvokeAsync(HubMethods.RequestUpdateNow, -1, ids);
 
-    private async Task<T> TryInvokeAsync<T>(string method, T failed, params object?[] args)
+    private async Task<T> TryInvokeAsync<T>(string method, T fallback, params object?[] args)
     {
         try { return await _hub.InvokeCoreAsync<T>(method, args); }
-        catch { return failed; }
+        catch { return fallback; }
     }
 
     // Dopo una caduta riprova per sempre: ogni 2 secondi all'inizio, poi ogni 10.

@@ -42,7 +42,7 @@ public sealed class UserContext
             // that needs the token then throws InvalidOperationException.
             if (!WTSQueryUserToken(sessionId, out var token))
                 throw new InvalidOperationException(
-                    $"Nessun utente collegato a Windows: i file non sono disponibili (es. PC alla schermata di accesso).");
+                    "Nessun utente collegato a Windows: i file non sono disponibili (es. PC alla schermata di accesso).");
             return token;
         });
     }
