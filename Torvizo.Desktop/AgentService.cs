@@ -206,36 +206,35 @@ internal sealed class AgentService : ServiceBase
 
     internal HealthReport BuildReport(List<HardwareSensors.Snapshot> samples)
     {
-        var disks = _sensors.Read(storage: true);
-        var cpu = samples.Where(s => s.CpuTemp is not null).ToList();
+        var snapshot = _sensors.Read(storage: true);
         float? Avg(Func<HardwareSensors.Snapshot, float?> value) =>
             samples.Select(value).Where(v => v is not null).DefaultIfEmpty(null).Average() is { } a ? MathF.Round(a, 1) : null;
-        var temps = new HealthTemps(disks.Temps.Count > 0, disks.CpuTemp, Avg(s => s.CpuTemp), cpu.Max(s => s.CpuTemp),
+        var temps = new HealthTemps(snapshot.Temps.Count > 0, snapshot.CpuTemp, Avg(s => s.CpuTemp), samples.Max(s => s.CpuTemp),
             samples.Max(s => s.GpuTemp), Avg(s => s.CpuLoad), Avg(s => s.RamPct));
         // La lettera senza i due punti ("C"): chi legge il rapporto li aggiunge.
         var volumes = DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Fixed && d.IsReady)
             .Select(d => new VolumeHealth(d.Name.TrimEnd('\\').TrimEnd(':'), d.VolumeLabel, Math.Round(d.TotalSize / 1e9, 1), Math.Round(d.AvailableFreeSpace / 1e9, 1)))
             .ToList();
         // Ogni parte dalla sua fonte di Windows; dove la fonte manca il valore resta sconosciuto ("" o null).
-        const string Version = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", Bios = @"HARDWARE\DESCRIPTION\System\BIOS";
+        const string CurrentVersion = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", Bios = @"HARDWARE\DESCRIPTION\System\BIOS";
         string RegistryText(string path, string name) => Inventario.Leggi(path, name).Trim();
         var pc = new PcInventory(Environment.MachineName,
             Read(() => Wmi(@"root\CIMV2", "SELECT UserName FROM Win32_ComputerSystem")?["UserName"] as string) ?? "",
             RegistryText(Bios, "SystemManufacturer"), RegistryText(Bios, "SystemProductName"),
             Read(() => Wmi(@"root\CIMV2", "SELECT SerialNumber FROM Win32_BIOS")?["SerialNumber"] as string)?.Trim() ?? "",
             RegistryText(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0", "ProcessorNameString"), HardwareSensors.TotalMemoryGb(),
-            Analisi.NomeWindows(), RegistryText(Version, "DisplayVersion"),
-            int.TryParse(RegistryText(Version, "CurrentBuildNumber"), out var build) ? build : 0, RegistryText(Version, "EditionID"),
+            Analisi.NomeWindows(), RegistryText(CurrentVersion, "DisplayVersion"),
+            int.TryParse(RegistryText(CurrentVersion, "CurrentBuildNumber"), out var build) ? build : 0, RegistryText(CurrentVersion, "EditionID"),
             // La licenza di Windows (il suo ApplicationID): 1 è attivata.
             Read(() => Wmi(@"root\CIMV2", "SELECT LicenseStatus FROM SoftwareLicensingProduct WHERE PartialProductKey IS NOT NULL"
                 + " AND ApplicationID='55c92734-d682-4d71-983e-d6ec3f16059f'")?["LicenseStatus"]) is uint license ? license == 1 : null,
             // InstallDate: secondi dal 1970.
-            Read(() => RegistryValue(Version, "InstallDate")) is int installed ? DateTimeOffset.FromUnixTimeSeconds((uint)installed) : null,
+            Read(() => RegistryValue(CurrentVersion, "InstallDate")) is int installed ? DateTimeOffset.FromUnixTimeSeconds((uint)installed) : null,
             DateTimeOffset.Now - TimeSpan.FromMilliseconds(Environment.TickCount64));
         var programs = Read(() => new Inventario(() => false, _ => { }).Programmi()
             .Select(p => new InstalledProgram(p.Item2, p.Item3 == "" ? null : p.Item3, p.Item4 == "" ? null : p.Item4)).ToList());
         return new HealthReport(1, DateTimeOffset.UtcNow, "servizio " + typeof(AgentService).Assembly.GetName().Version, pc, temps,
-            Disks(disks.Storage), volumes,
+            Disks(snapshot.Storage), volumes,
             Read(Battery), Read(Events) ?? new EventSummary(0, 0, 0, 0, []), Security(), Backup(), Updates(),
             programs is { Count: > 0 } ? programs : null);
     }

@@ -96,10 +96,9 @@ internal static class HealthStorage
                 return;
             }
             EnsureFolder();
-            var folder = QueueFolder;
             // D20 pads the ticks to 20 digits, more than a long ever needs, so alphabetical order
             // matches time order. A second report with the same UtcTicks overwrites the first.
-            File.WriteAllText(Path.Combine(folder, $"{report.At.UtcTicks:D20}.json"),
+            File.WriteAllText(Path.Combine(QueueFolder, $"{report.At.UtcTicks:D20}.json"),
                 JsonSerializer.Serialize(report with { Programs = null }));
             // The newest come first, so with 201 files only the oldest is deleted.
             foreach (var excess in Directory.GetFiles(QueueFolder, "*.json").OrderDescending().Skip(MaxQueued).ToArray())

@@ -26,8 +26,7 @@ internal static class PawnIoSetup
 
     private static readonly TimeSpan RetryEvery = TimeSpan.FromDays(7);
 
-    private static string Folder => Path.Combine(UnattendedConfig.Folder, "salute");
-    private static string AttemptFile => Path.Combine(Folder, "pawnio-tentativo.txt");
+    private static string AttemptFile => Path.Combine(HealthStorage.Folder, "pawnio-tentativo.txt");
 
     /// <summary>
     /// Il driver è già nel PC? Lo dice il servizio che registra.
@@ -77,7 +76,7 @@ internal static class PawnIoSetup
             // dopo una settimana.
             File.WriteAllText(AttemptFile, DateTime.UtcNow.Ticks.ToString());
 
-            var setup = Path.Combine(Folder, "PawnIO_setup.exe");
+            var setup = Path.Combine(HealthStorage.Folder, "PawnIO_setup.exe");
             byte[] bytes;
             using (var http = new HttpClient { Timeout = TimeSpan.FromMinutes(5) })
             {
@@ -128,7 +127,7 @@ internal static class PawnIoSetup
             }
 
             // Only reached on a normal exit; after a timeout or an error the downloaded file is
-            // left in Folder.
+            // left in HealthStorage.Folder.
             File.Delete(setup);
 
             // 3010: installato, serve un riavvio
