@@ -38,7 +38,7 @@ internal sealed class TechnicianUpdater : IDisposable
     private static Version Installed =>
         SelfUpdate.Normalize(typeof(TechnicianUpdater).Assembly.GetName().Version ?? new Version(0, 0));
 
-    private static string? Exe => System.Windows.Forms.Application.ExecutablePath;
+    private static string? Exe => Application.ExecutablePath;
 
     // Una copia di prova (dotnet run) fuori dalla cartella di installazione non va aggiornata.
     public static bool IsInstalledCopy => Exe is { } exe &&
@@ -67,7 +67,7 @@ internal sealed class TechnicianUpdater : IDisposable
         try
         {
             _pending = await SelfUpdate.CheckAsync(_http,
-                "tecnico.json", "torvizo-helper-tecnico-v1",
+                "tecnico.json", SelfUpdate.TechnicianTag,
                 Installed, CancellationToken.None);
         }
         catch (Exception ex)
@@ -106,7 +106,7 @@ internal sealed class TechnicianUpdater : IDisposable
                 // is 14,400,000 ms, which fits in an int.
                 _timer.Interval = (int)TimeSpan.FromHours(4).TotalMilliseconds;
                 _pending = await SelfUpdate.CheckAsync(_http,
-                    "tecnico.json", "torvizo-helper-tecnico-v1",
+                    "tecnico.json", SelfUpdate.TechnicianTag,
                     Installed, CancellationToken.None);
                 if (_pending is null) return;
             }
@@ -139,7 +139,7 @@ internal sealed class TechnicianUpdater : IDisposable
                 psi.ArgumentList.Add(arg);
 
             Process.Start(psi);
-            System.Windows.Forms.Application.Exit();
+            Application.Exit();
         }
         catch (Exception ex)
         {

@@ -107,7 +107,7 @@ internal sealed class UnattendedAgent : ApplicationContext
                 LocalSessionLog.Write("Sessione non presidiata non avviata: la richiesta non era più valida");
                 return;
             }
-            var session = host = new HostSession(server, sessionId, viewerId, technicianName);
+            host = new HostSession(server, sessionId, viewerId, technicianName);
             server.FrameAcked += (s, seq, keyframe) => { if (s == sessionId) host.OnFrameAcked(seq, keyframe); };
             server.InputReceived += (s, input) => { if (s == sessionId) host.ApplyInput(input); };
             // Come in MainForm: i messaggi della sessione si trattano nel thread dell'interfaccia.
@@ -116,10 +116,10 @@ internal sealed class UnattendedAgent : ApplicationContext
                 if (s != sessionId) return;
                 switch (message.Kind)
                 {
-                    case "appunti": clipboard?.SetFromRemote(message.Text); break;
-                    case "monitor": host.SelectMonitor(message.Number); break;
-                    case "qualita": host.SetQuality(message.Number); break;
-                    case "capacita": host.SetCapabilities(message.Text); files?.OnPeerCapabilities(message.Text); break;
+                    case ControlKinds.Clipboard: clipboard?.SetFromRemote(message.Text); break;
+                    case ControlKinds.SelectMonitor: host.SelectMonitor(message.Number); break;
+                    case ControlKinds.Quality: host.SetQuality(message.Number); break;
+                    case ControlKinds.Capabilities: host.SetCapabilities(message.Text); files?.OnPeerCapabilities(message.Text); break;
                     default: if (FileTransfer.IsFileKind(message.Kind)) files?.Handle(message); break;
                 }
             }));
@@ -128,14 +128,13 @@ internal sealed class UnattendedAgent : ApplicationContext
             LocalSessionLog.Write("Sessione non presidiata con " + host.ViewerDescription);
             _ui.Invoke((Action)(() =>
             {
-                session.Start();
+                host.Start();
                 banner = new SessionBanner(technicianName ?? "ID " + Torvizo.Desktop.MainForm.FormatId(viewerId));
                 banner.StopRequested += () => ended.TrySetResult("Sessione interrotta dal cliente");
-                clipboard = new ClipboardSync(text => host.SendControlAsync(new ControlMessage("appunti", text)));
+                clipboard = new ClipboardSync(text => host.SendControlAsync(new ControlMessage(ControlKinds.Clipboard, text)));
                 files = new FileTransfer(m => host.SendControlAsync(m), isHost: true, null, id => server.GetFileTicketAsync(sessionId, id));
-                _ = host.SendControlAsync(new ControlMessage("capacita", "file-r2"));
-                var shown = banner;
-                files.Activity += note => { LocalSessionLog.Write(note); shown.SetNote(note); };
+                _ = host.SendControlAsync(new ControlMessage(ControlKinds.Capabilities, FileTransfer.Capability));
+                files.Activity += note => { LocalSessionLog.Write(note); banner.SetNote(note); };
                 banner.Show();
             }));
 

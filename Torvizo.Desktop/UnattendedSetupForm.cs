@@ -62,9 +62,9 @@ sealed class UnattendedSetupForm : Form
         if (_enabled.Checked && (password.Length > 0 || _config.Key is null))
         {
             // Le stesse regole del server: il rifiuto è lo stesso.
-            if (UnattendedCrypto.CheckPassword(password) is { } problem) { Show(problem, true); return; }
-            if (password != _confirm.Text) { Show("Le due password non coincidono.", true); return; }
-            Show("Preparazione della chiave...", false);
+            if (UnattendedCrypto.CheckPassword(password) is { } problem) { ShowStatus(problem, true); return; }
+            if (password != _confirm.Text) { ShowStatus("Le due password non coincidono.", true); return; }
+            ShowStatus("Preparazione della chiave...", false);
             _config.Salt = RandomNumberGenerator.GetBytes(16);
             _config.Iterations = UnattendedCrypto.DefaultIterations;
             _config.Key = await Task.Run(() => UnattendedCrypto.DeriveKey(password, _config.Salt, _config.Iterations));
@@ -73,15 +73,15 @@ sealed class UnattendedSetupForm : Form
         try
         {
             _config.Save();
-            Show("Configurazione salvata. Avvio del servizio...", false);
+            ShowStatus("Configurazione salvata. Avvio del servizio...", false);
             await Task.Run(() => ServiceSetup.Install(Application.ExecutablePath));
-            Show(_config.Enabled ? "Accesso non presidiato attivo." : "Accesso non presidiato disattivato.", false);
+            ShowStatus(_config.Enabled ? "Accesso non presidiato attivo." : "Accesso non presidiato disattivato.", false);
         }
-        catch (Exception ex) { Show("Non riuscito: " + ex.Message, true); }
+        catch (Exception ex) { ShowStatus("Non riuscito: " + ex.Message, true); }
         _password.Text = _confirm.Text = "";
     }
 
-    private void Show(string text, bool error)
+    private void ShowStatus(string text, bool error)
     {
         _status.Text = text;
         _status.ForeColor = error ? Color.Firebrick : Color.DimGray;
