@@ -311,7 +311,7 @@ internal class Analisi
         Fase = 1;
         Messaggi.Enqueue("Ricerca dei file…");
         var alberi = new List<InfoCartella>();
-        var errProg = new List<List<string>>();     // per cartella, gli avvisi
+        var erroriPerRadice = new List<List<string>>();     // per cartella, gli avvisi
         var daMisurare = new List<Tuple<InfoFile, string>>();   // le immagini e le presentazioni di tutte le cartelle
         // The degree for the reading phase is the largest one chosen for any root, and never less
         // than 4.
@@ -324,7 +324,7 @@ internal class Analisi
             if (Radici.Count > 1) Messaggi.Enqueue("  " + (alberi.Count + 1) + "/" + Radici.Count + "  " + r);
             var errori = new List<string>();
             alberi.Add(Scansiona(r, errori, daMisurare, p));
-            errProg.Add(errori);
+            erroriPerRadice.Add(errori);
         }
         Messaggi.Enqueue("Trovati " + Contati.ToString("N0", it) + " file in " + CartelleContate.ToString("N0", it) + " cartelle.");
         Fase = 2;
@@ -338,10 +338,10 @@ internal class Analisi
         {
             if (Annulla) { stato.Stop(); return; }
             Corrente = x.Item2;
-            string ext = Dettagli(x.Item2, x.Item1.Est);
+            string misura = Dettagli(x.Item2, x.Item1.Est);
             // Dettagli may already hold "nascosto", so the measurement is appended after a comma,
             // e.g. "nascosto, 1920x1080 px".
-            if (ext != "") x.Item1.Dettagli = x.Item1.Dettagli == "" ? ext : x.Item1.Dettagli + ", " + ext;
+            if (misura != "") x.Item1.Dettagli = x.Item1.Dettagli == "" ? misura : x.Item1.Dettagli + ", " + misura;
             Interlocked.Increment(ref Letti);
         });
         Controlla();
@@ -351,11 +351,11 @@ internal class Analisi
             Totali(albero);
             var cartelle = TutteLeCartelle(albero).ToList();
             // Threads add warnings in arbitrary order. Sorting makes the list repeatable.
-            errProg[i].Sort(StringComparer.CurrentCultureIgnoreCase);
-            risultati.Add(new Risultato { Radice = Radici[i], Albero = albero, Errori = errProg[i],
+            erroriPerRadice[i].Sort(StringComparer.CurrentCultureIgnoreCase);
+            risultati.Add(new Risultato { Radice = Radici[i], Albero = albero, Errori = erroriPerRadice[i],
                 Cartelle = cartelle, Tutti = cartelle.SelectMany(c => c.File).ToList() });
         }
-        errori = errProg.Count > 0 ? errProg[^1] : new List<string>();
+        errori = erroriPerRadice.Count > 0 ? erroriPerRadice[^1] : new List<string>();
     }
 
     private void ScriviCifrato(List<Tuple<string, byte[]>> voci)
@@ -434,7 +434,7 @@ internal class Analisi
     /// <summary>Legge l'albero di una cartella con più thread che si spartiscono una coda di cartelle da leggere.</summary>
     private InfoCartella Scansiona(string radiceAss, List<string> err, List<Tuple<InfoFile, string>> daMisurare, int paralleli)
     {
-        // The root's Relativo is "", so its children's paths start with their own name. Avisos
+        // The root's Relativo is "", so its children's paths start with their own name. Warnings
         // about the root itself show ".".
         var albero = new InfoCartella { Percorso = ".", Nome = radiceAss, Livello = 0 };
         var coda = new BlockingCollection<Lavoro>();
@@ -512,7 +512,7 @@ internal class Analisi
             lock (err) err.Add(corrente.Percorso + ": " + e.Message);
         }
         Interlocked.Add(ref Contati, file.Count);
-        var litigiosi = new List<Tuple<InfoFile, string>>();
+        var misurabili = new List<Tuple<InfoFile, string>>();
         // Files and subfolders are sorted by name, so the tree, the CSV and the summaries come out
         // in the same order whichever thread reads a folder first.
         foreach (var fi in file.OrderBy(x => x.Name, StringComparer.CurrentCultureIgnoreCase))
@@ -539,14 +539,14 @@ internal class Analisi
                 // Such files are never put in daMisurare, so their content is not opened.
                 if ((at & (FileAttributes.Offline | (FileAttributes)0x00400000 | (FileAttributes)0x00040000)) != 0)
                     info.Dettagli = info.Dettagli == "" ? "solo nel cloud" : info.Dettagli + ", solo nel cloud";
-                else if (DaMisurare(info.Est, info.Byte)) litigiosi.Add(Tuple.Create(info, fi.FullName));
+                else if (DaMisurare(info.Est, info.Byte)) misurabili.Add(Tuple.Create(info, fi.FullName));
                 corrente.File.Add(info);
             }
             catch (Exception e) { lock (err) err.Add(Path.Combine(corrente.Percorso, fi.Name) + ": " + e.Message); }
         }
         // Measurable files are gathered locally and added under one lock per folder rather than
         // one per file.
-        if (litigiosi.Count > 0) lock (daMisurare) daMisurare.AddRange(litigiosi);
+        if (misurabili.Count > 0) lock (daMisurare) daMisurare.AddRange(misurabili);
         foreach (var d in cartelle.OrderBy(x => x.Name, StringComparer.CurrentCultureIgnoreCase))
         {
             string rel = l.Relativo == "" ? d.Name : l.Relativo + "\\" + d.Name;
@@ -837,7 +837,7 @@ internal class Analisi
             foreach (var c in r.Cartelle)
                 foreach (var f in c.File)
                     sb.AppendLine(string.Join(";", new[] {
-                        Cella(r.Radice), Cella(f.Percorso), Cella(c.Percorso), Cella(f.Nome), Cella(f.Est), Cella(Tipo(f.Est)), f.Byte.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                        Cella(r.Radice), Cella(f.Percorso), Cella(c.Percorso), Cella(f.Nome), Cella(f.Est), Cella(Tipo(f.Est)), f.Byte.ToString(CultureInfo.InvariantCulture),
                         Cella(Dimensione(f.Byte)), f.Creato.ToString("yyyy-MM-dd HH:mm"), f.Modificato.ToString("yyyy-MM-dd HH:mm"), Cella(f.Dettagli) }));
         return sb.ToString();
     }

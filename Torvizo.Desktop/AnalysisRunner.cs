@@ -174,7 +174,7 @@ internal static class AnalysisRunner
         nint environment = nint.Zero;
         nint process = nint.Zero;
         string? folder = null;
-        var decided = false;
+        var keepFolder = false;
         try
         {
             // Cartella temporanea nel profilo dell'utente stesso.
@@ -230,9 +230,9 @@ internal static class AnalysisRunner
             }
             var outcome = WindowsIdentity.RunImpersonated(token, () =>
             {
-                var out2 = Path.Combine(folder, DoneFile);
+                var doneFile = Path.Combine(folder, DoneFile);
                 // A missing done file, or one of 4096 bytes or more, counts as no result.
-                return File.Exists(out2) && new FileInfo(out2).Length < 4096 ? File.ReadAllText(out2) : "errore|L'analisi si è chiusa senza risultato.";
+                return File.Exists(doneFile) && new FileInfo(doneFile).Length < 4096 ? File.ReadAllText(doneFile) : "errore|L'analisi si è chiusa senza risultato.";
             }).Split('|', 2);
             // Length 1 means the text had no '|'.
             if (outcome[0] != "ok" || outcome.Length != 2) return (null, outcome.Length == 2 ? outcome[1] : "Analisi non riuscita.");
@@ -262,7 +262,7 @@ internal static class AnalysisRunner
                     : "Risultato dell'analisi non valido.");
             if (!copyToSystem)
             {
-                decided = true;
+                keepFolder = true;
                 return (userFile, null);  // resta nel profilo dell'utente
             }
             // Altrimenti lo tiene il servizio, nella sua cartella.
@@ -275,18 +275,18 @@ internal static class AnalysisRunner
             using (var target = new FileStream(systemFile, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 saved = WindowsIdentity.RunImpersonated(token, () =>
                 {
-                    byte[] sizeBytes, buffer;
+                    byte[] magic, buffer;
                     using (var source = new FileStream(userFile, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
-                        sizeBytes = new byte[5];
+                        magic = new byte[5];
                         var declared = source.Length;
                         if (declared <= 64 || declared > MaxWorkerBytes
-                            || source.Read(sizeBytes, 0, sizeBytes.Length) != sizeBytes.Length
-                            || Encoding.ASCII.GetString(sizeBytes) != "CLAN1")
+                            || source.Read(magic, 0, magic.Length) != magic.Length
+                            || Encoding.ASCII.GetString(magic) != "CLAN1")
                         { return false; }
-                        target.Write(sizeBytes, 0, sizeBytes.Length);
+                        target.Write(magic, 0, magic.Length);
                         buffer = new byte[81920];
-                        var copied = (long)sizeBytes.Length;
+                        var copied = (long)magic.Length;
                         int read;
                         while ((read = source.Read(buffer, 0, buffer.Length)) > 0)
                         {
@@ -297,7 +297,6 @@ internal static class AnalysisRunner
                     }
                     return true;
                 });
-            await Task.CompletedTask;
             if (!saved) { try { File.Delete(systemFile); } catch { } return (null, "Risultato dell'analisi non valido."); }
             return (systemFile, null);
         }
@@ -318,7 +317,7 @@ internal static class AnalysisRunner
             if (environment != nint.Zero) DestroyEnvironmentBlock(environment);
             // The run folder is removed in every case except when the file stays in the user's
             // profile. After a copy to the service folder it is removed too.
-            if (folder != null && !decided) TryDeleteAsUser(token, folder);
+            if (folder != null && !keepFolder) TryDeleteAsUser(token, folder);
         }
     }
 
