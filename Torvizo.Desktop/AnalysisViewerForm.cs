@@ -31,15 +31,15 @@ internal sealed class AnalysisViewerForm : Form
         var tabs = new TabControl { Dock = DockStyle.Fill };
         // Prima il riepilogo.
         if (PartEndingWith("_riepilogo.ini") is { } summary) tabs.TabPages.Add(Page("Riepilogo", Pairs(summary)));
-        if (PartEndingWith("_pc.txt") is { } pc) tabs.TabPages.Add(Page("PC", TextBox(pc)));
+        if (PartEndingWith("_pc.txt") is { } pc) tabs.TabPages.Add(Page("PC", ReadOnlyText(pc)));
         if (PartEndingWith("_pc_programmi.csv") is { } apps) tabs.TabPages.Add(Page("Programmi", Table(apps)));
-        if (PartEndingWith("_rete.txt") is { } net) tabs.TabPages.Add(Page("Rete", TextBox(net)));
+        if (PartEndingWith("_rete.txt") is { } net) tabs.TabPages.Add(Page("Rete", ReadOnlyText(net)));
         if (PartEndingWith("_rete_dispositivi.csv") is { } devs) tabs.TabPages.Add(Page("Dispositivi di rete", Table(devs)));
         // Names with a known suffix are skipped, otherwise the PC or network parts could land here
         // too. Only the first match is shown.
-        if (FolderPart(".txt") is { } folders) tabs.TabPages.Add(Page("Cartelle", TextBox(folders)));
+        if (FolderPart(".txt") is { } folders) tabs.TabPages.Add(Page("Cartelle", ReadOnlyText(folders)));
         if (FolderPart(".csv") is { } files) tabs.TabPages.Add(Page("File", Table(files)));
-        if (PartEndingWith("_questionario.txt") is { } answers) tabs.TabPages.Add(Page("Questionario", TextBox(answers)));
+        if (PartEndingWith("_questionario.txt") is { } answers) tabs.TabPages.Add(Page("Questionario", ReadOnlyText(answers)));
 
         var export = new Button { Text = "Esporta in una cartella...", AutoSize = true };
         export.Click += (_, _) => Export();
@@ -74,7 +74,7 @@ internal sealed class AnalysisViewerForm : Form
     /// Over the limit the text is cut with a note: 500,000 characters show the first 400,000 and
     /// both counts.
     /// </summary>
-    private static Control TextBox(string text) => new RichTextBox
+    private static Control ReadOnlyText(string text) => new RichTextBox
     {
         ReadOnly = true, BackColor = Color.White, Font = new Font("Consolas", 9.5F),
         WordWrap = false, DetectUrls = false,

@@ -10,12 +10,12 @@ namespace Torvizo.Desktop;
 internal static class JsonText
 {
     /// <summary>
-    /// These return null rather than convert: a JSON string "5" gives null from I, and so does a
+    /// These return null rather than convert: a JSON string "5" gives null from AsInt, and so does a
     /// number with a fraction or one outside the int range.
     /// </summary>
-    public static string? S(this JsonNode? n) => (n as JsonValue)?.TryGetValue<string>(out var s) == true ? s : null;
-    public static bool? B(this JsonNode? n) => (n as JsonValue)?.TryGetValue<bool>(out var b) == true ? b : null;
-    public static int? I(this JsonNode? n) => (n as JsonValue)?.TryGetValue<int>(out var i) == true ? i : null;
+    public static string? AsString(this JsonNode? n) => (n as JsonValue)?.TryGetValue<string>(out var s) == true ? s : null;
+    public static bool? AsBool(this JsonNode? n) => (n as JsonValue)?.TryGetValue<bool>(out var b) == true ? b : null;
+    public static int? AsInt(this JsonNode? n) => (n as JsonValue)?.TryGetValue<int>(out var i) == true ? i : null;
 }
 
 /// <summary>

@@ -90,31 +90,31 @@ internal sealed class ClaudeSession : IDisposable
         JsonNode? node;
         try { node = JsonNode.Parse(line); }
         catch (JsonException) { return; }
-        switch (node?["type"].S())
+        switch (node?["type"].AsString())
         {
             case "assistant":
                 // Solo i blocchi di testo; l'uso degli strumenti non si mostra.
                 foreach (var block in node["message"]?["content"] as JsonArray ?? [])
-                    if (block?["type"].S() == "text" && block["text"].S() is { Length: > 0 } answer)
+                    if (block?["type"].AsString() == "text" && block["text"].AsString() is { Length: > 0 } answer)
                         Message?.Invoke("claude", answer);
                 break;
             case "result":
-                if (node["is_error"].B() == true)
-                    Message?.Invoke("errore", node["result"].S() ?? node["subtype"].S() ?? "errore sconosciuto");
+                if (node["is_error"].AsBool() == true)
+                    Message?.Invoke("errore", node["result"].AsString() ?? node["subtype"].AsString() ?? "errore sconosciuto");
                 TurnFinished?.Invoke();
                 break;
             case "rate_limit_event":
                 var info = node["rate_limit_info"];
-                var level = info?["status"].S() switch { "rejected" => 2, "allowed_warning" => 1, _ => 0 };
+                var level = info?["status"].AsString() switch { "rejected" => 2, "allowed_warning" => 1, _ => 0 };
                 var notes = new List<string>();
-                if (info?["rateLimitType"].S() is { } window)
+                if (info?["rateLimitType"].AsString() is { } window)
                     notes.Add(window switch
                     {
                         "five_hour" => "limite delle 5 ore",
                         "seven_day" or "seven_day_opus" or "seven_day_sonnet" => "limite della settimana",
                         _ => window,
                     });
-                if (info?["resetsAt"].I() is { } at)
+                if (info?["resetsAt"].AsInt() is { } at)
                     notes.Add($"si azzera {DateTimeOffset.FromUnixTimeSeconds(at).ToLocalTime():dd/MM HH:mm}");
                 var text = "Limiti Claude: " + (level switch { 2 => "esauriti", 1 => "quasi al limite", _ => "ok" })
                     + (notes.Count > 0 ? " (" + string.Join(", ", notes) + ")" : "");

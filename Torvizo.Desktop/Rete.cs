@@ -59,20 +59,20 @@ internal class Rete
         {
             if (ni.OperationalStatus != OperationalStatus.Up || ni.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
             var prop = ni.GetIPProperties();
-            var ip = prop.UnicastAddresses.Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork).Select(a => a.Address.ToString()).ToList();
-            if (ip.Count == 0) continue;
+            var indirizzi = prop.UnicastAddresses.Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork).Select(a => a.Address.ToString()).ToList();
+            if (indirizzi.Count == 0) continue;
             var gw = prop.GatewayAddresses.Where(g => g.Address.AddressFamily == AddressFamily.InterNetwork).Select(g => g.Address.ToString()).ToList();
             string mac = string.Join("-", ni.GetPhysicalAddress().GetAddressBytes().Select(b => b.ToString("X2")));
             router.UnionWith(gw);
             sb.AppendLine(" ● " + ni.Name + (ni.Description != ni.Name ? "  (" + ni.Description + ")" : ""));
-            sb.AppendLine("     Indirizzi : " + string.Join(", ", ip));
+            sb.AppendLine("     Indirizzi : " + string.Join(", ", indirizzi));
             if (gw.Count > 0) sb.AppendLine("     Router    : " + string.Join(", ", gw));
             if (mac != "") sb.AppendLine("     MAC       : " + mac);
-            foreach (string x in ip)
+            foreach (string ip in indirizzi)
             {
-                string rete = x.Substring(0, x.LastIndexOf('.'));
+                string rete = ip.Substring(0, ip.LastIndexOf('.'));
                 if (!reti.Contains(rete)) reti.Add(rete);
-                dispositivi[x] = new Dispositivo { Ip = x, Nome = Environment.MachineName, Mac = mac, Rete = rete + ".0/24", QuestoPc = true };
+                dispositivi[ip] = new Dispositivo { Ip = ip, Nome = Environment.MachineName, Mac = mac, Rete = rete + ".0/24", QuestoPc = true };
             }
         }
         if (reti.Count == 0) sb.AppendLine(" (nessuna rete IPv4 attiva)");

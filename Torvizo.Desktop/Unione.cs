@@ -45,17 +45,17 @@ internal static class Unione
         }
 
         // dispositivi riconosciuti come analizzati (ip -> nome coi cui si presenta il pc)
-        var enti = new Dictionary<string, string>();
+        var pcPerIp = new Dictionary<string, string>();
         foreach (var pc in pcs)
-            foreach (string ipEnte in pc.Get("ip").Split(',').Select(v => v.Trim()).Where(v => v != ""))
-                enti[ipEnte] = pc.Nome;
+            foreach (string ip in pc.Get("ip").Split(',').Select(v => v.Trim()).Where(v => v != ""))
+                pcPerIp[ip] = pc.Nome;
 
         // 2. rapporto unico
         var r = new StringBuilder();
-        string linea = new string('=', 90);
-        r.AppendLine(linea);
+        string bordo = new string('=', 90);
+        r.AppendLine(bordo);
         r.AppendLine(" RAPPORTO UNICO DI " + pcs.Count + " ANALISI");
-        r.AppendLine(linea);
+        r.AppendLine(bordo);
         r.AppendLine(" Creato il " + DateTime.Now.ToString("dd/MM/yyyy HH:mm", it) + " dalla versione server.");
         r.AppendLine(" I rapporti completi di ogni PC sono nei file .txt con il nome del file .analisi.");
         r.AppendLine();
@@ -77,9 +77,9 @@ internal static class Unione
         }
 
         // 3. rete: unione dei dati di rete trovati su tutti i PC
-        var retiTutte = new Dictionary<string, Dictionary<string, string>>();
+        var dispositiviTutti = new Dictionary<string, Dictionary<string, string>>();
         var vistoDa = new Dictionary<string, SortedSet<string>>();
-        var columns = new List<string>();
+        var colonneTutte = new List<string>();
         foreach (Pc p in pcs)
         {
             string csv;
@@ -89,7 +89,7 @@ internal static class Unione
             var colonne = Campi(righe[0]);
             // Header names are collected in the order first seen across all files and later become
             // the CSV columns.
-            foreach (string colonna in colonne) if (!columns.Contains(colonna)) columns.Add(colonna);
+            foreach (string colonna in colonne) if (!colonneTutte.Contains(colonna)) colonneTutte.Add(colonna);
             foreach (string x in righe.Skip(1))
             {
                 var v = Campi(x);
@@ -102,14 +102,14 @@ internal static class Unione
                 // "questo_pc" marks the row describing the PC that produced this file, so its name
                 // is forced onto the row.
                 if (Val(d, "questo_pc") == "sì") { d["tipo_probabile"] = "PC analizzato (" + p.Nome + ")"; d["nome_netbios"] = p.Nome; }
-                else { string name; if (enti.TryGetValue(ip, out name)) d["tipo_probabile"] = "PC analizzato (" + name + ")"; }
+                else { string name; if (pcPerIp.TryGetValue(ip, out name)) d["tipo_probabile"] = "PC analizzato (" + name + ")"; }
                 // The first PC to report an IP keeps its dictionary, and later reports are merged
                 // into it.
-                if (!retiTutte.ContainsKey(ip)) { retiTutte[ip] = d; vistoDa[ip] = new SortedSet<string>(); }
+                if (!dispositiviTutti.ContainsKey(ip)) { dispositiviTutti[ip] = d; vistoDa[ip] = new SortedSet<string>(); }
                 else
                 {
                     // unisco le informazioni di PC diversi sullo stesso IP
-                    var old = retiTutte[ip];
+                    var old = dispositiviTutti[ip];
                     foreach (var kv in d)
                     {
                         string precedente = Val(old, kv.Key);
@@ -127,20 +127,20 @@ internal static class Unione
                 vistoDa[ip].Add(p.Nome);
             }
         }
-        if (retiTutte.Count > 0)
+        if (dispositiviTutti.Count > 0)
         {
-            r.AppendLine(" RETI E DISPOSITIVI (unione di quello che ha visto ogni PC): " + retiTutte.Count + " dispositivi");
+            r.AppendLine(" RETI E DISPOSITIVI (unione di quello che ha visto ogni PC): " + dispositiviTutti.Count + " dispositivi");
             r.AppendLine(Linea());
             // Networks are grouped ignoring case. A device with no "rete" falls into the group
             // shown as "?".
-            foreach (var reteCard in retiTutte.GroupBy(d => Val(d.Value, "rete"), StringComparer.OrdinalIgnoreCase).OrderBy(g => g.Key))
+            foreach (var gruppoRete in dispositiviTutti.GroupBy(d => Val(d.Value, "rete"), StringComparer.OrdinalIgnoreCase).OrderBy(g => g.Key))
             {
-                var resp = reteCard.SelectMany(d => vistoDa[d.Key]).Distinct().OrderBy(x => x);
-                r.AppendLine(" ── Rete " + (reteCard.Key == "" ? "?" : reteCard.Key) + ": " + reteCard.Count() + " dispositivi (vista da " + string.Join(", ", resp) + ") ──");
-                foreach (var conta in reteCard.GroupBy(d => Val(d.Value, "tipo_probabile")).OrderByDescending(t => t.Count()))
-                    r.AppendLine("     " + String.Format("{0,-38} {1,3}", conta.Key, conta.Count()));
+                var nomiPc = gruppoRete.SelectMany(d => vistoDa[d.Key]).Distinct().OrderBy(x => x);
+                r.AppendLine(" ── Rete " + (gruppoRete.Key == "" ? "?" : gruppoRete.Key) + ": " + gruppoRete.Count() + " dispositivi (vista da " + string.Join(", ", nomiPc) + ") ──");
+                foreach (var tipo in gruppoRete.GroupBy(d => Val(d.Value, "tipo_probabile")).OrderByDescending(t => t.Count()))
+                    r.AppendLine("     " + String.Format("{0,-38} {1,3}", tipo.Key, tipo.Count()));
                 r.AppendLine();
-                foreach (var dev in reteCard.OrderBy(d => NumIp(d.Key)))
+                foreach (var dev in gruppoRete.OrderBy(d => NumIp(d.Key)))
                 {
                     var v = dev.Value;
                     r.AppendLine(" ● " + dev.Key + "   " + Val(v, "tipo_probabile") + (Val(v, "router") == "sì" ? "   [ROUTER]" : ""));
@@ -191,7 +191,7 @@ internal static class Unione
         r.AppendLine(" QUESTIONARI: " + (questionari.Count > 0 ? questionari.Count + " (" + string.Join(", ", questionari.Select(p => p.Nome)) + ")" : "nessuno compilato"));
         r.AppendLine(Linea());
         foreach (Pc p in questionari) r.AppendLine(p.Contenuto["_questionario.txt"]);
-        r.AppendLine(linea);
+        r.AppendLine(bordo);
 
         // 6. salvataggio
         string baseName = "unione_" + pcs.Count + "_analisi_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
@@ -203,17 +203,17 @@ internal static class Unione
         creati.Add(percorsoBase);
 
         // CSV di tutti i dispositivi visti, per i programmi per fogli di calcolo
-        if (retiTutte.Count > 0)
+        if (dispositiviTutti.Count > 0)
         {
             var csvTutti = new StringBuilder();
-            if (!columns.Contains("visto_da")) columns.Add("visto_da");
-            csvTutti.AppendLine(string.Join(";", columns));
-            foreach (var d in retiTutte.OrderBy(d => NumIp(d.Key)))
+            if (!colonneTutte.Contains("visto_da")) colonneTutte.Add("visto_da");
+            csvTutti.AppendLine(string.Join(";", colonneTutte));
+            foreach (var d in dispositiviTutti.OrderBy(d => NumIp(d.Key)))
             {
                 d.Value["visto_da"] = string.Join(", ", vistoDa[d.Key]);
                 // Every field is quoted and inner quotes are doubled, which is the form Campi
                 // reads back.
-                csvTutti.AppendLine(string.Join(";", columns.Select(k => "\"" + Val(d.Value, k).Replace("\"", "\"\"") + "\"")));
+                csvTutti.AppendLine(string.Join(";", colonneTutte.Select(k => "\"" + Val(d.Value, k).Replace("\"", "\"\"") + "\"")));
             }
             string percorsoCsv = Path.Combine(cartella, baseName + "_dispositivi.csv");
             File.WriteAllText(percorsoCsv, csvTutti.ToString(), utf8);
