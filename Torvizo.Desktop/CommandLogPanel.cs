@@ -73,7 +73,7 @@ internal sealed class CommandLogPanel : Panel
     private async Task OpenAnalysisAsync()
     {
         if (_log.SelectedItems.Count == 0 || _log.SelectedItems[0].Tag is not CommandEntry entry
-            || entry.Comando is not { Kind: "analisi" })
+            || entry.Comando is not { Kind: CommandKinds.Analysis })
         { _status.Text = "Seleziona nell'elenco un comando \"Analisi\" finito."; return; }
         if (entry.Esito?.Stato != "riuscito") { _status.Text = "Questa analisi non è (ancora) riuscita."; return; }
 

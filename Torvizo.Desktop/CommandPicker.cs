@@ -11,7 +11,7 @@ internal sealed class CommandPicker : Form
 {
     private readonly HealthApi _api;
     private string? _pickedFile;
-    private Torvizo.Shared.AnalysisRequest? _analysis;
+    private AnalysisRequest? _analysis;
     private readonly Label _analysisLabel;
     private readonly List<(RadioButton Radio, Panel Options)> _choices = new();
     private readonly TextBox _wingetId = new() { Width = 260, PlaceholderText = "es. Google.Chrome" };
@@ -27,7 +27,7 @@ internal sealed class CommandPicker : Form
     private readonly DateTimePicker _wuAt = Clock();
     private readonly DateTimePicker _restartAt = Clock();
     private readonly ComboBox _scan = Combo("Rapida", "Completa (anche ore)");
-    private readonly Label _status = new() { AutoSize = true, ForeColor = System.Drawing.Color.DimGray, MaximumSize = new System.Drawing.Size(560, 0) };
+    private readonly Label _status = new() { AutoSize = true, ForeColor = Color.DimGray, MaximumSize = new Size(560, 0) };
 
     public CommandSpec? Result { get; private set; }
 
@@ -60,7 +60,7 @@ internal sealed class CommandPicker : Form
         _api = api;
         Text = "Comando da remoto - " + target;
         Icon = AppIcon.Value;
-        Font = new System.Drawing.Font("Segoe UI", 10f);
+        Font = new Font("Segoe UI", 10f);
         AutoScaleMode = AutoScaleMode.Font;
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = MinimizeBox = false;
@@ -73,13 +73,13 @@ internal sealed class CommandPicker : Form
         layout.Controls.Add(new Label
         {
             AutoSize = true,
-            MaximumSize = new System.Drawing.Size(560, 0),
-            ForeColor = System.Drawing.Color.DimGray,
+            MaximumSize = new Size(560, 0),
+            ForeColor = Color.DimGray,
             Text = "Il PC esegue il comando da solo, come amministratore e senza finestre. "
                  + "Se è spento, appena si accende (il comando vale 7 giorni).",
         });
 
-        Add(layout, "Aggiorna Torvizo Helper", "aggiorna-helper");
+        Add(layout, "Aggiorna Torvizo Helper", CommandKinds.UpdateHelper);
 
         // A null list of programs is treated as empty.
         foreach (var program in programs ?? [])
@@ -87,34 +87,34 @@ internal sealed class CommandPicker : Form
 
         var search = new Button { Text = "Cerca nel catalogo...", AutoSize = true };
         search.Click += async (_, _) => await SearchAsync();
-        Add(layout, "Installa un programma dal catalogo (winget)", "winget-installa",
+        Add(layout, "Installa un programma dal catalogo (winget)", CommandKinds.WingetInstall,
             Row(new Label { Text = "ID:", AutoSize = true, Margin = new Padding(0, 6, 4, 0) }, _wingetId, search));
 
         var pick = new Button { Text = "Scegli il file...", AutoSize = true };
         pick.Click += (_, _) => PickFile();
-        Add(layout, "Installa un mio programma (.exe o .msi, max 95 MB)", "installa-file",
+        Add(layout, "Installa un mio programma (.exe o .msi, max 95 MB)", CommandKinds.InstallFile,
             Column(Row(_file, pick),
                    Row(new Label { Text = "Opzioni silenziose:", AutoSize = true, Margin = new Padding(0, 6, 4, 0) }, _fileArgs),
                    new Label
                    {
                        AutoSize = true,
-                       ForeColor = System.Drawing.Color.DimGray,
-                       MaximumSize = new System.Drawing.Size(520, 0),
+                       ForeColor = Color.DimGray,
+                       MaximumSize = new Size(520, 0),
                        Text = "Per i .msi basta vuoto (/qn /norestart li aggiungo io). "
                             + "Per gli .exe servono le opzioni del produttore (spesso /S, /silent, /quiet).",
                    }));
 
-        Add(layout, "Aggiorna tutti i programmi (winget)", "winget-aggiorna");
-        Add(layout, "Elenco dei programmi con aggiornamenti (non cambia niente)", "winget-aggiornamenti");
-        Add(layout, "Disinstalla un programma", "disinstalla", Row(_uninstall));
-        Add(layout, "Windows Update (installa gli aggiornamenti)", "windows-update", Row(_wuRestart, _wuAt));
-        Add(layout, "Riavvia il PC", "riavvia", Row(_restart, _restartAt));
-        Add(layout, "Scansione antivirus (Defender)", "scansione-antivirus", Row(_scan));
-        Add(layout, "Pulizia dei file temporanei", "pulizia");
+        Add(layout, "Aggiorna tutti i programmi (winget)", CommandKinds.WingetUpgrade);
+        Add(layout, "Elenco dei programmi con aggiornamenti (non cambia niente)", CommandKinds.WingetList);
+        Add(layout, "Disinstalla un programma", CommandKinds.Uninstall, Row(_uninstall));
+        Add(layout, "Windows Update (installa gli aggiornamenti)", CommandKinds.WindowsUpdate, Row(_wuRestart, _wuAt));
+        Add(layout, "Riavvia il PC", CommandKinds.Restart, Row(_restart, _restartAt));
+        Add(layout, "Scansione antivirus (Defender)", CommandKinds.AntivirusScan, Row(_scan));
+        Add(layout, "Pulizia dei file temporanei", CommandKinds.Cleanup);
 
         // This default request lets "analisi" be sent without opening the form, and it is why
         // _analysis is read with ! when the command is built.
-        _analysis = new Torvizo.Shared.AnalysisRequest(new List<string> { "%DESKTOP%", "%DOCUMENTI%" }, true, true);
+        _analysis = new AnalysisRequest(new List<string> { "%DESKTOP%", "%DOCUMENTI%" }, true, true);
         var chooseFolders = new Button { Text = "Cosa analizzare...", AutoSize = true };
         chooseFolders.Click += (_, _) =>
         {
@@ -124,15 +124,15 @@ internal sealed class CommandPicker : Form
                 _analysis = form.Request;
                 // A RemoteCommand with empty ids is built here only to reuse the text that
                 // Describe produces for "analisi".
-                _analysisLabel.Text = Torvizo.Shared.CommandKinds.Describe(new Torvizo.Shared.RemoteCommand(
-                    "", "", "analisi", form.Request.ToArgs(), default, default, null))
+                _analysisLabel.Text = CommandKinds.Describe(new RemoteCommand(
+                    "", "", CommandKinds.Analysis, form.Request.ToArgs(), default, default, null))
                     + (form.Request.Cartelle.Count > 0 ? $" ({form.Request.Cartelle.Count} cartelle)" : "");
             }
         };
         // The click handler above uses this label, but it runs only after the constructor has
         // assigned it.
         _analysisLabel = new Label { AutoSize = true, Text = "Analisi di PC, rete, cartelle (Desktop e Documenti)", Margin = new Padding(6, 6, 0, 0) };
-        Add(layout, "Analisi del PC, della rete e delle cartelle (risultato cifrato, lo apri con il PIN)", "analisi",
+        Add(layout, "Analisi del PC, della rete e delle cartelle (risultato cifrato, lo apri con il PIN)", CommandKinds.Analysis,
             Row(chooseFolders, _analysisLabel));
 
         var ok = new Button { Text = "Manda il comando", AutoSize = true };
@@ -215,7 +215,7 @@ internal sealed class CommandPicker : Form
             var list = HealthUi.Details(("Nome", 300), ("ID", 220), ("Versione", 90));
             foreach (var package in results.Take(100))
                 list.Items.Add(new ListViewItem(new[] { package.Name, package.Id, package.Version }) { Tag = package.Id });
-            using var pick = new Form { Text = "Scegli il programma", Icon = AppIcon.Value, Font = Font, ClientSize = new System.Drawing.Size(640, 360), StartPosition = FormStartPosition.CenterParent };
+            using var pick = new Form { Text = "Scegli il programma", Icon = AppIcon.Value, Font = Font, ClientSize = new Size(640, 360), StartPosition = FormStartPosition.CenterParent };
             // The dialog closes with OK only when an item is selected, so reading SelectedItems[0]
             // below always finds one.
             list.DoubleClick += (_, _) => { if (list.SelectedItems.Count > 0) pick.DialogResult = DialogResult.OK; };
@@ -273,31 +273,31 @@ internal sealed class CommandPicker : Form
         var args = new Dictionary<string, string>();
         switch (kind)
         {
-            case "winget-installa":
+            case CommandKinds.WingetInstall:
                 args["id"] = _wingetId.Text.Trim();
                 break;
-            case "winget-aggiorna":
+            case CommandKinds.WingetUpgrade:
                 // For "winget-aggiorna" the id is always "tutti".
                 args["id"] = "tutti";
                 break;
-            case "disinstalla":
+            case CommandKinds.Uninstall:
                 args["nome"] = _uninstall.Text.Trim();
                 break;
-            case "windows-update":
+            case CommandKinds.WindowsUpdate:
                 args["riavvio"] = When(_wuRestart.SelectedIndex, _wuAt, true);
                 break;
-            case "riavvia":
+            case CommandKinds.Restart:
                 args["quando"] = When(_restart.SelectedIndex, _restartAt, false);
                 break;
-            case "scansione-antivirus":
+            case CommandKinds.AntivirusScan:
                 // Index 1 is the full scan; any other index sends "rapida".
                 args["tipo"] = _scan.SelectedIndex == 1 ? "completa" : "rapida";
                 break;
-            case "analisi":
+            case CommandKinds.Analysis:
                 foreach (var pair in _analysis!.ToArgs())
                     args[pair.Key] = pair.Value;
                 break;
-            case "installa-file":
+            case CommandKinds.InstallFile:
                 if (_pickedFile is null)
                 {
                     _status.Text = "Scegli prima il file da installare.";
@@ -323,7 +323,7 @@ internal sealed class CommandPicker : Form
             _status.Text = "Controlla i dati: " + problem + ".";
             return;
         }
-        if (kind == "installa-file")
+        if (kind == CommandKinds.InstallFile)
         {
             // The button stays disabled during the upload so the command cannot be sent twice. It
             // is re-enabled only on failure; on success the dialog closes.

@@ -13,7 +13,7 @@ internal sealed class CommandSpec(string kind, Dictionary<string, string> args)
     /// Restituisce i problemi, uno per ogni PC a cui il comando non è arrivato.
     /// </summary>
     public async Task<List<string>> SendAsync(HealthApi api, ServerConnection server, IEnumerable<string> deviceIds,
-        Torvizo.Shared.ECDsa key)
+        ECDsa key)
     {
         var problems = new List<string>();
         var queued = new List<string>();
