@@ -73,7 +73,7 @@ internal sealed class HealthApi(Func<Task<HealthTicket?>> ticket)
     /// <summary>
     /// Il rapporto normale: il server risponde se il PC è in cura e se il rapporto è stato conservato.
     /// </summary>
-    public async Task<(bool AcceptScan, bool Stored)> SendReportAsync(string deviceId, HealthReport report,
+    public async Task<(bool Active, bool Stored)> SendReportAsync(string deviceId, HealthReport report,
         bool queued, CancellationToken cancel)
     {
         using var response = await SendAsync(HttpMethod.Put, $"/pc/{deviceId}/rapporto", report, queued: queued, cancel: cancel).ConfigureAwait(false);

@@ -260,7 +260,7 @@ internal sealed class HealthForm : Form
             var online = (await _server.GetOnlineDevicesAsync(all.Select(s => s.DeviceId).ToList())).ToHashSet();
             // Read before the list is cleared, so the same PC can be reselected after the rebuild.
             // Only the first selected row survives a refresh.
-            var wantedid = Selected()?.DeviceId;
+            var selectedId = Selected()?.DeviceId;
 
             _list.BeginUpdate();
             _list.Items.Clear();
@@ -291,7 +291,7 @@ internal sealed class HealthForm : Form
                     // summary read back. The row text is for display only.
                     Tag = s,
                     UseItemStyleForSubItems = false,
-                    Selected = s.DeviceId == wantedid,
+                    Selected = s.DeviceId == selectedId,
                 };
                 item.SubItems[0].ForeColor = HealthUi.LevelColor(level);
                 item.SubItems[0].Font = _bold ??= new Font(_list.Font, FontStyle.Bold);

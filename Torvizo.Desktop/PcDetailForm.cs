@@ -69,8 +69,8 @@ sealed class PcDetailForm : Form
         // Only the 30-day CPU peak sets the colour, and no CPU data counts as 0 (default colour).
         // The GPU peak and _peaksLive do not affect it.
         var extreme = cpuAll?.value ?? 0;
-        _peaksHistory.ForeColor = extreme >= 85 ? Color.Firebrick
-                                  : extreme >= 70 ? Color.DarkGoldenrod
+        _peaksHistory.ForeColor = extreme >= HealthLimits.CpuRed ? Color.Firebrick
+                                  : extreme >= HealthLimits.CpuYellow ? Color.DarkGoldenrod
                                   : Color.FromArgb(55, 65, 81);
     }
 
@@ -125,12 +125,12 @@ sealed class PcDetailForm : Form
         StartPosition = FormStartPosition.CenterParent;
         _cpuTemp = _liveTemp.Add("CPU", Color.FromArgb(220, 38, 38));
         _gpuTemp = _liveTemp.Add("Scheda video", Color.FromArgb(37, 99, 235));
-        _liveTemp.Thresholds.Add((70, Color.Goldenrod));
-        _liveTemp.Thresholds.Add((85, Color.Red));
+        _liveTemp.Thresholds.Add((HealthLimits.CpuYellow, Color.Goldenrod));
+        _liveTemp.Thresholds.Add((HealthLimits.CpuRed, Color.Red));
         _cpuLoad = _liveLoad.Add("Carico CPU", Color.FromArgb(124, 58, 237));
         _ram = _liveLoad.Add("Memoria", Color.FromArgb(5, 150, 105));
-        _historyTemp.Thresholds.Add((70, Color.Goldenrod));
-        _historyTemp.Thresholds.Add((85, Color.Red));
+        _historyTemp.Thresholds.Add((HealthLimits.CpuYellow, Color.Goldenrod));
+        _historyTemp.Thresholds.Add((HealthLimits.CpuRed, Color.Red));
 
         var header = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new(10, 8, 10, 4), WrapContents = false };
         header.Controls.Add(_title);
@@ -305,7 +305,7 @@ sealed class PcDetailForm : Form
                         $"scheda video {F(d.GpuTemp, " °C")}   ·   rete ↓ {d.NetInKbps / 1000.0:0.0} ↑ {d.NetOutKbps / 1000.0:0.0} Mbit/s";
         // A missing CPU temperature fails both comparisons, so the text keeps the form's colour.
         // The 70 and 85 limits match the chart thresholds.
-        _liveBig.ForeColor = d.CpuTemp >= 85 ? Color.Firebrick : d.CpuTemp >= 70 ? Color.DarkGoldenrod : ForeColor;
+        _liveBig.ForeColor = d.CpuTemp >= HealthLimits.CpuRed ? Color.Firebrick : d.CpuTemp >= HealthLimits.CpuYellow ? Color.DarkGoldenrod : ForeColor;
         _liveState.Text = d.CpuTemp == null
             ? $"Aggiornato alle {now:HH:mm:ss}. Temperatura CPU non disponibile (driver dei sensori non ancora installato o non supportato)."
             : $"Aggiornato alle {now:HH:mm:ss} (ogni 2 secondi finché questa finestra è aperta).";
