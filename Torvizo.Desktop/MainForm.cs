@@ -602,8 +602,8 @@ public sealed partial class MainForm : Form
     private async Task AskForSupportCoreAsync(bool interactive, StartupOptions? options)
     {
         options ??= _options;
-        var name = Limits.CleanText(options.CustomerName, 80) ?? _settings.CustomerName ?? "";
-        var message = Limits.CleanText(options.Message, 300);
+        var name = Limits.CleanText(options.CustomerName, Limits.MaxNameLength) ?? _settings.CustomerName ?? "";
+        var message = Limits.CleanText(options.Message, Limits.MaxMessageLength);
         string? preference = null;
         var email = _settings.CustomerEmail;
 

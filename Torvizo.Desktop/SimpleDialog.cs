@@ -96,15 +96,15 @@ public abstract class SimpleDialog : Form
 /// <summary>Name of the person at this computer, to put in the assistance request.</summary>
 public sealed class SupportRequestForm : SimpleDialog
 {
-    private readonly TextBox _name = new() { Width = 380, MaxLength = 80 };
-    private readonly TextBox _message = new() { Width = 380, Height = 70, Multiline = true, MaxLength = 300 };
+    private readonly TextBox _name = new() { Width = 380, MaxLength = Limits.MaxNameLength };
+    private readonly TextBox _message = new() { Width = 380, Height = 70, Multiline = true, MaxLength = Limits.MaxMessageLength };
     private readonly TextBox _email = new() { Width = 380, MaxLength = 120 };
 
     /// <summary>
     /// The name is trimmed, so a name of only spaces counts as empty and fails the length check.
     /// </summary>
     public string CustomerName => _name.Text.Trim();
-    public string Message => Limits.CleanText(_message.Text, 300);
+    public string Message => Limits.CleanText(_message.Text, Limits.MaxMessageLength);
     public string Email => Limits.CleanText(_email.Text, 120);
 
     public SupportRequestForm(string name, string? message, string? email = null) : base("Richiedi assistenza")
