@@ -272,7 +272,7 @@ public sealed partial class MainForm : Form
     /// <summary>
     /// Riporta la finestra in primo piano quando arriva qualcosa di importante. Su Windows 10/11 da sola non ci riesce più: l'accordo del sistema è che soli i processi in primo piano possono rubare il fuoco, quindi perfino una finestra nostra in secondo piano non sale. Il trucco "TopMost" forza il giro una volta sola.
     /// </summary>
-    public void BringToFront()
+    public new void BringToFront()
     {
         if (WindowState == FormWindowState.Minimized)
             WindowState = FormWindowState.Normal;
@@ -806,13 +806,13 @@ public sealed partial class MainForm : Form
         // The lambdas below capture this local, not the field. Clipboard and file messages keep
         // going to this session even after the field is cleared.
         var session = _hostSession;
-        _hostClipboard = new ClipboardSync(text => session.SendControlAsync(new ControlMessage("appunti", text)));
+        _hostClipboard = new ClipboardSync(text => session.SendControlAsync(new ControlMessage(ControlKinds.Clipboard, text)));
         _banner = new SessionBanner(technicianName ?? "ID " + FormatId(viewerId));
         _banner.StopRequested += async () => await EndHostSessionAsync(notifyServer: true, logMessage: "Sessione interrotta dal cliente");
 
         _hostFiles = new FileTransfer(m => session.SendControlAsync(m), isHost: true, null, id => _server.GetFileTicketAsync(session.SessionId, id));
         // Capacità prima dei messaggi sui file: il tecnico deve sapere da subito che può approvare il trasferimento.
-        session.SendControlAsync(new ControlMessage("capacita", "file-r2"));
+        session.SendControlAsync(new ControlMessage(ControlKinds.Capabilities, FileTransfer.Capability));
         var banner = _banner;
         _hostFiles.Activity += note => { LocalSessionLog.Write(note); banner.SetNote(note); };
 
@@ -877,7 +877,7 @@ public sealed partial class MainForm : Form
 
         switch (message.Kind)
         {
-            case "esito":
+            case AuthKinds.Result:
                 if (message.Proof == "bloccato")
                 {
                     viewer.ShowWaiting("Troppe password sbagliate: l'accesso non presidiato di questo PC è bloccato per 15 minuti. Se il cliente è davanti al PC può accettare a mano.");
@@ -888,7 +888,7 @@ public sealed partial class MainForm : Form
                 viewer.ShowWaiting("Password non corretta (dimenticata da questo PC). Se il cliente è davanti al PC può accettare a mano, altrimenti chiudi questa finestra e ricollegati con la password giusta.");
                 return;
 
-            case "sfida":
+            case AuthKinds.Challenge:
                 byte[] salt, nonce;
                 try
                 {
@@ -899,7 +899,7 @@ public sealed partial class MainForm : Form
                 // The salt, nonce and iteration count come from the other side of the session.
                 // Anything outside 16–64 bytes or 100,000–2,000,000 iterations ends the handshake
                 // without an answer. The upper bound also caps how long key derivation can take.
-                if (salt.Length is < 16 or > 64 || nonce.Length is < 16 or > 64 || message.Iterations is < 100_000 or > 2_000_000)
+                if (salt.Length is < 16 or > 64 || nonce.Length is < 16 or > 64 || message.Iterations is < AuthKinds.MinIterations or > AuthKinds.MaxIterations)
                     return;
 
                 var password = _settings.GetUnattendedPassword(viewer.RemoteId);
@@ -924,7 +924,7 @@ public sealed partial class MainForm : Form
                 var proof = await Task.Run(() => UnattendedCrypto.Proof(UnattendedCrypto.DeriveKey(password, salt, message.Iterations), sessionId, nonce));
                 try
                 {
-                    await _server.SendAuthAsync(sessionId, new AuthMessage("risposta", Proof: Convert.ToBase64String(proof)));
+                    await _server.SendAuthAsync(sessionId, new AuthMessage(AuthKinds.Response, Proof: Convert.ToBase64String(proof)));
                 }
                 catch { viewer.ShowWaiting("Errore di comunicazione con il server."); }
                 break;
@@ -1120,16 +1120,16 @@ public sealed partial class MainForm : Form
         {
             switch (message.Kind)
             {
-                case "appunti":
+                case ControlKinds.Clipboard:
                     _hostClipboard?.SetFromRemote(message.Text);
                     break;
-                case "monitor":
+                case ControlKinds.SelectMonitor:
                     _hostSession.SelectMonitor(message.Number);
                     break;
-                case "qualita":
+                case ControlKinds.Quality:
                     _hostSession.SetQuality(message.Number);
                     break;
-                case "capacita":
+                case ControlKinds.Capabilities:
                     _hostSession.SetCapabilities(message.Text);
                     _hostFiles?.OnPeerCapabilities(message.Text);
                     break;
