@@ -22,7 +22,7 @@ internal static class Program
         if (args.Length >= 2 && args[0] == "--dopo-aggiornamento")
         {
             // A non-numeric id skips the wait, but the two arguments are still dropped.
-            if (int.TryParse(args[1], out var waitForProcess))
+            if (int.TryParse(args[1], out var previousProcessId))
             {
                 // At most 20 seconds; after that startup continues even if the old process is
                 // still running. Under Mono WaitForExit and HasExited do not see the end of a
@@ -31,7 +31,7 @@ internal static class Program
                 try
                 {
                     while (DateTime.UtcNow < until)
-                        using (Process.GetProcessById(waitForProcess)) Thread.Sleep(200);
+                        using (Process.GetProcessById(previousProcessId)) Thread.Sleep(200);
                 }
                 catch { /* già chiuso, o mai partito: avanti così */ }
             }
@@ -67,10 +67,10 @@ internal static class Program
             {
                 // Prima la configurazione, poi il servizio: al suo primo avvio la trova già pronta.
                 UnattendedConfig.SecureFolder();
-                var pacchetto = UnattendedConfig.Load();
+                var config = UnattendedConfig.Load();
                 // Con l'accesso non presidiato attivo nella configurazione, il file che lo
                 // segnala deve esserci.
-                if (pacchetto is { Enabled: true } && !File.Exists(UnattendedConfig.ActiveFilePath))
+                if (config is { Enabled: true } && !File.Exists(UnattendedConfig.ActiveFilePath))
                     File.WriteAllText(UnattendedConfig.ActiveFilePath, "attivo");
 
                 ServiceSetup.Install(Application.ExecutablePath);

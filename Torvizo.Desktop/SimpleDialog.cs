@@ -147,7 +147,7 @@ public sealed class SupportRequestForm : SimpleDialog
         };
         // Focus goes to the first field still to fill: the name when it is empty, otherwise the
         // problem description.
-        Shown += (_, _) => (_name.Text.Length == 0 ? (Control)_name : _message).Focus();
+        Shown += (_, _) => (_name.Text.Length == 0 ? _name : _message).Focus();
     }
 }
 
