@@ -186,7 +186,7 @@ public static class MonthlyReport
     public static string BuildHtml(string client, int year, int month, IReadOnlyList<MonthlyPc> pcs,
         ReportBrand brand, DateTimeOffset generatedAt, TimeZoneInfo tz)
     {
-        string Day(DateTimeOffset t) => TimeZoneInfo.ConvertTime(t, tz).ToString("dd/MM/yyyy", It);
+        string Day(DateTimeOffset t) => FormatDay(t, tz);
         string DayTime(DateTimeOffset t) => TimeZoneInfo.ConvertTime(t, tz).ToString("dd/MM 'alle' HH:mm", It);
 
         var (start, end) = MonthRange(year, month, tz);
